@@ -347,7 +347,7 @@ internal sealed class LocalTransport : PartyTransport {
             link.Socket.Close();
         }
     }
-    internal override (double Silence,double Rtt) Health(string id) { lock(gate) return links.TryGetValue(id,out Link? link)?(Age(link.LastReply),link.Rtt/1000.0):(double.PositiveInfinity,0); }
+    internal override (double Silence,double RoundTripMs) Health(string id) { lock(gate) return links.TryGetValue(id,out Link? link)?(Age(link.LastReply),link.Rtt/1000.0):(double.PositiveInfinity,0); }
     /// <summary>
     /// Two seconds after this member became host, members that have not reconnected are dropped
     /// from the roster so the session can go on without them.

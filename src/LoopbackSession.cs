@@ -52,7 +52,7 @@ sealed class LoopbackSession : IDisposable
     internal void SendTo(string? recipient, WireMessage message) => backend.SendTo(recipient, message);
     internal void Relay(WireMessage message) => backend.Relay(message);
     internal void DisconnectPeer(string? id, string reason) => backend.DisconnectPeer(id, reason);
-    internal (double Time, double Offset) Health(string? id) => backend.Health(id);
+    internal (double Silence, double RoundTripMs) Health(string? id) => backend.Health(id);
     internal void Tick() => backend.Tick();
     /// <summary>
     /// The address is parsed before the old backend is disposed, so a bad bind address throws and

@@ -38,9 +38,9 @@ namespace FateDiagnostics
         internal abstract void Relay(WireMessage message);
         internal abstract void DisconnectPeer(string id, string reason);
         /// <summary>
-        /// Returns a named pair per peer, with link quality and contribution.
+        /// Returns a named pair per peer: seconds since its last reply and its round trip in ms.
         /// </summary>
-        internal abstract (double Quality, double Contribution) Health(string id);
+        internal abstract (double Silence, double RoundTripMs) Health(string id);
         internal abstract void Tick();
         public abstract void Dispose();
     }

@@ -221,7 +221,7 @@ namespace FateDiagnostics
                 // Leaving the scenes where the menu is allowed disposes the panel and puts back
                 // the player's original marker tint. EnsureNativeMenu builds a fresh panel the
                 // next time the menu becomes available.
-                nativeMenu?.Dispose();
+                nativeMenu?.Dispose();nativeMenu=null;
                 localClassMarker.Restore();
                 return;
             }
@@ -357,6 +357,18 @@ namespace FateDiagnostics
                 // Any mismatch is thrown to the outer catch, which logs it and sets enabled to
                 // false, so no later step runs.
                 if (hash != PinnedAssemblySha256) throw new InvalidOperationException("Unsupported game build; diagnostics disabled. Do not use this build for copied-save testing.");
+                Setup(native, hash);
+            }
+            catch (Exception ex) { Logger.LogError(ex); enabled = false; }
+        }
+
+        /// <summary>
+        /// Everything after the build pin: config, save hooks, diagnostics hooks and features.
+        /// Throws to Awake's catch on a failure.
+        /// </summary>
+        internal void Setup(Assembly native, string hash)
+        {
+            {
                 var requestedSaveDirectory=Config.Bind("Testing","SaveDirectory","",
                     "Optional dedicated copied-save directory. Empty uses normal game saves with an automatic backup.").Value;
                 // An empty setting uses the real game saves together with a verified backup. A
@@ -608,7 +620,6 @@ namespace FateDiagnostics
                     partyQuests.MigrationFence=action=>migrationState.Fence(action);
                 EnsureDriver();
             }
-            catch (Exception ex) { Logger.LogError(ex); enabled = false; }
         }
 
         /// <summary>

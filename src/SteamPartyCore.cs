@@ -119,7 +119,7 @@ namespace FateDiagnostics
             if (Match(local)) eligible.Add(MemberId);
             return eligible.OrderBy(id => id == HostId ? "" : id, StringComparer.Ordinal).FirstOrDefault();
         }
-        internal override (double silence, double rtt) Health(string id) => peers.TryGetValue(id, out Peer peer) ? (clock() - peer.reply, peer.rtt) : (double.PositiveInfinity, 0);
+        internal override (double Silence, double RoundTripMs) Health(string id) => peers.TryGetValue(id, out Peer peer) ? (clock() - peer.reply, peer.rtt) : (double.PositiveInfinity, 0);
 
         private byte[] Packet(byte kind, Action<BinaryWriter> body) {
             using (var m = new MemoryStream())
