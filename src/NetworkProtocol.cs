@@ -76,7 +76,7 @@ internal sealed class SpellAudio {
         // Footsteps from both player types open a context flagged as footstep in Begin.
         foreach (string player in new[] { "Tableflip.Player", "Tableflip.PartyMember" })
             harmony.Patch(AccessTools.Method(game.GetType(player, true), "OnStep"), prefix: new HarmonyMethod(typeof(SpellAudio), nameof(Begin)),
-                postfix: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
+                finalizer: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
         string[] roots = {
             "Tableflip.Character.PerformAttack", "Tableflip.Character.Blocked", "Tableflip.Character.RollAttack", "Tableflip.Character.ModifyHP",
             "Tableflip.Character.Cast", "Tableflip.Character.CompleteSpell", "Tableflip.Character.CastingVFX", "Tableflip.Character.SpawnImpactVfxForSpell",
@@ -88,14 +88,14 @@ internal sealed class SpellAudio {
             Type type = game.GetType(entry.Substring(0, split), true);
             foreach (System.Reflection.MethodInfo method in type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
                 .Where(m => m.DeclaringType == type && m.Name == entry.Substring(split + 1))) {
-                harmony.Patch(method, prefix: new HarmonyMethod(typeof(SpellAudio), nameof(Begin)), postfix: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
+                harmony.Patch(method, prefix: new HarmonyMethod(typeof(SpellAudio), nameof(Begin)), finalizer: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
             }
         }
         foreach (System.Reflection.MethodInfo method in audioType.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(m =>
                 (m.Name == "PlayAudioClip" || m.Name == "PlayAudioClipOnLocation" || m.Name == "PlayAudioClipPrio" || m.Name == "ForcePlayAudioClip") &&
                 m.GetParameters().Length != 0 && m.GetParameters()[0].ParameterType == clipType)) {
             harmony.Patch(method, prefix: new HarmonyMethod(typeof(SpellAudio), nameof(BeforeAudio)),
-                postfix: new HarmonyMethod(typeof(SpellAudio), nameof(AfterAudio)));
+                finalizer: new HarmonyMethod(typeof(SpellAudio), nameof(AfterAudio)));
         }
         foreach (string entry in new[] { "Tableflip.ContainerDestroyable", "Tableflip.ContainerInteractable", "Tableflip.FountainInteractable", "Tableflip.MagicAnvilInteractable", "Tableflip.ShrineOfLearningInteractable", "Tableflip.FateStatueInteractable", "Tableflip.ItemSelectionUI" })
             PatchWorldAudio(harmony, game.GetType(entry, true));
@@ -106,7 +106,7 @@ internal sealed class SpellAudio {
         // of Interact.
         foreach (System.Reflection.MethodInfo method in type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
                 .Where(m => m.GetMethodBody() != null && (m.Name == "Destroyed" || m.Name == "Interact" || m.Name == "OnUsed" || m.Name == "OnEnchantClick" || m.Name.StartsWith("<Interact>", StringComparison.Ordinal))))
-            harmony.Patch(method, prefix: new HarmonyMethod(typeof(SpellAudio), nameof(BeginWorld)), postfix: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(SpellAudio), nameof(BeginWorld)), finalizer: new HarmonyMethod(typeof(SpellAudio), nameof(End)));
         // Nested types are patched recursively because that is where compiled iterator and closure
         // bodies live.
         foreach (Type nested in type.GetNestedTypes(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)) PatchWorldAudio(harmony, nested);
