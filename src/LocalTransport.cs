@@ -143,8 +143,8 @@ internal sealed class LocalTransport : PartyTransport {
             using BinaryWriter writer=new(stream);
             writer.Write(Magic); writer.Write(Protocol); writer.Write(campaign); WireMessage.WriteText(writer,sessionEpoch!,32); WireMessage.WriteText(writer,member,32); writer.Flush();
             if(reader.ReadInt32()!=Magic||reader.ReadInt32()!=Protocol) throw new IOException("Mod version/protocol mismatch");
-            if(reader.ReadInt32()!=campaign) { writer.Write(false); WireMessage.WriteText(writer,"Join rejected: campaigns differ",128); writer.Flush(); throw new IOException("Join rejected: campaigns differ"); }
-            string requested=WireMessage.ReadText(reader,32), expectedHost=WireMessage.ReadText(reader,32);
+            int joinCampaign=reader.ReadInt32(); string requested=WireMessage.ReadText(reader,32), expectedHost=WireMessage.ReadText(reader,32);
+            if(joinCampaign!=campaign) { writer.Write(false); WireMessage.WriteText(writer,"Join rejected: campaigns differ",128); writer.Flush(); throw new IOException("Join rejected: campaigns differ"); }
             // A reconnecting member keeps its earlier id and join order only if it names this
             // session's epoch and an id seen before that is neither this host nor already linked.
             // Otherwise the reconnect is refused, so no one can take over another member's slot.

@@ -1,6 +1,5 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): characters, the player, vitals, movement and input. Plain: only what src/ names.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

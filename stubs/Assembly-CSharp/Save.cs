@@ -15,7 +15,13 @@ namespace Tivola.Framework
         public static void SaveAsync(string fileName, string json, Action<bool> completed)
         {
             bool ok;
-            try { File.WriteAllText(Backend.GetFilePath(fileName), json); ok = true; }
+            try
+            {
+                var path = Backend.GetFilePath(fileName);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, json);
+                ok = true;
+            }
             catch (IOException) { ok = false; }
             completed?.Invoke(ok);
         }
