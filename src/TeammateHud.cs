@@ -109,7 +109,7 @@ namespace FateDiagnostics
                 var payload = new PartyHudStatus { name = localName, ready = local };
                 if (local)
                 {
-                    payload.name = Convert.ToString(Read(actor, "CharacterName")) ?? "Adventurer";
+                    payload.name = Read(actor, "CharacterName") as string ?? "Adventurer";
                     payload.name = new string(payload.name.Where(c => !char.IsControl(c) && c != '<' && c != '>')
                         .Take(48).ToArray());
                     localName = payload.name;
