@@ -294,6 +294,7 @@ internal sealed class LocalTransport : PartyTransport {
     {
         // Retries run for at most 20 seconds from the start of migration, with 150 ms pauses
         // between attempts.
+        long started=migrationStarted;
         while(!token.IsCancellationRequested&&Age(migrationStarted)<20)
         {
             try
@@ -319,7 +320,8 @@ internal sealed class LocalTransport : PartyTransport {
                     return;
                 }
                 RunJoin(currentCampaign,token);
-                if(!Migrating) return;
+                // A joined link that failed later started its own migration in Remove.
+                if(!Migrating||migrationStarted!=started) return;
             }
             catch(Exception exception)
             {

@@ -1,0 +1,147 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Tableflip;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FateDiagnostics.Tests;
+
+public class MigrationTests
+{
+    static readonly int Campaign = Fate.CurrentFateVer;
+    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
+    static void Click(string name) => Panel(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+    // A member whose program hangs: its transport's threads wait on the lock the test holds.
+    static object Freeze(LoopbackSession member)
+    {
+        var gate = Field<object>(Field<PartyTransport>(member, "backend"), "gate");
+        Monitor.Enter(gate);
+        return gate;
+    }
+
+    // The player opens the panel in the village and hosts or joins over LAN from it.
+    static LoopbackSession Start(PluginRun run, string button)
+    {
+        run.EnterVillage();
+        PluginRun.Frames(() => false, 0.2);
+        Input.Press(KeyCode.F8);
+        Assert.True(PluginRun.Frames(() => Panel(button) != null));
+        Click(button);
+        return Field<LoopbackSession>(run.Plugin, "localSession");
+    }
+
+    // What a teammate's plug-in does every frame: submit its frame, tick, and take its messages.
+    static void Tick(LoopbackSession member, List<WireMessage> inbox)
+    {
+        member.SubmitFrame(new PlayerFrame(true, "Scene_Town_First", Campaign, 0, 0, 0, 0, 0, 0, false));
+        member.Tick();
+        while (member.Messages.TryDequeue(out var message)) inbox.Add(message);
+    }
+
+    [Fact]
+    public void HostBlocksASilentMemberThenDropsIt()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        var session = Start(run, "Host");
+        using var guest = new LoopbackSession();
+        var inbox = new List<WireMessage>();
+        guest.Join(Campaign);
+        Assert.True(PluginRun.Frames(() => guest.MemberId != "" && session.PeerIds.Contains(guest.MemberId), 10, () => Tick(guest, inbox)));
+        var id = guest.MemberId;
+        bool Blocked() { session.ContextPeer = id; try { return Plugin.ConnectionBlocked; } finally { session.ContextPeer = null; } }
+        var gate = Freeze(guest);
+        try
+        {
+            var silence = Stopwatch.StartNew();
+            Assert.False(Blocked());
+            Assert.True(PluginRun.Frames(Blocked, 3));
+            Assert.True(silence.Elapsed.TotalSeconds >= ConnectionHealth.StallSeconds - 0.5);
+            Assert.Contains(id, session.PeerIds);
+            Assert.True(PluginRun.Frames(() => !session.PeerIds.Contains(id), 4));
+            Assert.True(silence.Elapsed.TotalSeconds >= ConnectionHealth.DropSeconds - 0.5);
+        }
+        finally { Monitor.Exit(gate); }
+    }
+
+    [Fact]
+    public void JoinerWhoseHostGoesSilentRecoversToCharacterSelection()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var host = new LoopbackSession();
+        var inbox = new List<WireMessage>();
+        host.Host(Campaign);
+        var session = Start(run, "Join");
+        Assert.True(PluginRun.Frames(() => session.IsConnected && session.FramesReceived > 0 && session.RemoteFrame?.Ready == true, 10, () => Tick(host, inbox)));
+        var gate = Freeze(host);
+        try
+        {
+            Assert.False(Plugin.ConnectionBlocked);
+            Assert.True(PluginRun.Frames(() => Plugin.ConnectionBlocked, 3));
+            Assert.True(session.IsConnected);
+            Assert.True(PluginRun.Frames(() => SceneManager.GetActiveScene().name == "Scene_MainMenu", 4));
+            Assert.False(session.Busy);
+            Assert.Contains("CONNECTION_RECOVERY destination=character-selection reason=Connection timed out", run.SessionLog());
+            new GameObject("MainMenu").AddComponent<MainMenuUI>();
+            Assert.True(PluginRun.Frames(() => SceneManager.GetActiveScene().name == "Scene_GameSelect", 1));
+        }
+        finally { Monitor.Exit(gate); }
+    }
+
+    [Fact]
+    public void EarliestJoinerTakesOverWithTheCheckpointAndRefusesABadPart()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var host = new LoopbackSession();
+        using var last = new LoopbackSession();
+        List<WireMessage> atHost = new(), atLast = new();
+        host.Host(Campaign);
+        var session = Start(run, "Join");
+        Assert.True(PluginRun.Frames(() => session.MemberId != "" && host.PeerIds.Contains(session.MemberId), 10, () => Tick(host, atHost)));
+        last.Join(Campaign);
+        Assert.True(PluginRun.Frames(() => host.PeerIds.Length == 2 && !host.WaitingForVillagePeer && last.PeerIds.Contains(session.MemberId) && session.PeerIds.Contains(last.MemberId),
+            10, () => { Tick(host, atHost); Tick(last, atLast); }));
+
+        // The old host checkpoints items and quests as its plug-in does; a part under an unknown key fails validation.
+        var drop = new DropPacket { id = "drop-1", item = "Sword", scene = "Scene_Dungeon", campaign = Campaign };
+        var credit = new QuestCredit { owner = "owner", recipient = "member", token = "token", key = "token:member", state = "granted", baseXp = 100, amount = PartyQuestRegistry.AssistXp(100) };
+        var reward = new QuestReward { group = new string('a', 64), token = "token", recipient = "member", item = "Ring", state = "offered" };
+        foreach (var (key, body) in new[] { ("saves", "{}"),
+            ("items", PayloadCodec.Encode(new ItemAuthorityState { items = new[] { new ItemJournal { drop = drop, state = "available" } } })),
+            ("quests", PayloadCodec.Encode(new QuestAuthorityState { credits = new[] { credit }, rewards = new[] { reward }, groups = new QuestReward[0] })) })
+            host.Send(new WireMessage("migration-state", PayloadCodec.Encode(new MigrationPart { key = key, body = body, revision = 1 })));
+        string[] Acked() => atHost.Where(m => m.Kind == "migration-ack").Select(m => PayloadCodec.Decode<MigrationPart>(m.Data).key).OrderBy(k => k).ToArray();
+        Assert.True(PluginRun.Frames(() => Acked().Length == 2, 5, () => { Tick(host, atHost); Tick(last, atLast); }));
+        Assert.Equal(new[] { "items", "quests" }, Acked());
+        Assert.Contains("NETWORK_MESSAGE_FAILED migration-state System.IO.IOException: Invalid host migration checkpoint", run.SessionLog());
+
+        // The host leaves: the plug-in joined first and takes over, the other member reconnects to it,
+        // and the new host sends it the restored checkpoint.
+        host.Dispose();
+        MigrationPart Sent(string key) => atLast.Where(m => m.Kind == "migration-state" && m.Source == session.MemberId)
+            .Select(m => PayloadCodec.Decode<MigrationPart>(m.Data)).LastOrDefault(p => p.key == key);
+        Assert.True(PluginRun.Frames(() => session.IsHosting && !session.Migrating && last.HostId == session.MemberId && !last.Migrating && Sent("items") != null && Sent("quests") != null,
+            10, () => Tick(last, atLast)));
+        Assert.Contains(last.MemberId, session.PeerIds);
+        Assert.Contains("HOST_MIGRATION_CHECKPOINT_RESTORED parts=2", run.SessionLog());
+        Assert.Equal(drop.id, PayloadCodec.Decode<ItemAuthorityState>(Sent("items").body).items.Single().drop.id);
+        var quests = PayloadCodec.Decode<QuestAuthorityState>(Sent("quests").body);
+        Assert.Equal(credit.key, quests.credits.Single().key);
+        Assert.Equal(reward.group, quests.rewards.Single().group);
+
+        // The new host leaves too: the last member hosts alone, and no second migration keeps running.
+        Click("Leave");
+        Assert.True(PluginRun.Frames(() => last.IsHosting && !last.Migrating, 5, () => Tick(last, atLast)));
+        while (last.Events.TryDequeue(out _)) { }
+        PluginRun.Frames(() => false, 0.6, () => Tick(last, atLast));
+        Assert.DoesNotContain(last.Events, e => e.StartsWith("MIGRATION_RETRY"));
+        Assert.True(last.IsHosting);
+    }
+}
