@@ -103,9 +103,9 @@ internal sealed class DownedState {
     private static bool BeforeDeath(object __instance) {
         var self = current;
         if (self == null || self.dying) return true;
-        // Vitals patches pass the vitals object, so its Char field is compared; Character patches
+        // Vitals patches pass the vitals object, so its character field is compared; Character patches
         // pass the character itself.
-        if ((NativeMember.Read(__instance, "Char") ?? __instance) != self.player()) return true;
+        if ((NativeMember.Read(__instance, "character") ?? __instance) != self.player()) return true;
         // A second death call while already downed is swallowed so the held state is not cut
         // short.
         if (Active) return false;

@@ -348,7 +348,6 @@ namespace Tableflip
         public Action<float> OnHealthChanged;
         public Action<DamageInfo> OnDamaged;
         public Action<DamageInfo> OnKilled;
-        public Character Char => character;
         public bool IsDead => m_isDead;
 
         void Awake() { if (!character) character = GetComponent<Character>(); }
