@@ -567,7 +567,7 @@ internal sealed class PartyQuests {
                     +QuestJournalText.Plain(Convert.ToString(Invoke(shadow,"GetShortDesc")))
                     +"\n\nGold: "+Read(shadow,"GoldReward")+"   XP: "+Read(shadow,"XPReward")+"   Fame: "+Read(shadow,"FameReward")
                 :QuestJournalText.Plain(q.name),
-            q=>shadows.TryGetValue(q.token,out var shadow)?Convert.ToString(Read(shadow,"QuestGiverDisplayName")):QuestJournalText.Plain(q.name),
+            q=>shadows.TryGetValue(q.token,out var shadow)?QuestJournalText.Plain(Convert.ToString(Read(shadow,"QuestGiverDisplayName"))):QuestJournalText.Plain(q.name),
             q=>MemberColor?.Invoke(MemberForOwner(q.owner))??NativeUiTheme.Text);}
     internal bool NeedsFloorRecovery(int realm,int depth,string objective){
         var expected=registry.Floor(realm,depth).OrderBy(q=>q.token,StringComparer.Ordinal).ToArray();
@@ -717,7 +717,7 @@ internal sealed class PartyQuests {
                     var quest=restore.Invoke(new[]{save,Enum.ToObject(restore.GetParameters()[1].ParameterType,item.realm),item.story});
                     // The template must restore its target floor, otherwise floor matching would
                     // break.
-                    if(Convert.ToInt32(Read(quest,"TargetDepth"))!=item.depth)throw new IOException("Quest template lost target floor");
+                    if(Math.Max(0,Convert.ToInt32(Read(quest,"TargetDepth")))!=item.depth)throw new IOException("Quest template lost target floor");
                     // A shadow already completed locally stays completed with 0 remaining, even
                     // when the owner's roster still reports it in progress.
                     if(shadows.TryGetValue(item.token,out var previous)&&Convert.ToInt32(Read(previous,"Status"))==4&&item.status<4){

@@ -69,8 +69,8 @@ namespace Tableflip
 
         public string QuestGiverDisplayName => QuestGiverName;
         public string MonsterId => questMonsters.Count > 0 ? questMonsters[0].monsterDataId : uniqueQuestMonster?.monsterDataId;
-        public int TargetDepth => new[] { uniqueQuestMonster?.targetDepth ?? 0, questMonsters.Count > 0 ? questMonsters[0].targetDepth : 0,
-            questItem?.targetDepth ?? 0, questWard?.targetDepth ?? 0 }.Max();
+        public int TargetDepth => new[] { uniqueQuestMonster?.targetDepth, questMonsters.Count > 0 ? questMonsters[0].targetDepth : (int?)null,
+            questItem?.targetDepth, questWard?.targetDepth }.Max() ?? 0;
 
         public Quest() { }
 
