@@ -35,7 +35,9 @@ internal sealed class PluginRun : IDisposable
             .SelectMany(g => new[] { "[" + g.Key + "]" }.Concat(g.Select(s => s.Substring(s.IndexOf('.') + 1)))));
         SaveManagerStandalone.SaveFolder = Saves;
         SceneManager.LoadScene(scene);
-        Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        var loader = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(loader);
+        Plugin = loader.AddComponent<Plugin>();
         if (setup) Setup();
     }
 
