@@ -83,6 +83,9 @@ namespace Tableflip
     {
         public static AudioManager Instance { get; private set; }
 
+        /// <summary>What it was asked to play at a place, in order.</summary>
+        public readonly List<(AudioClipType clip, Vector3 position)> played = new List<(AudioClipType, Vector3)>();
+
         void Awake() => Instance = this;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -92,7 +95,7 @@ namespace Tableflip
         public void PlayAudioClip(AudioClipType clip, Vector3 position, float minVolume, float maxVolume) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PlayAudioClipOnLocation(AudioClipType clip, Vector3 position) { }
+        public void PlayAudioClipOnLocation(AudioClipType clip, Vector3 position) => played.Add((clip, position));
     }
 
     public class Town : MonoBehaviour

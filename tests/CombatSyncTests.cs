@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Tableflip;
+using Tivola.Framework;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FateDiagnostics.Tests;
+
+public class CombatSyncTests
+{
+    const int Depth = 2;
+    static int Campaign => Fate.CurrentFateVer;
+    static WorldScope Village => new() { scene = "Scene_Town_First", expedition = "town", campaign = Campaign, realm = -1, depth = 0 };
+
+    /// <summary>The teammate: submits its frame every tick as its plug-in does, sends to the host and keeps what arrives.</summary>
+    sealed class Teammate : IDisposable
+    {
+        readonly LoopbackSession session = new();
+        internal readonly List<WireMessage> Got = new();
+        internal PlayerFrame Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 5, 0, 5, 0, false);
+        internal void Join() => session.Join(Campaign, IPAddress.Loopback.ToString());
+        internal void Tick()
+        {
+            session.SubmitFrame(Frame);
+            session.Tick();
+            while (session.Messages.TryDequeue(out var m))
+            {
+                Got.Add(m);
+                if (m.Kind != "quest-roster") continue;
+                // Quest rosters are exchanged and acknowledged before the party may leave the village.
+                var roster = PayloadCodec.Decode<QuestRoster>(m.Data);
+                Send("quest-ack", PayloadCodec.Encode(new QuestRoster { owner = roster.owner, campaign = Campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() }));
+                Send("quest-roster", PayloadCodec.Encode(new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }));
+            }
+        }
+        internal void Send(string kind, string data) => session.SendTo("host", new WireMessage(kind, data));
+        internal IEnumerable<string> Data(string kind) => Got.Where(m => m.Kind == kind).Select(m => m.Data);
+        public void Dispose() => session.Dispose();
+    }
+
+    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
+
+    /// <summary>The plug-in hosts from its panel in the village and the teammate joins; the host's own visual stream shows they share a scope.</summary>
+    static void Party(PluginRun run, Teammate mate)
+    {
+        run.EnterVillage();
+        PluginRun.Frames(() => false, 0.2);
+        Input.Press(KeyCode.F8);
+        Assert.True(PluginRun.Frames(() => Panel("Host") != null));
+        Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+        mate.Join();
+        Assert.True(PluginRun.Frames(() => mate.Data("visual-motion").Any(), 10, mate.Tick));
+    }
+
+    /// <summary>The teammate leads the party to floor Depth (drag-begin, drag-floor); the game builds that floor here with one enemy, and the host catalogues it.</summary>
+    static (Monster, ActorCatalog) Descend(PluginRun run, Teammate mate)
+    {
+        File.WriteAllText(Path.Combine(run.Saves, SaveData.MainSave + ".save"), "{}");
+        SaveManager.Backend.GetFilePath(SaveData.MainSave);
+        new GameObject("PortalManager").AddComponent<PortalManager>();
+        new GameObject("QuestManager").AddComponent<QuestManager>();
+        Assert.True(PluginRun.Frames(() => mate.Data("quest-roster").Any(), 5, mate.Tick));
+        var seed = new DungeonSeed { seed = 77 };
+        var drag = new DragPacket { id = Guid.NewGuid().ToString("N"), expedition = Guid.NewGuid().ToString("N"), followers = new[] { "host" },
+            sourceScene = Village.scene, campaign = Campaign, depth = Depth };
+        mate.Send("drag-begin", PayloadCodec.Encode(drag));
+        drag.floor = JsonUtility.ToJson(new DungeonSaveData { depth = Depth, savedSeed = seed });
+        drag.seed = JsonUtility.ToJson(seed);
+        mate.Send("drag-floor", PayloadCodec.Encode(drag));
+        mate.Frame = new PlayerFrame(true, "Scene_Dungeon", Campaign, 0, Depth, 5, 0, 5, 0, false);
+        Assert.True(PluginRun.Frames(() => SceneManager.GetActiveScene().name == "Scene_Dungeon", 10, mate.Tick));
+        run.EnterVillage();
+        new GameObject("QuestManager").AddComponent<QuestManager>();
+        new GameObject("PlayerUI").AddComponent<PlayerUI>();
+        new GameObject("InputBroker").AddComponent<Cleverous.Prodigy.Input.InputBroker>();
+        var level = new GameObject("Level").AddComponent<LevelGenerator>();
+        level.Create(0, 0, Depth, 0, true);
+        var data = ScriptableObject.CreateInstance<MonsterData>();
+        data.displayName = "Skeleton";
+        var enemy = level.SpawnMonster(data, new Vector3(4, 0, 6), false, 3, false, Alignment.Enemy);
+        ActorCatalog Catalog() => mate.Data("actor-catalog").Select(PayloadCodec.Decode<ActorCatalog>).LastOrDefault(c => c.scope.depth == Depth);
+        Assert.True(PluginRun.Frames(() => Catalog() != null, 10, mate.Tick));
+        return (enemy, Catalog());
+    }
+
+    [Fact]
+    public void HostEnemyReachesTheTeammateTakesEachHitOnceAndDiesForBoth()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var mate = new Teammate();
+        Party(run, mate);
+        var (enemy, catalog) = Descend(run, mate);
+        var skeleton = Assert.Single(catalog.actors);
+        Assert.Equal("Skeleton", skeleton.key);
+        Assert.Equal(new[] { 4f, 0, 6 }, skeleton.position);
+        ActorState State() => mate.Data("actor-state").SelectMany(s => ActorCodec.Decode(s).actors).LastOrDefault(a => a.id == skeleton.id);
+        Assert.True(PluginRun.Frames(() => State() != null, 5, mate.Tick));
+        Assert.Equal(new[] { 4f, 0, 6 }, State().position);
+        Assert.Equal(100f, State().health);
+        string Hit(int amount) => PayloadCodec.Encode(new ActorHit { scope = catalog.scope, generation = catalog.generation, target = skeleton.id,
+            ticket = Guid.NewGuid().ToString("N"), amount = amount });
+        // The first hit arrives twice: 100 - 30 - 60 leaves 10; a second 30 would have killed it.
+        var first = Hit(30);
+        foreach (var hit in new[] { first, first, Hit(60) }) mate.Send("actor-hit", hit);
+        Assert.True(PluginRun.Frames(() => State().health <= 10, 5, mate.Tick));
+        Assert.Equal((10f, 10f, false), (enemy.hp, State().health, State().dead));
+        mate.Send("actor-hit", Hit(10));
+        Assert.True(PluginRun.Frames(() => State().dead, 5, mate.Tick));
+        Assert.True(enemy.myVitals.IsDead);
+    }
+
+    [Fact]
+    public void EnemyAttackOnTheJoinerProxyReachesTheJoinerOnceAndNotOnceItIsDead()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var mate = new Teammate();
+        Party(run, mate);
+        var (enemy, catalog) = Descend(run, mate);
+        string Defense(bool dead) => PayloadCodec.Encode(new JoinerDefense { scope = catalog.scope, generation = catalog.generation,
+            health = 80, armor = 5, level = 3, maxHealth = 100, strength = 50, dead = dead });
+        // The joiner's plug-in reports its defenses four times a second.
+        var report = Defense(false);
+        var next = DateTime.MinValue;
+        void Report() { mate.Tick(); if (DateTime.UtcNow < next) return; next = DateTime.UtcNow.AddSeconds(.25); mate.Send("joiner-defense", report); }
+        Character Proxy() => GameObject.Find("Fate.HostJoinerCombatTarget")?.GetComponent<Character>();
+        Assert.True(PluginRun.Frames(() => Proxy() != null, 5, Report));
+        var proxy = Proxy();
+        Assert.Equal(new Vector3(5, 0, 5), proxy.transform.position);
+        enemy.SetTarget(proxy, true, true);
+        enemy.Attack();
+        Assert.True(PluginRun.Frames(() => mate.Data("joiner-hit").Any(), 5, Report));
+        var hit = PayloadCodec.Decode<ActorHit>(mate.Data("joiner-hit").Single());
+        Assert.Equal(catalog.actors[0].id, hit.target);
+        Assert.InRange(hit.amount, 1, enemy.Strength);
+        Assert.Equal(80f, proxy.hp);
+        report = Defense(true);
+        Assert.True(PluginRun.Frames(() => proxy.myVitals.IsDead, 5, Report));
+        enemy.attackTimer = 0;
+        enemy.Attack();
+        PluginRun.Frames(() => false, .5, Report);
+        Assert.Single(mate.Data("joiner-hit"));
+    }
+
+    [Fact]
+    public void TeammateSpellVisualShowsHereWithoutItsGameplayAndEndsWithIt()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var mate = new Teammate();
+        Party(run, mate);
+        var prefab = new GameObject("PS_Fireball");
+        prefab.AddComponent<ParticleSystem>();
+        prefab.AddComponent<SpellProjectile>();
+        new GameObject("FateDB").AddComponent<FateDB>().particlePrefabs.Add(prefab);
+        string Motion(params string[] ids) => MotionCodec.Encode(new VisualMotion { scope = Village, actors = Array.Empty<AnimationPose>(),
+            effects = ids.Select(id => new EffectPose { id = id, prefab = prefab.name, position = new[] { 3f, 1, 4 }, rotation = new[] { 0f, 0, 0, 1 }, scale = new[] { 1f, 1, 1 } }).ToArray() });
+        GameObject Visual() => GameObject.Find("Fate.RemoteSpellVisual");
+        mate.Send("visual-motion", Motion(Guid.NewGuid().ToString("N")));
+        Assert.True(PluginRun.Frames(() => Visual() != null, 5, mate.Tick));
+        Assert.Equal(new Vector3(3, 1, 4), Visual().transform.position);
+        Assert.NotNull(Visual().GetComponentInChildren<ParticleSystem>());
+        Assert.Null(Visual().GetComponentInChildren<SpellProjectile>());
+        // The spell has ended once the teammate's stream no longer carries it.
+        mate.Send("visual-motion", Motion());
+        Assert.True(PluginRun.Frames(() => Visual() == null, 5, mate.Tick));
+        mate.Send("visual-motion", Motion("not-an-effect-id"));
+        Assert.True(PluginRun.Frames(() => run.SessionLog().Contains("NETWORK_MESSAGE_FAILED visual-motion"), 5, mate.Tick));
+        Assert.True(Visual() == null);
+    }
+
+    [Fact]
+    public void TeammateSpellSoundPlaysHereAtItsPlaceOnce()
+    {
+        using var run = new PluginRun(settings: "Networking.UseSteam=false");
+        using var mate = new Teammate();
+        Party(run, mate);
+        var audio = new GameObject("AudioManager").AddComponent<AudioManager>();
+        string Sound(int clip) => PayloadCodec.Encode(new SpellSound { scope = Village, id = Guid.NewGuid().ToString("N"), clip = clip, position = new[] { 3f, 0, 4 } });
+        var sound = Sound((int)AudioClipType.MaleDeath);
+        foreach (var data in new[] { sound, sound, Sound(999) }) mate.Send("spell-sound", data);
+        Assert.True(PluginRun.Frames(() => run.SessionLog().Contains("NETWORK_MESSAGE_FAILED spell-sound"), 5, mate.Tick));
+        Assert.Equal((AudioClipType.MaleDeath, new Vector3(3, 0, 4)), Assert.Single(audio.played));
+    }
+}
