@@ -84,8 +84,6 @@ namespace Tableflip
             Remove();
             if (fresh) SaveData.CurrentSaveData.GetRealmSave((Realm)realm).dungeonSave.dungeons.RemoveAll(d => d.depth == depth);
             Create(fadeOut, fadeIn, depth, realm, goingDown);
-            var player = Player.PlayerChar;
-            if (afterDeath && player) { player.myVitals.Revive(); player.hp = player.MaxHP(true); player.eAIState = AIState.Idle; }
         }
 
         public void GenerateQuests()

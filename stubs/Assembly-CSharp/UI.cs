@@ -75,6 +75,8 @@ namespace Tableflip
 
         void Replace(bool fresh)
         {
+            var player = Player.PlayerChar;
+            if (player) { player.myVitals.Revive(); player.hp = player.MaxHP(true); player.eAIState = AIState.Idle; }
             var level = LevelGenerator.currentInstance;
             if (level) level.ReplaceDungeon(0, 0, level.levelDepth, (int)level.levelRealm, false, true, fresh, false);
             continued?.Invoke(true);
