@@ -1,14 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using Tableflip;
 using Tivola.Framework;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 namespace FateDiagnostics.Tests;
@@ -19,50 +15,32 @@ public class CombatSyncTests
     static int Campaign => Fate.CurrentFateVer;
     static WorldScope Village => new() { scene = "Scene_Town_First", expedition = "town", campaign = Campaign, realm = -1, depth = 0 };
 
-    /// <summary>The teammate: submits its frame every tick as its plug-in does, sends to the host and keeps what arrives.</summary>
-    sealed class Teammate : IDisposable
+    /// <summary>The teammate stands at (5, 0, 5) and sends its own roster with each acknowledgement.</summary>
+    sealed class Mate : Party
     {
-        readonly LoopbackSession session = new();
-        internal readonly List<WireMessage> Got = new();
-        internal PlayerFrame Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 5, 0, 5, 0, false);
-        internal void Join() => session.Join(Campaign, IPAddress.Loopback.ToString());
-        internal void Tick()
+        internal Mate() => Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 5, 0, 5, 0, false);
+
+        protected override void Answer(WireMessage message)
         {
-            session.SubmitFrame(Frame);
-            session.Tick();
-            while (session.Messages.TryDequeue(out var m))
-            {
-                Got.Add(m);
-                if (m.Kind != "quest-roster") continue;
-                // Quest rosters are exchanged and acknowledged before the party may leave the village.
-                var roster = PayloadCodec.Decode<QuestRoster>(m.Data);
-                Send("quest-ack", PayloadCodec.Encode(new QuestRoster { owner = roster.owner, campaign = Campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() }));
-                Send("quest-roster", PayloadCodec.Encode(new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }));
-            }
+            if (message.Kind != "quest-roster") return;
+            // Quest rosters are exchanged and acknowledged before the party may leave the village.
+            Acknowledge(message);
+            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() });
         }
-        internal void Send(string kind, string data) => session.SendTo("host", new WireMessage(kind, data));
-        internal IEnumerable<string> Data(string kind) => Got.Where(m => m.Kind == kind).Select(m => m.Data);
-        public void Dispose() => session.Dispose();
     }
 
-    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
-
     /// <summary>The plug-in hosts from its panel in the village and the teammate joins; the host's own visual stream shows they share a scope.</summary>
-    static void Party(PluginRun run, Teammate mate)
+    static void Gather(Mate mate)
     {
-        run.EnterVillage();
-        PluginRun.Frames(() => false, 0.2);
-        Input.Press(KeyCode.F8);
-        Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-        Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-        mate.Join();
+        mate.Run.EnterVillage();
+        mate.Host();
         Assert.True(PluginRun.Frames(() => mate.Data("visual-motion").Any(), 10, mate.Tick));
     }
 
     /// <summary>The teammate leads the party to floor Depth (drag-begin, drag-floor); the game builds that floor here with one enemy, and the host catalogues it.</summary>
-    static (Monster, ActorCatalog) Descend(PluginRun run, Teammate mate)
+    static (Monster, ActorCatalog) Descend(Mate mate)
     {
-        File.WriteAllText(Path.Combine(run.Saves, SaveData.MainSave + ".save"), "{}");
+        File.WriteAllText(Path.Combine(mate.Run.Saves, SaveData.MainSave + ".save"), "{}");
         SaveManager.Backend.GetFilePath(SaveData.MainSave);
         new GameObject("PortalManager").AddComponent<PortalManager>();
         new GameObject("QuestManager").AddComponent<QuestManager>();
@@ -70,13 +48,13 @@ public class CombatSyncTests
         var seed = new DungeonSeed { seed = 77 };
         var drag = new DragPacket { id = Guid.NewGuid().ToString("N"), expedition = Guid.NewGuid().ToString("N"), followers = new[] { "host" },
             sourceScene = Village.scene, campaign = Campaign, depth = Depth };
-        mate.Send("drag-begin", PayloadCodec.Encode(drag));
+        mate.Send("drag-begin", drag);
         drag.floor = JsonUtility.ToJson(new DungeonSaveData { depth = Depth, savedSeed = seed });
         drag.seed = JsonUtility.ToJson(seed);
-        mate.Send("drag-floor", PayloadCodec.Encode(drag));
+        mate.Send("drag-floor", drag);
         mate.Frame = new PlayerFrame(true, "Scene_Dungeon", Campaign, 0, Depth, 5, 0, 5, 0, false);
         Assert.True(PluginRun.Frames(() => SceneManager.GetActiveScene().name == "Scene_Dungeon", 10, mate.Tick));
-        run.EnterVillage();
+        mate.Run.EnterVillage();
         new GameObject("QuestManager").AddComponent<QuestManager>();
         new GameObject("PlayerUI").AddComponent<PlayerUI>();
         new GameObject("InputBroker").AddComponent<Cleverous.Prodigy.Input.InputBroker>();
@@ -93,10 +71,9 @@ public class CombatSyncTests
     [Fact]
     public void HostEnemyReachesTheTeammateTakesEachHitOnceAndDiesForBoth()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var mate = new Teammate();
-        Party(run, mate);
-        var (enemy, catalog) = Descend(run, mate);
+        using var mate = new Mate();
+        Gather(mate);
+        var (enemy, catalog) = Descend(mate);
         var skeleton = Assert.Single(catalog.actors);
         Assert.Equal("Skeleton", skeleton.key);
         Assert.Equal(new[] { 4f, 0, 6 }, skeleton.position);
@@ -119,10 +96,9 @@ public class CombatSyncTests
     [Fact]
     public void EnemyAttackOnTheJoinerProxyReachesTheJoinerOnceAndNotOnceItIsDead()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var mate = new Teammate();
-        Party(run, mate);
-        var (enemy, catalog) = Descend(run, mate);
+        using var mate = new Mate();
+        Gather(mate);
+        var (enemy, catalog) = Descend(mate);
         string Defense(bool dead) => PayloadCodec.Encode(new JoinerDefense { scope = catalog.scope, generation = catalog.generation,
             health = 80, armor = 5, level = 3, maxHealth = 100, strength = 50, dead = dead });
         // The joiner's plug-in reports its defenses four times a second.
@@ -151,9 +127,8 @@ public class CombatSyncTests
     [Fact]
     public void TeammateSpellVisualShowsHereWithoutItsGameplayAndEndsWithIt()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var mate = new Teammate();
-        Party(run, mate);
+        using var mate = new Mate();
+        Gather(mate);
         var prefab = new GameObject("PS_Fireball");
         prefab.AddComponent<ParticleSystem>();
         prefab.AddComponent<SpellProjectile>();
@@ -170,21 +145,20 @@ public class CombatSyncTests
         mate.Send("visual-motion", Motion());
         Assert.True(PluginRun.Frames(() => Visual() == null, 5, mate.Tick));
         mate.Send("visual-motion", Motion("not-an-effect-id"));
-        Assert.True(PluginRun.Frames(() => run.SessionLog().Contains("NETWORK_MESSAGE_FAILED visual-motion"), 5, mate.Tick));
+        Assert.True(PluginRun.Frames(() => mate.Run.SessionLog().Contains("NETWORK_MESSAGE_FAILED visual-motion"), 5, mate.Tick));
         Assert.True(Visual() == null);
     }
 
     [Fact]
     public void TeammateSpellSoundPlaysHereAtItsPlaceOnce()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var mate = new Teammate();
-        Party(run, mate);
+        using var mate = new Mate();
+        Gather(mate);
         var audio = new GameObject("AudioManager").AddComponent<AudioManager>();
         string Sound(int clip) => PayloadCodec.Encode(new SpellSound { scope = Village, id = Guid.NewGuid().ToString("N"), clip = clip, position = new[] { 3f, 0, 4 } });
         var sound = Sound((int)AudioClipType.MaleDeath);
         foreach (var data in new[] { sound, sound, Sound(999) }) mate.Send("spell-sound", data);
-        Assert.True(PluginRun.Frames(() => run.SessionLog().Contains("NETWORK_MESSAGE_FAILED spell-sound"), 5, mate.Tick));
+        Assert.True(PluginRun.Frames(() => mate.Run.SessionLog().Contains("NETWORK_MESSAGE_FAILED spell-sound"), 5, mate.Tick));
         Assert.Equal((AudioClipType.MaleDeath, new Vector3(3, 0, 4)), Assert.Single(audio.played));
     }
 }

@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using HarmonyLib;
 using Tableflip;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 namespace FateDiagnostics.Tests;
@@ -18,58 +14,40 @@ public class DownedSupportTests
     static WorldScope TownScope => new WorldScope { scene = Town, expedition = "town", campaign = Campaign, realm = -1, depth = 0 };
 
     /// <summary>The plug-in hosts from its panel; the teammate joins and sends Frame every tick, one unit from the player.</summary>
-    sealed class Party : IDisposable
+    sealed class DownedParty : Party
     {
-        internal readonly PluginRun Run = new PluginRun(settings: "Networking.UseSteam=false");
-        internal readonly LoopbackSession Mate = new LoopbackSession();
-        internal readonly List<WireMessage> Received = new List<WireMessage>();
         internal readonly Player Player;
-        internal PlayerFrame Frame = new PlayerFrame(true, Town, Campaign, 0, 0, 1, 0, 0, 0, false);
 
-        internal Party()
+        internal DownedParty()
         {
+            Frame = new PlayerFrame(true, Town, Campaign, 0, 0, 1, 0, 0, 0, false);
             Player = Run.EnterVillage();
             new GameObject("AudioManager").AddComponent<AudioManager>();
-            PluginRun.Frames(() => false, 0.2);
-            Input.Press(KeyCode.F8);
             try
             {
-                Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-                Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-                Mate.Join(Campaign, IPAddress.Loopback.ToString());
-                Assert.True(Until(() => Mate.IsConnected && Mate.Frame("host").Ready));
+                Host();
+                Assert.True(Until(() => Session.IsConnected && Session.Frame("host").Ready));
             }
             catch { Dispose(); throw; }
             Until(() => false, 0.3);
         }
 
-        static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
-
-        internal bool Until(Func<bool> done, double seconds = 10) => PluginRun.Frames(done, seconds, () =>
-        {
-            Mate.SubmitFrame(Frame);
-            Mate.Tick();
-            while (Mate.Messages.TryDequeue(out var message)) Received.Add(message);
-        });
-
         internal void Hit() => Player.myVitals.ApplyDamage(new DamageInfo { value = 500 }, true, true);
-
-        public void Dispose() { Mate.Dispose(); Run.Dispose(); }
     }
 
     [Fact]
     public void LethalHitNearAStandingTeammateDownsAndAnApprovedReviveStandsUp()
     {
-        using var party = new Party();
+        using var party = new DownedParty();
         party.Hit();
-        Assert.True(party.Until(() => party.Mate.Frame("host").Downed));
+        Assert.True(party.Until(() => party.Session.Frame("host").Downed));
         party.Until(() => false, 0.3);
         Assert.Equal((1f, false), (party.Player.hp, party.Player.myVitals.IsDead));
-        var request = new ReviveRequest { caster = party.Mate.MemberId, target = "host", episode = party.Mate.Frame("host").DownedId, scope = TownScope };
-        party.Mate.Send(new WireMessage("revive-request", PayloadCodec.Encode(request), "", ""));
-        Assert.True(party.Until(() => party.Mate.Frame("host").Standing));
+        var request = new ReviveRequest { caster = party.Session.MemberId, target = "host", episode = party.Session.Frame("host").DownedId, scope = TownScope };
+        party.Session.Send(new WireMessage("revive-request", PayloadCodec.Encode(request), "", ""));
+        Assert.True(party.Until(() => party.Session.Frame("host").Standing));
         Assert.Equal(11f, party.Player.hp);
-        Assert.Contains("DOWNED_CLICK_REVIVED caster=" + party.Mate.MemberId, party.Run.SessionLog());
+        Assert.Contains("DOWNED_CLICK_REVIVED caster=" + party.Session.MemberId, party.Run.SessionLog());
     }
 
     [Theory]
@@ -77,7 +55,7 @@ public class DownedSupportTests
     [InlineData(true)]
     public void WithoutAStandingTeammateOrInHardcoreTheHitKills(bool hardcore)
     {
-        using var party = new Party();
+        using var party = new DownedParty();
         if (hardcore) PlayerStatus.Instance.Difficulty = 4;
         else party.Frame = new PlayerFrame(true, Town, Campaign, 0, 0, 1, 0, 0, 0, false, standing: false);
         party.Until(() => false, 0.3);
@@ -89,7 +67,7 @@ public class DownedSupportTests
     [Fact]
     public void WhenTheDownedTimeRunsOutTheGamesDeathRuns()
     {
-        using var party = new Party();
+        using var party = new DownedParty();
         party.Hit();
         Assert.True(party.Until(() => GUI.Drawn.Any(text => text.StartsWith("DOWNED — 15s"))));
         // The countdown reads the engine's real clock; its deadline is moved to now instead of waiting 15 s.
@@ -100,12 +78,12 @@ public class DownedSupportTests
         Assert.Contains("DOWNED_EXPIRED native-death=true", party.Run.SessionLog());
     }
 
-    static SupportCast Heal(Party party, WorldScope scope) => new SupportCast { id = Guid.NewGuid().ToString("N"), caster = party.Mate.MemberId,
+    static SupportCast Heal(DownedParty party, WorldScope scope) => new SupportCast { id = Guid.NewGuid().ToString("N"), caster = party.Session.MemberId,
         target = "host", spell = "Spell_MinorHeal", skill = 2, scope = scope };
 
-    static Party HealerParty()
+    static DownedParty HealerParty()
     {
-        var party = new Party();
+        var party = new DownedParty();
         var heal = ScriptableObject.CreateInstance<SpellData>();
         heal.spellName = "Spell_MinorHeal"; heal.sphereType = SphereType.Support; heal.targetAlignment = 4; heal.targetType = 1;
         heal.effects.Add(new SpellEffect { buffType = 1 });
@@ -118,12 +96,12 @@ public class DownedSupportTests
     {
         using var party = HealerParty();
         var body = PayloadCodec.Encode(Heal(party, TownScope));
-        party.Mate.SendTo(party.Mate.HostId, new WireMessage("support-request", body));
-        party.Mate.SendTo(party.Mate.HostId, new WireMessage("support-request", body));
-        Assert.True(party.Until(() => party.Received.Any(m => m.Kind == "support-approved")));
+        party.Session.SendTo(party.Session.HostId, new WireMessage("support-request", body));
+        party.Session.SendTo(party.Session.HostId, new WireMessage("support-request", body));
+        Assert.True(party.Until(() => party.Inbox.Any(m => m.Kind == "support-approved")));
         party.Until(() => false, 0.3);
         Assert.Equal(2, Assert.Single(party.Player.effects).skill);
-        Assert.Equal(body, Assert.Single(party.Received, m => m.Kind == "support-approved").Data);
+        Assert.Equal(body, Assert.Single(party.Inbox, m => m.Kind == "support-approved").Data);
     }
 
     [Fact]
@@ -133,10 +111,10 @@ public class DownedSupportTests
         var floor = new WorldScope { scene = "Scene_Dungeon", expedition = "e1", campaign = Campaign, realm = 0, depth = 2 };
         party.Frame = new PlayerFrame(true, floor.scene, Campaign, 0, 2, 1, 0, 0, 0, false);
         party.Until(() => false, 0.3);
-        party.Mate.SendTo(party.Mate.HostId, new WireMessage("support-request", PayloadCodec.Encode(Heal(party, floor))));
+        party.Session.SendTo(party.Session.HostId, new WireMessage("support-request", PayloadCodec.Encode(Heal(party, floor))));
         Assert.True(party.Until(() => party.Run.SessionLog().Contains("SUPPORT_CAST_RECEIVED kind=support-request")));
         party.Until(() => false, 0.3);
         Assert.Empty(party.Player.effects);
-        Assert.DoesNotContain(party.Received, m => m.Kind == "support-approved");
+        Assert.DoesNotContain(party.Inbox, m => m.Kind == "support-approved");
     }
 }

@@ -1,22 +1,18 @@
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Tableflip;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
+using static FateDiagnostics.Tests.Party;
 
 namespace FateDiagnostics.Tests;
 
 public class MigrationTests
 {
     static readonly int Campaign = Fate.CurrentFateVer;
-    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
-    static void Click(string name) => Panel(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
     // A member whose program hangs: its transport's threads wait on the lock the test holds.
@@ -31,19 +27,8 @@ public class MigrationTests
     static LoopbackSession Start(PluginRun run, string button)
     {
         run.EnterVillage();
-        PluginRun.Frames(() => false, 0.2);
-        Input.Press(KeyCode.F8);
-        Assert.True(PluginRun.Frames(() => Panel(button) != null));
-        Click(button);
+        Open(button);
         return Field<LoopbackSession>(run.Plugin, "localSession");
-    }
-
-    // What a teammate's plug-in does every frame: submit its frame, tick, and take its messages.
-    static void Tick(LoopbackSession member, List<WireMessage> inbox)
-    {
-        member.SubmitFrame(new PlayerFrame(true, "Scene_Town_First", Campaign, 0, 0, 0, 0, 0, 0, false));
-        member.Tick();
-        while (member.Messages.TryDequeue(out var message)) inbox.Add(message);
     }
 
     [Fact]
@@ -51,13 +36,12 @@ public class MigrationTests
     {
         using var run = new PluginRun(settings: "Networking.UseSteam=false");
         var session = Start(run, "Host");
-        using var guest = new LoopbackSession();
-        var inbox = new List<WireMessage>();
-        guest.Join(Campaign);
-        Assert.True(PluginRun.Frames(() => guest.MemberId != "" && session.PeerIds.Contains(guest.MemberId), 10, () => Tick(guest, inbox)));
-        var id = guest.MemberId;
+        using var guest = new Teammate();
+        guest.Session.Join(Campaign);
+        Assert.True(guest.Until(() => guest.Session.MemberId != "" && session.PeerIds.Contains(guest.Session.MemberId)));
+        var id = guest.Session.MemberId;
         bool Blocked() { session.ContextPeer = id; try { return Plugin.ConnectionBlocked; } finally { session.ContextPeer = null; } }
-        var gate = Freeze(guest);
+        var gate = Freeze(guest.Session);
         try
         {
             var silence = Stopwatch.StartNew();
@@ -75,12 +59,11 @@ public class MigrationTests
     public void JoinerWhoseHostGoesSilentRecoversToCharacterSelection()
     {
         using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var host = new LoopbackSession();
-        var inbox = new List<WireMessage>();
-        host.Host(Campaign);
+        using var host = new Teammate();
+        host.Session.Host(Campaign);
         var session = Start(run, "Join");
-        Assert.True(PluginRun.Frames(() => session.IsConnected && session.FramesReceived > 0 && session.RemoteFrame?.Ready == true, 10, () => Tick(host, inbox)));
-        var gate = Freeze(host);
+        Assert.True(host.Until(() => session.IsConnected && session.FramesReceived > 0 && session.RemoteFrame?.Ready == true));
+        var gate = Freeze(host.Session);
         try
         {
             Assert.False(Plugin.ConnectionBlocked);
@@ -99,15 +82,14 @@ public class MigrationTests
     public void EarliestJoinerTakesOverWithTheCheckpointAndRefusesABadPart()
     {
         using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        using var host = new LoopbackSession();
-        using var last = new LoopbackSession();
-        List<WireMessage> atHost = new(), atLast = new();
-        host.Host(Campaign);
+        using var host = new Teammate();
+        using var last = new Teammate();
+        host.Session.Host(Campaign);
         var session = Start(run, "Join");
-        Assert.True(PluginRun.Frames(() => session.MemberId != "" && host.PeerIds.Contains(session.MemberId), 10, () => Tick(host, atHost)));
-        last.Join(Campaign);
-        Assert.True(PluginRun.Frames(() => host.PeerIds.Length == 2 && !host.WaitingForVillagePeer && last.PeerIds.Contains(session.MemberId) && session.PeerIds.Contains(last.MemberId),
-            10, () => { Tick(host, atHost); Tick(last, atLast); }));
+        Assert.True(host.Until(() => session.MemberId != "" && host.Session.PeerIds.Contains(session.MemberId)));
+        last.Session.Join(Campaign);
+        Assert.True(PluginRun.Frames(() => host.Session.PeerIds.Length == 2 && !host.Session.WaitingForVillagePeer && last.Session.PeerIds.Contains(session.MemberId) && session.PeerIds.Contains(last.Session.MemberId),
+            10, () => { host.Tick(); last.Tick(); }));
 
         // The old host checkpoints items and quests as its plug-in does; a part under an unknown key fails validation.
         var drop = new DropPacket { id = "drop-1", item = "Sword", scene = "Scene_Dungeon", campaign = Campaign };
@@ -116,20 +98,19 @@ public class MigrationTests
         foreach (var (key, body) in new[] { ("saves", "{}"),
             ("items", PayloadCodec.Encode(new ItemAuthorityState { items = new[] { new ItemJournal { drop = drop, state = "available" } } })),
             ("quests", PayloadCodec.Encode(new QuestAuthorityState { credits = new[] { credit }, rewards = new[] { reward }, groups = new QuestReward[0] })) })
-            host.Send(new WireMessage("migration-state", PayloadCodec.Encode(new MigrationPart { key = key, body = body, revision = 1 })));
-        string[] Acked() => atHost.Where(m => m.Kind == "migration-ack").Select(m => PayloadCodec.Decode<MigrationPart>(m.Data).key).OrderBy(k => k).ToArray();
-        Assert.True(PluginRun.Frames(() => Acked().Length == 2, 5, () => { Tick(host, atHost); Tick(last, atLast); }));
+            host.Session.Send(new WireMessage("migration-state", PayloadCodec.Encode(new MigrationPart { key = key, body = body, revision = 1 })));
+        string[] Acked() => host.Got<MigrationPart>("migration-ack").Select(p => p.key).OrderBy(k => k).ToArray();
+        Assert.True(PluginRun.Frames(() => Acked().Length == 2, 5, () => { host.Tick(); last.Tick(); }));
         Assert.Equal(new[] { "items", "quests" }, Acked());
         Assert.Contains("NETWORK_MESSAGE_FAILED migration-state System.IO.IOException: Invalid host migration checkpoint", run.SessionLog());
 
         // The host leaves: the plug-in joined first and takes over, the other member reconnects to it,
         // and the new host sends it the restored checkpoint.
         host.Dispose();
-        MigrationPart Sent(string key) => atLast.Where(m => m.Kind == "migration-state" && m.Source == session.MemberId)
+        MigrationPart Sent(string key) => last.Inbox.Where(m => m.Kind == "migration-state" && m.Source == session.MemberId)
             .Select(m => PayloadCodec.Decode<MigrationPart>(m.Data)).LastOrDefault(p => p.key == key);
-        Assert.True(PluginRun.Frames(() => session.IsHosting && !session.Migrating && last.HostId == session.MemberId && !last.Migrating && Sent("items") != null && Sent("quests") != null,
-            10, () => Tick(last, atLast)));
-        Assert.Contains(last.MemberId, session.PeerIds);
+        Assert.True(last.Until(() => session.IsHosting && !session.Migrating && last.Session.HostId == session.MemberId && !last.Session.Migrating && Sent("items") != null && Sent("quests") != null));
+        Assert.Contains(last.Session.MemberId, session.PeerIds);
         Assert.Contains("HOST_MIGRATION_CHECKPOINT_RESTORED parts=2", run.SessionLog());
         Assert.Equal(drop.id, PayloadCodec.Decode<ItemAuthorityState>(Sent("items").body).items.Single().drop.id);
         var quests = PayloadCodec.Decode<QuestAuthorityState>(Sent("quests").body);
@@ -138,10 +119,10 @@ public class MigrationTests
 
         // The new host leaves too: the last member hosts alone, and no second migration keeps running.
         Click("Leave");
-        Assert.True(PluginRun.Frames(() => last.IsHosting && !last.Migrating, 5, () => Tick(last, atLast)));
-        while (last.Events.TryDequeue(out _)) { }
-        PluginRun.Frames(() => false, 0.6, () => Tick(last, atLast));
-        Assert.DoesNotContain(last.Events, e => e.StartsWith("MIGRATION_RETRY"));
-        Assert.True(last.IsHosting);
+        Assert.True(last.Until(() => last.Session.IsHosting && !last.Session.Migrating, 5));
+        while (last.Session.Events.TryDequeue(out _)) { }
+        last.Until(() => false, 0.6);
+        Assert.DoesNotContain(last.Session.Events, e => e.StartsWith("MIGRATION_RETRY"));
+        Assert.True(last.Session.IsHosting);
     }
 }

@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using Tableflip;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -21,61 +18,43 @@ public class PartyQuestTests
     /// The plug-in hosts over LAN from its panel in the village; the teammate is a second session on
     /// this machine that sends and answers what a teammate's plug-in does.
     /// </summary>
-    sealed class Party : IDisposable
+    sealed class QuestParty : Party
     {
-        readonly string copied = Directory.CreateTempSubdirectory("copied-").FullName;
-        internal readonly PluginRun Run;
-        internal readonly LoopbackSession Guest = new();
-        internal readonly List<WireMessage> Got = new();
-        string scene = "Scene_Town_First"; int realm = -1, depth; long revision;
+        readonly string copied;
+        long revision;
 
-        internal Party()
+        internal QuestParty() : this(Directory.CreateTempSubdirectory("copied-").FullName) { }
+
+        QuestParty(string copied) : base(CopiedSave(copied))
         {
-            File.WriteAllText(Path.Combine(copied, "FateMainSave.save"), "{}");
-            Run = new PluginRun(settings: "Testing.SaveDirectory=" + copied);
+            this.copied = copied;
+            Frame = new PlayerFrame(true, "Scene_Town_First", Campaign, -1, 0, 0, 0, 0, 0, false);
             Run.EnterVillage();
             new GameObject("QuestManager").AddComponent<QuestManager>();
-            PluginRun.Frames(() => false, 0.2);
-            Input.Press(KeyCode.F8);
-            Assert.True(PluginRun.Frames(() => Host() != null));
-            Host().GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-            Guest.Join(Fate.CurrentFateVer, IPAddress.Loopback.ToString());
-            Assert.True(Until(() => Got.Any(m => m.Kind == "quest-roster")));
+            Host();
+            Assert.True(Until(() => Has("quest-roster")));
         }
 
-        static Transform Host() => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/Host");
-
-        internal bool Until(Func<bool> done, double seconds = 10) => PluginRun.Frames(done, seconds, Tick);
-
-        void Tick()
+        static string CopiedSave(string copied)
         {
-            Guest.SubmitFrame(new PlayerFrame(true, scene, Fate.CurrentFateVer, realm, depth, 0, 0, 0, 0, false));
-            Guest.Tick();
-            while (Guest.Messages.TryDequeue(out var message))
-            {
-                Got.Add(message);
-                // The teammate's plug-in acknowledges every roster and every host checkpoint.
-                if (message.Kind == "quest-roster")
-                {
-                    var roster = PayloadCodec.Decode<QuestRoster>(message.Data);
-                    Send("quest-ack", new QuestRoster { owner = roster.owner, campaign = roster.campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() });
-                }
-                if (message.Kind == "migration-state")
-                {
-                    var part = PayloadCodec.Decode<MigrationPart>(message.Data);
-                    Send("migration-ack", new MigrationPart { key = part.key, revision = part.revision });
-                }
-            }
+            File.WriteAllText(Path.Combine(copied, "FateMainSave.save"), "{}");
+            return "Testing.SaveDirectory=" + copied;
         }
 
-        internal void Send<T>(string kind, T value) => Guest.SendTo(Guest.HostId, new WireMessage(kind, PayloadCodec.Encode(value)));
-        internal T[] All<T>(string kind) => Got.Where(m => m.Kind == kind).Select(m => PayloadCodec.Decode<T>(m.Data)).ToArray();
+        // The teammate's plug-in acknowledges every roster and every host checkpoint.
+        protected override void Answer(WireMessage message)
+        {
+            Acknowledge(message);
+            if (message.Kind != "migration-state") return;
+            var part = PayloadCodec.Decode<MigrationPart>(message.Data);
+            Send("migration-ack", new MigrationPart { key = part.key, revision = part.revision });
+        }
 
         /// <summary>The teammate sends its roster and waits for the plug-in's acknowledgement, which follows all it sent before.</summary>
         internal void Agree(params PartyQuest[] quests)
         {
             Send("quest-roster", new QuestRoster { owner = Mate, campaign = Fate.CurrentFateVer, revision = ++revision, quests = quests });
-            Assert.True(Until(() => All<QuestRoster>("quest-ack").Any(a => a.owner == Mate && a.revision == revision)));
+            Assert.True(Until(() => Got<QuestRoster>("quest-ack").Any(a => a.owner == Mate && a.revision == revision)));
         }
 
         /// <summary>The plug-in leaves the village through the game's entrance and makes floor 2; the teammate follows.</summary>
@@ -87,15 +66,14 @@ public class PartyQuestTests
             new GameObject("QuestManager").AddComponent<QuestManager>();
             var level = new GameObject("Level").AddComponent<LevelGenerator>();
             level.Create(0, 0, 2, 0, true);
-            (scene, realm, depth) = ("Scene_Dungeon", 0, 2);
-            Assert.True(Until(() => Guest.Frame(Guest.HostId)?.Depth == 2));
+            Frame = new PlayerFrame(true, "Scene_Dungeon", Campaign, 0, 2, 0, 0, 0, 0, false);
+            Assert.True(Until(() => Session.Frame(Session.HostId)?.Depth == 2));
             return level;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Guest.Dispose();
-            Run.Dispose();
+            base.Dispose();
             Directory.Delete(copied, true);
         }
     }
@@ -118,11 +96,11 @@ public class PartyQuestTests
     [Fact]
     public void TeammatesRosterBecomesShadowsOnItsFloorAndIsAcknowledged()
     {
-        using var party = new Party();
+        using var party = new QuestParty();
         // Refused: a roster of another campaign is neither taken nor acknowledged.
         party.Send("quest-roster", new QuestRoster { owner = Mate, campaign = Fate.CurrentFateVer + 1, revision = 9, quests = new[] { bones } });
         party.Agree(bones, ghouls, hymn);
-        Assert.Equal(1, party.All<QuestRoster>("quest-ack").Single(a => a.owner == Mate).revision);
+        Assert.Equal(1, party.Got<QuestRoster>("quest-ack").Single(a => a.owner == Mate).revision);
         // Ready: the village lets the party out, and the floor being made holds the teammate's objective.
         var level = party.EnterFloor();
         Assert.Contains(level.activeCharacters, g => g.GetComponent<Monster>().CharacterName == "Old Bones");
@@ -131,7 +109,7 @@ public class PartyQuestTests
     [Fact]
     public void KillOfTheTeammatesTargetAdvancesItForItsOwner()
     {
-        using var party = new Party();
+        using var party = new QuestParty();
         party.Agree(bones, ghouls, hymn);
         var level = party.EnterFloor();
         var data = ScriptableObject.CreateInstance<MonsterData>();
@@ -142,14 +120,14 @@ public class PartyQuestTests
         PlayerStatus.Instance.DungeonRealm = Realm.First;
         level.SpawnMonster(data, Vector3.zero, false, 1, false, Alignment.Enemy).Die();
         party.Agree(bones, ghouls, hymn);
-        var progress = Assert.Single(party.All<QuestProgress>("quest-progress"));
+        var progress = Assert.Single(party.Got<QuestProgress>("quest-progress"));
         Assert.Equal((Mate, ghouls.token, 2, 2, 2), (progress.owner, progress.token, progress.count, progress.status, progress.depth));
     }
 
     [Fact]
     public void OwnersClaimAwardsTheHelperItsShareOnce()
     {
-        using var party = new Party();
+        using var party = new QuestParty();
         party.Agree(bones, ghouls, hymn);
         party.EnterFloor();
         Assert.True(party.Until(() => party.Run.SessionLog().Contains("QUEST_ASSIST_ELIGIBLE token=" + ghouls.token)));
@@ -168,8 +146,8 @@ public class PartyQuestTests
     [Fact]
     public void QuestScreenListsTheTeammatesQuestsAsPlainText()
     {
-        using var party = new Party();
-        party.Guest.SendTo(party.Guest.HostId, new WireMessage("player-name", "Brannoc"));
+        using var party = new QuestParty();
+        party.Session.SendTo(party.Session.HostId, new WireMessage("player-name", "Brannoc"));
         party.Agree(bones, ghouls, hymn);
         var screen = new GameObject("QuestUI").AddComponent<QuestUI>();
         screen.realmImage = new GameObject("RealmImage").AddComponent<Image>();
@@ -182,7 +160,7 @@ public class PartyQuestTests
         Assert.DoesNotContain(Texts(), t => t.Contains('<'));
         Assert.False(screen.realmImage.enabled);
         // With no teammate left, the panel goes and the screen's own image is back.
-        party.Guest.Dispose();
+        party.Session.Dispose();
         Assert.True(PluginRun.Frames(() => Texts().Length == 0));
         Assert.True(screen.realmImage.enabled);
     }
@@ -190,12 +168,12 @@ public class PartyQuestTests
     [Fact]
     public void LeavingTheVillageWaitsUntilTheQuestsAreReady()
     {
-        using var party = new Party();
+        using var party = new QuestParty();
         new GameObject("Entrance").AddComponent<EnterDungeon>().Interact(Player.PlayerChar);
         Assert.Equal("Scene_Town_First", SceneManager.GetActiveScene().name);
         Assert.Contains("VILLAGE_ENTRY_BLOCKED", party.Run.SessionLog());
         party.Agree(bones);
         party.EnterFloor();
-        Assert.True(party.Until(() => party.Got.Any(m => m.Kind == "drag-begin")));
+        Assert.True(party.Until(() => party.Has("drag-begin")));
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using BepInEx;
@@ -8,7 +10,10 @@ using HarmonyLib;
 using Tableflip;
 using Tivola.Framework;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
 
 namespace FateDiagnostics.Tests;
 
@@ -85,5 +90,79 @@ internal sealed class PluginRun : IDisposable
         foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent)) UnityEngine.Object.Destroy(root.gameObject);
         Time.timeScale = 1;
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>
+/// A teammate's plug-in as a test plays it: a second session that submits Frame every tick, keeps
+/// every message that arrives in Inbox and answers each as Answer says.
+/// </summary>
+internal class Teammate : IDisposable
+{
+    internal static int Campaign => Fate.CurrentFateVer;
+    internal readonly LoopbackSession Session = new();
+    internal readonly List<WireMessage> Inbox = new();
+    internal PlayerFrame Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 0, 0, 0, 0, false);
+
+    internal void Tick()
+    {
+        Session.SubmitFrame(Frame);
+        Session.Tick();
+        while (Session.Messages.TryDequeue(out var message))
+        {
+            Inbox.Add(message);
+            Answer(message);
+        }
+    }
+
+    protected virtual void Answer(WireMessage message) { }
+
+    /// <summary>The teammate's quest feature acknowledges every roster, as the village gate waits for it.</summary>
+    protected void Acknowledge(WireMessage message)
+    {
+        if (message.Kind != "quest-roster") return;
+        var roster = PayloadCodec.Decode<QuestRoster>(message.Data);
+        Send("quest-ack", new QuestRoster { owner = roster.owner, campaign = roster.campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() });
+    }
+
+    internal bool Until(Func<bool> done, double seconds = 10) => PluginRun.Frames(done, seconds, Tick);
+    internal void Send(string kind, string data, string to = "host") => Session.SendTo(to, new WireMessage(kind, data));
+    internal void Send<T>(string kind, T body, string to = "host") => Send(kind, PayloadCodec.Encode(body), to);
+    internal IEnumerable<string> Data(string kind) => Inbox.Where(m => m.Kind == kind).Select(m => m.Data);
+    internal IEnumerable<T> Got<T>(string kind) => Data(kind).Select(PayloadCodec.Decode<T>);
+    internal bool Has(string kind) => Inbox.Any(m => m.Kind == kind);
+    internal T Last<T>(string kind) => PayloadCodec.Decode<T>(Data(kind).Last());
+    public virtual void Dispose() => Session.Dispose();
+}
+
+/// <summary>The plug-in's run with one teammate, who joins from 127.0.0.1 once Host() has hosted over LAN from the panel.</summary>
+internal class Party : Teammate
+{
+    internal readonly PluginRun Run;
+
+    internal Party(params string[] settings) => Run = new PluginRun(settings: settings.Length > 0 ? settings : new[] { "Networking.UseSteam=false" });
+
+    internal static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
+    internal static void Click(string name) => Panel(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+
+    /// <summary>The player opens the panel with F8 once the first poll has found the player, and clicks the button.</summary>
+    internal static void Open(string button)
+    {
+        PluginRun.Frames(() => false, 0.2);
+        Input.Press(KeyCode.F8);
+        Assert.True(PluginRun.Frames(() => Panel(button) != null));
+        Click(button);
+    }
+
+    internal void Host()
+    {
+        Open("Host");
+        Session.Join(Campaign, IPAddress.Loopback.ToString());
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        Run.Dispose();
     }
 }

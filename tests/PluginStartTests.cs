@@ -1,23 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using BepInEx;
 using TMPro;
 using Tivola.Framework;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static FateDiagnostics.Tests.Party;
 
 namespace FateDiagnostics.Tests;
 
 public class PluginStartTests
 {
-    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
-    static void Click(string name) => Panel(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-
     [Fact]
     public void AwakeStopsAtThePinAndSetupWritesConfigAndSessionLog()
     {
@@ -70,33 +66,22 @@ public class PluginStartTests
     [Fact]
     public void PanelHostsInTheVillageListsTheJoinerAndLeaves()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        run.EnterVillage();
-        PluginRun.Frames(() => false, 0.2);
-        Input.Press(KeyCode.F8);
-        Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-        Click("Host");
-        using var guest = new LoopbackSession();
-        guest.Join(Fate(), IPAddress.Loopback.ToString());
-        Assert.True(PluginRun.Frames(() => guest.IsConnected && Panel("Member1") != null, 10, () => Tick(guest)));
+        using var party = new Party();
+        party.Run.EnterVillage();
+        party.Host();
+        Assert.True(party.Until(() => party.Session.IsConnected && Panel("Member1") != null));
         Assert.Equal("YOU / HOST", Panel("Member0/Role").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal("ADVENTURER", Panel("Member1/Role").GetComponent<TextMeshProUGUI>().text);
         Click("Leave");
-        Assert.True(PluginRun.Frames(() => !guest.IsConnected, 10, () => Tick(guest)));
+        Assert.True(party.Until(() => !party.Session.IsConnected));
     }
-
-    static int Fate() => Tableflip.Fate.CurrentFateVer;
-    static void Tick(LoopbackSession guest) { guest.SubmitFrame(new PlayerFrame(true, "Scene_Town_First", Fate(), 0, 0, 0, 0, 0, 0, false)); guest.Tick(); }
 
     [Fact]
     public void OutsideTheVillageHostAndJoinDoNothing()
     {
         using var run = new PluginRun(scene: "Scene_Dungeon", settings: "Networking.UseSteam=false");
         run.EnterVillage();
-        PluginRun.Frames(() => false, 0.2);
-        Input.Press(KeyCode.F8);
-        Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-        Click("Host");
+        Open("Host");
         Click("Join");
         PluginRun.Frames(() => false, 0.5);
         Assert.False(Panel("Host").GetComponent<Button>().interactable);

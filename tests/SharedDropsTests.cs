@@ -1,15 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using Tableflip;
 using Tivola.Framework;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 namespace FateDiagnostics.Tests;
@@ -20,20 +16,14 @@ public class SharedDropsTests
     /// The plug-in hosting over LAN from its panel, and the teammate a second session that sends
     /// what its plug-in sends; given a floor, the teammate drags the party into the dungeon.
     /// </summary>
-    sealed class Party : IDisposable
+    sealed class DropParty : Party
     {
-        internal readonly PluginRun Run = new PluginRun(settings: "Networking.UseSteam=false");
-        internal readonly LoopbackSession Mate = new LoopbackSession();
-        internal readonly List<WireMessage> Heard = new List<WireMessage>();
         internal readonly WorldScope Floor = new WorldScope { scene = "Scene_Dungeon", expedition = Guid.NewGuid().ToString("N"), campaign = Fate.CurrentFateVer, realm = 0, depth = 1 };
         internal Player Hero;
-        PlayerFrame where = Frame("Scene_Town_First", 0, 0);
 
-        static PlayerFrame Frame(string scene, int realm, int depth) => new PlayerFrame(true, scene, Fate.CurrentFateVer, realm, depth, 0, 0, 0, 0, false);
-        internal void Stand(string scene, int realm, int depth) => Mate.SubmitFrame(where = Frame(scene, realm, depth));
-        static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
+        internal void Stand(string scene, int realm, int depth) => Session.SubmitFrame(Frame = new PlayerFrame(true, scene, Fate.CurrentFateVer, realm, depth, 0, 0, 0, 0, false));
 
-        internal Party(Action floor = null)
+        internal DropParty(Action floor = null)
         {
             try { Start(floor); } catch { Dispose(); throw; }
         }
@@ -45,26 +35,22 @@ public class SharedDropsTests
             SaveManager.Backend.GetFilePath(SaveData.MainSave);
             Stage();
             new GameObject("Town").AddComponent<Town>();
-            PluginRun.Frames(() => false, 0.2);
-            Input.Press(KeyCode.F8);
-            Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-            Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-            Mate.Join(Fate.CurrentFateVer, IPAddress.Loopback.ToString());
-            Assert.True(Until(() => Mate.IsConnected && Mate.PeerIds.Contains("host")));
-            Send("quest-roster", new QuestRoster { owner = "teammate:0:1", campaign = Floor.campaign, revision = 1, quests = Array.Empty<PartyQuest>() });
+            Host();
+            Assert.True(Until(() => Session.IsConnected && Session.PeerIds.Contains("host")));
+            Send("quest-roster", new QuestRoster { owner = "teammate:0:1", campaign = Floor.campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, "");
             // Travel waits until the teammate has the host's quest roster; the host's features have seen the teammate by then.
-            Assert.True(Until(() => Heard.Any(m => m.Kind == "quest-roster")));
+            Assert.True(Until(() => Has("quest-roster")));
             if (floor == null) return;
             var drag = new DragPacket { id = Guid.NewGuid().ToString("N"), expedition = Floor.expedition, followers = new[] { "host" }, sourceScene = "Scene_Town_First",
                 campaign = Floor.campaign, realm = 0, depth = 1, seed = JsonUtility.ToJson(new DungeonSeed { seed = 4242 }) };
-            Send("drag-begin", drag);
+            Send("drag-begin", drag, "");
             drag.floor = JsonUtility.ToJson(new DungeonSaveData { depth = 1, savedSeed = new DungeonSeed { seed = 4242 } });
-            Send("drag-floor", drag);
+            Send("drag-floor", drag, "");
             Assert.True(Until(() => SceneManager.GetActiveScene().name == "Scene_Dungeon"));
             Stage();
             floor();
             new GameObject("Level").AddComponent<LevelGenerator>().Create(0, 0, 1, 0, true);
-            Assert.True(Until(() => Heard.Any(m => m.Kind == "drag-ready")));
+            Assert.True(Until(() => Has("drag-ready")));
             Stand("Scene_Dungeon", 0, 1);
             Assert.True(Until(() => Run.SessionLog().Contains(" WORLD_INDEX ")));
         }
@@ -80,29 +66,13 @@ public class SharedDropsTests
             foreach (var type in new[] { typeof(PortalManager), typeof(QuestManager), typeof(PlayerUI), typeof(Cleverous.Prodigy.Input.InputBroker) }) new GameObject(type.Name).AddComponent(type);
         }
 
-        internal bool Until(Func<bool> done) => PluginRun.Frames(done, 10, () =>
-        {
-            Mate.SubmitFrame(where);
-            Mate.Tick();
-            while (Mate.Messages.TryDequeue(out var message))
-            {
-                Heard.Add(message);
-                // The teammate's quest feature acknowledges every roster, as the village gate waits for it.
-                if (message.Kind == "quest-roster") { var roster = PayloadCodec.Decode<QuestRoster>(message.Data); roster.quests = Array.Empty<PartyQuest>(); Send("quest-ack", roster, "host"); }
-            }
-        });
-
-        internal void Send<T>(string kind, T packet, string to = "") => Mate.SendTo(to, new WireMessage(kind, PayloadCodec.Encode(packet)));
-
-        internal IEnumerable<T> Got<T>(string kind) => Heard.Where(m => m.Kind == kind).Select(m => PayloadCodec.Decode<T>(m.Data));
+        protected override void Answer(WireMessage message) => Acknowledge(message);
 
         // A drop as the teammate's plug-in proposes it.
         internal DropPacket Drop(Item item, float x, float z) => new DropPacket { id = Guid.NewGuid().ToString("N"), scene = Floor.scene, campaign = Floor.campaign, scope = Floor,
             item = item == null ? null : JsonUtility.ToJson(item.GetItemSave()), x = x, z = z };
 
-        internal void Claim(DropPacket drop) { drop.claim = Guid.NewGuid().ToString("N"); drop.recipient = Mate.MemberId; Send("item-claim", drop); }
-
-        public void Dispose() { Mate.Dispose(); Run.Dispose(); }
+        internal void Claim(DropPacket drop) { drop.claim = Guid.NewGuid().ToString("N"); drop.recipient = Session.MemberId; Send("item-claim", drop, ""); }
     }
 
     static T Lying<T>(Func<T, bool> match = null) where T : Component => UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(t => t.gameObject.activeInHierarchy && (match == null || match(t)));
@@ -110,9 +80,9 @@ public class SharedDropsTests
     [Fact]
     public void TeammatesDropLiesOnTheHostsFloorAndIsGrantedOnce()
     {
-        using var party = new Party(() => { });
+        using var party = new DropParty(() => { });
         var drop = party.Drop(new Item { displayName = "Sword", itemType = ItemType.Weapon }, 3, 4);
-        party.Send("item-propose", drop);
+        party.Send("item-propose", drop, "");
         DroppedItem sword = null;
         Assert.True(party.Until(() => (sword = Lying<DroppedItem>()) != null));
         Assert.Equal((new Vector3(3, 0, 4), "Sword"), (sword.transform.position, sword.Item.displayName));
@@ -128,10 +98,10 @@ public class SharedDropsTests
     [Fact]
     public void GoldPickedUpIsAddedOnce()
     {
-        using var party = new Party(() => { });
+        using var party = new DropParty(() => { });
         var gold = party.Drop(null, -2, 1);
         gold.gold = 75;
-        party.Send("item-propose", gold);
+        party.Send("item-propose", gold, "");
         GoldPileTrigger pile = null;
         Assert.True(party.Until(() => (pile = Lying<GoldPileTrigger>()) != null));
         // The engine's trigger message as the player walks into the pile.
@@ -144,7 +114,7 @@ public class SharedDropsTests
     [Fact]
     public void QuestItemIsRefusedToAMemberWithoutThatQuest()
     {
-        using var party = new Party(() => { });
+        using var party = new DropParty(() => { });
         var relic = new Item { displayName = "Relic", isQuestItem = true };
         QuestManager.Instance.acceptedQuests.Add(new Quest { QuestId = 5, QuestName = "Relic", Status = QuestStatus.Accepted, questItem = new QuestItemInfo { itemSaveData = relic.GetItemSave(), targetDepth = 1 } });
         Assert.True(party.Until(() => party.Got<QuestRoster>("quest-roster").Any(r => r.quests.Length == 1)));
@@ -161,14 +131,14 @@ public class SharedDropsTests
     [Fact]
     public void PortalProposedByTheTeammateIsCommittedAndApplied()
     {
-        using var party = new Party();
+        using var party = new DropParty();
         party.Stand("Scene_Dungeon", 0, 2);
         PortalPacket Portal(int depth) => new PortalPacket { id = Guid.NewGuid().ToString("N"), campaign = Fate.CurrentFateVer, realm = 0, depth = depth, x = 6, z = -3 };
         var portal = Portal(2);
-        party.Mate.SendTo("", new WireMessage("portal-propose", JsonUtility.ToJson(Portal(3))));
-        party.Mate.SendTo("", new WireMessage("portal-propose", JsonUtility.ToJson(portal)));
-        Assert.True(party.Until(() => party.Heard.Any(m => m.Kind == "portal-state")));
-        Assert.All(party.Heard.Where(m => m.Kind == "portal-state"), m => Assert.Equal(portal.id, JsonUtility.FromJson<PortalPacket>(m.Data).id));
+        party.Session.SendTo("", new WireMessage("portal-propose", JsonUtility.ToJson(Portal(3))));
+        party.Session.SendTo("", new WireMessage("portal-propose", JsonUtility.ToJson(portal)));
+        Assert.True(party.Until(() => party.Inbox.Any(m => m.Kind == "portal-state")));
+        Assert.All(party.Inbox.Where(m => m.Kind == "portal-state"), m => Assert.Equal(portal.id, JsonUtility.FromJson<PortalPacket>(m.Data).id));
         var saved = Assert.Single(SaveData.CurrentSaveData.GetRealmSave(Realm.First).portalSave.portalSaves);
         Assert.Equal((2, new Vector3(6, 0, -3)), (saved.levelDepth, saved.dungeonPosition));
         Assert.True(PortalManager.Instance.activePortals[Realm.First]);
@@ -179,8 +149,8 @@ public class SharedDropsTests
     public void ChestOpenedByTheTeammateOpensOnTheHostOnce()
     {
         ContainerInteractable chest = null;
-        using var party = new Party(() => { chest = new GameObject("Chest").AddComponent<ContainerInteractable>(); chest.transform.position = new Vector3(5, 0, 5); });
-        var claim = new ObjectAction { scope = party.Floor, key = WorldIdentity.Key(typeof(ContainerInteractable).FullName, "Chest", 5, 0, 5, 0), claim = Guid.NewGuid().ToString("N"), recipient = party.Mate.MemberId };
+        using var party = new DropParty(() => { chest = new GameObject("Chest").AddComponent<ContainerInteractable>(); chest.transform.position = new Vector3(5, 0, 5); });
+        var claim = new ObjectAction { scope = party.Floor, key = WorldIdentity.Key(typeof(ContainerInteractable).FullName, "Chest", 5, 0, 5, 0), claim = Guid.NewGuid().ToString("N"), recipient = party.Session.MemberId };
         party.Send("world-claim", claim, "host");
         Assert.True(party.Until(() => party.Got<ObjectAction>("world-approved").Any()));
         claim.success = true;

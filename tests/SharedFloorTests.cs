@@ -1,15 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using Cleverous.Prodigy.Input;
 using Tableflip;
 using Tivola.Framework;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -26,16 +22,12 @@ public class SharedFloorTests
     /// answers as a teammate's plug-in does; then the host walks through the dungeon door, with
     /// the teammate at <c>Frame</c>, and the game builds floor 1 with a fountain on it.
     /// </summary>
-    sealed class Party : IDisposable
+    sealed class FloorParty : Party
     {
-        internal readonly PluginRun Run = new(settings: "Networking.UseSteam=false");
-        internal readonly LoopbackSession Net = new();
-        internal readonly List<WireMessage> Got = new();
         internal LevelGenerator Level;
         internal DragPacket Begin;
-        internal PlayerFrame Frame = Town;
 
-        internal Party(PlayerFrame frame)
+        internal FloorParty(PlayerFrame frame)
         {
             try { Enter(frame); }
             catch { Dispose(); throw; }
@@ -47,25 +39,19 @@ public class SharedFloorTests
             SaveData.CurrentSaveData.GetRealmSave(Realm.First).latestDungeonDepth = 1;
             SaveManager.SaveAsync(SaveData.MainSave, JsonUtility.ToJson(SaveData.CurrentSaveData), null);
             Place();
-            PluginRun.Frames(() => false, 0.2);
-            Input.Press(KeyCode.F8);
-            PluginRun.Frames(() => Panel("Host") != null);
-            Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-            Net.Join(Campaign, IPAddress.Loopback.ToString());
-            Until(() => Net.IsConnected && Net.PeerIds.Length > 0);
-            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = new PartyQuest[0] });
+            Host();
+            Wait(() => Session.IsConnected && Session.PeerIds.Length > 0);
+            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = new PartyQuest[0] }, "");
             Frame = frame;
-            Until(() => Feature<PartyQuests>("partyQuests").Ready && Feature<LoopbackSession>("localSession").Frame(Net.MemberId).Scene == frame.Scene);
+            Wait(() => Feature<PartyQuests>("partyQuests").Ready && Feature<LoopbackSession>("localSession").Frame(Session.MemberId).Scene == frame.Scene);
             new GameObject("Door").AddComponent<EnterDungeon>().Interact(Player.PlayerChar);
             Place();
             Level = new GameObject("Level").AddComponent<LevelGenerator>();
             new GameObject("Fountain").AddComponent<FountainInteractable>().transform.position = new Vector3(3, 0, 3);
             Level.Create(0, 0, 1, 0, true);
-            Until(() => Has("drag-begin"));
+            Wait(() => Has("drag-begin"));
             Begin = Last<DragPacket>("drag-begin");
         }
-
-        static Transform Panel(string name) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + name);
 
         /// <summary>What the game has in a loaded village or floor: the status, the player, the screens and the death choice.</summary>
         void Place()
@@ -76,38 +62,21 @@ public class SharedFloorTests
 
         internal T Feature<T>(string name) => (T)typeof(Plugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Run.Plugin);
         internal string Log => Run.SessionLog();
-        internal string Me => Net.MemberId;
+        internal string Me => Session.MemberId;
 
-        internal void Tick()
-        {
-            Net.SubmitFrame(Frame);
-            Net.Tick();
-            while (Net.Messages.TryDequeue(out var message))
-            {
-                Got.Add(message);
-                if (message.Kind != "quest-roster") continue;
-                var roster = PayloadCodec.Decode<QuestRoster>(message.Data);
-                roster.quests = new PartyQuest[0];
-                Send("quest-ack", roster);
-            }
-        }
-
-        internal void Until(Func<bool> done, double seconds = 10) => Assert.True(PluginRun.Frames(done, seconds, Tick), Log);
-        internal void Send<T>(string kind, T body, string to = "") => Net.SendTo(to, new WireMessage(kind, PayloadCodec.Encode(body)));
-        internal bool Has(string kind) => Got.Any(m => m.Kind == kind);
-        internal T Last<T>(string kind) => PayloadCodec.Decode<T>(Got.Last(m => m.Kind == kind).Data);
-        internal FloorPacket Plan(int depth) => Got.Where(m => m.Kind == "floor-plan").Select(m => PayloadCodec.Decode<FloorPacket>(m.Data)).LastOrDefault(p => p.depth == depth);
+        protected override void Answer(WireMessage message) => Acknowledge(message);
+        internal void Wait(Func<bool> done, double seconds = 10) => Assert.True(Until(done, seconds), Log);
+        internal FloorPacket Plan(int depth) => Got<FloorPacket>("floor-plan").LastOrDefault(p => p.depth == depth);
 
         internal FloorPacket Request(int depth) => new()
         { expedition = Begin.expedition, ticket = Guid.NewGuid().ToString("N"), role = Me, campaign = Campaign, realm = 0, depth = depth, seed = Plan(depth).seed };
 
         /// <summary>Waits until the host is on floor 1 of the expedition and has planned the seeds around it.</summary>
-        internal void Settled() => Until(() => Plan(2) != null);
+        internal void Settled() => Wait(() => Plan(2) != null);
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Net.Dispose();
-            Run.Dispose();
+            base.Dispose();
             SaveData.CurrentSaveData = new SaveGameData();
         }
     }
@@ -115,9 +84,9 @@ public class SharedFloorTests
     [Fact]
     public void EnteringTheDungeonBringsTheReadyTeammateOntoTheSameFloor()
     {
-        using var party = new Party(Town);
+        using var party = new FloorParty(Town);
         Assert.Equal(new[] { party.Me }, party.Begin.followers);
-        party.Until(() => party.Has("drag-floor"));
+        party.Wait(() => party.Has("drag-floor"));
         var floor = party.Last<DragPacket>("drag-floor");
         var save = JsonUtility.FromJson<DungeonSaveData>(floor.floor);
         Assert.Equal((1, party.Level.currentSeed, JsonUtility.ToJson(party.Level.creationSeed)), (save.depth, save.savedSeed.seed, floor.seed));
@@ -125,30 +94,30 @@ public class SharedFloorTests
         Assert.True(party.Feature<DungeonDrag>("dungeonDrag").Pending);
         floor.floor = null;
         party.Send("drag-ready", floor, "host");
-        party.Until(() => party.Log.Contains("DRAG_COMPLETE initiator"));
+        party.Wait(() => party.Log.Contains("DRAG_COMPLETE initiator"));
         Assert.True(party.Feature<DungeonDrag>("dungeonDrag").SharedFloor(0, 1));
     }
 
     [Fact]
     public void ATeammateWhoAlreadyLeftTheVillageIsSkipped()
     {
-        using var party = new Party(Floor(2));
+        using var party = new FloorParty(Floor(2));
         Assert.Empty(party.Begin.followers);
         var drag = party.Feature<DungeonDrag>("dungeonDrag");
-        party.Until(() => drag.SharedFloor(0, 1));
+        party.Wait(() => drag.SharedFloor(0, 1));
         Assert.Equal(party.Begin.expedition, drag.Expedition);
     }
 
     [Fact]
     public void StairsTakenByTheTeammateAreGrantedWithTheSharedSeedAndARequestWhileOneIsPendingWaits()
     {
-        using var party = new Party(Floor(1));
+        using var party = new FloorParty(Floor(1));
         party.Settled();
         var request = party.Request(2);
         party.Send("floor-request", request, "host");
-        party.Until(() => party.Has("floor-saved-query"));
+        party.Wait(() => party.Has("floor-saved-query"));
         party.Send("floor-saved-missing", party.Last<FloorPacket>("floor-saved-query"), "host");
-        party.Until(() => party.Has("floor-grant"));
+        party.Wait(() => party.Has("floor-grant"));
         var grant = party.Last<FloorPacket>("floor-grant");
         Assert.Equal((request.ticket, true, FloorPlan.Seed(party.Begin.expedition, 0, 2)), (grant.ticket, grant.generate, grant.seed));
         Assert.Equal(request.seed, grant.seed);
@@ -165,24 +134,24 @@ public class SharedFloorTests
         var seed = new DungeonSeed { seed = grant.seed };
         party.Send("floor-publish", new FloorPacket { expedition = grant.expedition, role = party.Me, campaign = Campaign, realm = 0, depth = 2, seed = grant.seed,
             floor = JsonUtility.ToJson(new DungeonSaveData { depth = 2, savedSeed = seed }), creationSeed = JsonUtility.ToJson(seed) }, "host");
-        party.Until(() => party.Level.levelDepth == 2);
+        party.Wait(() => party.Level.levelDepth == 2);
         Assert.Equal(grant.seed, party.Level.currentSeed);
     }
 
     [Fact]
     public void AnArrivingTeammateReceivesTheFloorsDropsAndObjects()
     {
-        using var party = new Party(Floor(2));
+        using var party = new FloorParty(Floor(2));
         party.Settled();
         Object.FindObjectOfType<FountainInteractable>().Interact(Player.PlayerChar);
         new Item { displayName = "Sword" }.Drop(new Vector3(1, 0, 1), true);
         ActiveLevel.SpawnGoldPile(new Vector3(2, 0, 2), 25);
         party.Send("floor-request", party.Request(1), "host");
-        party.Until(() => party.Has("floor-grant"));
+        party.Wait(() => party.Has("floor-grant"));
         var grant = party.Last<FloorPacket>("floor-grant");
         Assert.True(grant.catchup);
         party.Send("floor-arrival-request", grant, grant.provider);
-        party.Until(() => party.Has("floor-arrival-state"));
+        party.Wait(() => party.Has("floor-arrival-state"));
         var arrival = party.Last<FloorArrival>("floor-arrival-state");
         Assert.Equal(grant.ticket, arrival.ticket);
         Assert.Contains(arrival.drops, d => d.item != null && JsonUtility.FromJson<ItemSaveData>(d.item).baseName == "Sword");
@@ -193,7 +162,7 @@ public class SharedFloorTests
     [Fact]
     public void EachDeathChoiceLeadsWhereItSays()
     {
-        using var party = new Party(Floor(2));
+        using var party = new FloorParty(Floor(2));
         party.Settled();
         var player = Player.PlayerChar;
         var choice = Object.FindObjectOfType<FateChoice>();
@@ -210,7 +179,7 @@ public class SharedFloorTests
         // A recovery floor: the floor is entered again through the host's grant.
         player.ModifyHP(-1000);
         choice.OnSecondChoice();
-        party.Until(() => party.Log.Contains("FLOOR_LOADED depth=1"));
+        party.Wait(() => party.Log.Contains("FLOOR_LOADED depth=1"));
         Assert.Contains("DEATH_RECOVERY_FLOOR requested=1", party.Log);
         Assert.False(monster);
         Assert.False(player.myVitals.IsDead);
@@ -219,6 +188,6 @@ public class SharedFloorTests
         ActiveLevel.SpawnGoldPile(new Vector3(1, 0, 1), 40);
         choice.OnThirdChoice();
         Assert.Equal("Scene_Town_First", SceneManager.GetActiveScene().name);
-        party.Until(() => party.Got.Any(m => m.Kind == "floor-cache" && PayloadCodec.Decode<FloorPacket>(m.Data).gold?.Any(g => g.gold == 40) == true));
+        party.Wait(() => party.Inbox.Any(m => m.Kind == "floor-cache" && PayloadCodec.Decode<FloorPacket>(m.Data).gold?.Any(g => g.gold == 40) == true));
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using System.Net;
 using TMPro;
 using Tableflip;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,31 +11,22 @@ namespace FateDiagnostics.Tests;
 /// <summary>The plug-in hosts in the village; the teammate is a session here sending what its plug-in sends.</summary>
 public class TeammateTests : IDisposable
 {
-    const string Town = "Scene_Town_First";
-    LoopbackSession mate;
+    readonly Party party = new();
     Vector3 at = new Vector3(3, 0, 4);
 
-    public void Dispose() => mate?.Dispose();
+    public void Dispose() => party.Dispose();
 
-    static int Campaign() => Fate.CurrentFateVer;
-    static Transform Panel(string path) => GameObject.Find("FateCoop.CoopMenu")?.transform.Find("Sheet/" + path);
-
-    // The teammate's plug-in submits a frame every tick.
-    bool Frames(Func<bool> done) => PluginRun.Frames(done, 10, () =>
+    // The teammate's plug-in submits its frame, at `at`, every tick.
+    bool Frames(Func<bool> done)
     {
-        mate.SubmitFrame(new PlayerFrame(true, Town, Campaign(), -1, 0, at.x, at.y, at.z, 90, false));
-        mate.Tick();
-    });
+        party.Frame = new PlayerFrame(true, "Scene_Town_First", Teammate.Campaign, -1, 0, at.x, at.y, at.z, 90, false);
+        return party.Until(done);
+    }
 
     void Host()
     {
-        PluginRun.Frames(() => false, 0.2);
-        Input.Press(KeyCode.F8);
-        Assert.True(PluginRun.Frames(() => Panel("Host") != null));
-        Panel("Host").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-        mate = new LoopbackSession();
-        mate.Join(Campaign(), IPAddress.Loopback.ToString());
-        Assert.True(Frames(() => mate.IsConnected));
+        party.Host();
+        Assert.True(Frames(() => party.Session.IsConnected));
     }
 
     // The game's party panel: its pet row is the template the teammate rows copy.
@@ -66,23 +55,22 @@ public class TeammateTests : IDisposable
         return texture;
     }
 
-    void SendHud(string name, Texture2D portrait) => mate.Send(new WireMessage("party-hud", PayloadCodec.Encode(new PartyHudStatus
+    void SendHud(string name, Texture2D portrait) => party.Session.Send(new WireMessage("party-hud", PayloadCodec.Encode(new PartyHudStatus
         { name = name, ready = true, health = 60, maxHealth = 120, mana = 10, maxMana = 40, partyClass = 2, portrait = Convert.ToBase64String(portrait.EncodeToPNG()) })));
 
     [Fact]
     public void TeammateAvatarFollowsItsFramesWearsItsClassAndGoesWhenItLeaves()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
-        run.EnterVillage();
+        party.Run.EnterVillage();
         Host();
         var look = new GameObject("Mira");
         var body = new GameObject("Body");
         body.transform.SetParent(look.transform, false);
         body.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "MiraBody", vertices = new Vector3[8] };
         body.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Cloth" } };
-        mate.Send(new WireMessage("player-class", "2"));
-        mate.Send(new WireMessage("player-name", "Mira"));
-        mate.Send(new WireMessage("appearance", VisualAppearance.Encode(VisualAppearance.Capture(new Component[] { look.transform }))));
+        party.Session.Send(new WireMessage("player-class", "2"));
+        party.Session.Send(new WireMessage("player-name", "Mira"));
+        party.Session.Send(new WireMessage("appearance", VisualAppearance.Encode(VisualAppearance.Capture(new Component[] { look.transform }))));
         GameObject Avatar() => UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "Mira" && t != look.transform)?.gameObject;
         Assert.True(Frames(() => Avatar() && Avatar().transform.position == at));
         var avatar = Avatar();
@@ -93,16 +81,15 @@ public class TeammateTests : IDisposable
         var glow = new MaterialPropertyBlock();
         marked.GetPropertyBlock(glow);
         Assert.Equal(PartyClass.RingTint(2) * .35f, glow.GetColor("_EmissionColor"));
-        mate.Dispose();
+        party.Session.Dispose();
         Assert.True(PluginRun.Frames(() => !avatar));
     }
 
     [Fact]
     public void PartyHudFillsTheTeammateRowWithNameVitalsAndDecodedPortrait()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
         PartyPanel();
-        run.EnterVillage().CharacterName = null;
+        party.Run.EnterVillage().CharacterName = null;
         Host();
         var face = Portrait(64, i => new Color32((byte)(i % 64 * 4), (byte)(i / 64 * 4), 90, 255));
         SendHud("Mira", face);
@@ -111,19 +98,18 @@ public class TeammateTests : IDisposable
         Assert.Equal((.25f, .125f), (Fill(mira, "HP"), Fill(mira, "Mana")));
         Assert.Equal(face.GetPixels(), Assert.IsType<Texture2D>(mira.Find("Face").GetComponent<RawImage>().texture).GetPixels());
         // The plug-in's own row goes out under the fallback name when its character has none.
-        Assert.Equal("Adventurer", mate.Messages.Where(m => m.Kind == "party-hud").Select(m => PayloadCodec.Decode<PartyHudStatus>(m.Data)).Last(s => s.ready).name);
+        Assert.Equal("Adventurer", party.Got<PartyHudStatus>("party-hud").Last(s => s.ready).name);
     }
 
     [Fact]
     public void MalformedPartyHudIsRefused()
     {
-        using var run = new PluginRun(settings: "Networking.UseSteam=false");
         PartyPanel();
-        run.EnterVillage();
+        party.Run.EnterVillage();
         Host();
         SendHud("Mira", Portrait(32, i => new Color32(200, 40, 90, 255)));
-        Assert.True(Frames(() => Row("Adventurer") && run.SessionLog().Contains("NETWORK_MESSAGE_FAILED party-hud")));
-        Assert.Contains("Party portrait must be a bounded 64x64 PNG", run.SessionLog());
+        Assert.True(Frames(() => Row("Adventurer") && party.Run.SessionLog().Contains("NETWORK_MESSAGE_FAILED party-hud")));
+        Assert.Contains("Party portrait must be a bounded 64x64 PNG", party.Run.SessionLog());
         Assert.Null(Row("Mira"));
         Assert.Equal(0f, Fill(Row("Adventurer"), "HP"));
     }
