@@ -29,6 +29,9 @@ public class PluginStartTests
         var log = run.SessionLog();
         foreach (var tag in new[] { " START ", " MODE ", " INSTANCE ", " HOOK ", " SCENE Scene_Town_Second" }) Assert.Contains(tag, log);
         Assert.DoesNotContain(" MISSING ", log);
+        // Only the pin's refusal says "disabled"; every feature was built.
+        var loaderLog = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        Assert.Single(loaderLog.Split('\n'), line => line.Contains("disabled") || line.Contains("unavailable"));
     }
 
     [Fact]
