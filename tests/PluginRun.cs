@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using BepInEx;
@@ -154,10 +155,13 @@ internal class Party : Teammate
         Click(button);
     }
 
+    /// <summary>The teammate joins from its village and waits, as a real teammate's frames do, until the host has verified it there.</summary>
     internal void Host()
     {
         Open("Host");
         Session.Join(Campaign, IPAddress.Loopback.ToString());
+        var host = (LoopbackSession)typeof(Plugin).GetField("localSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Run.Plugin);
+        Assert.True(Until(() => Session.IsConnected && !host.WaitingForVillagePeer));
     }
 
     public override void Dispose()
