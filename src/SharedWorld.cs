@@ -129,7 +129,7 @@ internal sealed class SharedWorld
   // accept the resolution, so a replayed or forged result is rejected.
   if(!reservations.TryGetValue(packet.key,out var reserved)||reserved.claim!=packet.claim||reserved.recipient!=packet.recipient||!ledger.Resolve(packet.key,packet.claim,packet.success))throw new InvalidOperationException("Invalid shared object receipt");
   reservations.Remove(packet.key);requests.Remove(packet.key);
-  if(!packet.success){Send("world-denied",packet);return;}
+  if(!packet.success){if(packet.recipient!=network.MemberId)Send("world-denied",packet);return;}
   // The authority applies the change locally only when another member performed it; its own
   // Execute already changed the object.
   packet.state="used";if(packet.recipient!=network.MemberId)Apply(packet,true);Send("world-state",packet);

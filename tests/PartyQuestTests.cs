@@ -101,9 +101,13 @@ public class PartyQuestTests
         party.Send("quest-roster", new QuestRoster { owner = Mate, campaign = Fate.CurrentFateVer + 1, revision = 9, quests = new[] { bones } });
         party.Agree(bones, ghouls, hymn);
         Assert.Equal(1, party.Got<QuestRoster>("quest-ack").Single(a => a.owner == Mate).revision);
-        // Ready: the village lets the party out, and the floor being made holds the teammate's objective.
+        // The game's monster data, none of it on a floor yet.
+        foreach (var kind in new[] { "Skeleton", "Ghoul" }) ScriptableObject.CreateInstance<MonsterData>().displayName = kind;
+        // Ready: the village lets the party out, and the floor being made holds the teammate's objectives, which the check finds complete.
         var level = party.EnterFloor();
-        Assert.Contains(level.activeCharacters, g => g.GetComponent<Monster>().CharacterName == "Old Bones");
+        Assert.Equal("Skeleton", level.activeCharacters.Select(g => g.GetComponent<Monster>()).Single(m => m.CharacterName == "Old Bones").monsterData.displayName);
+        Assert.Equal(3, level.activeCharacters.Count(g => g.GetComponent<Monster>().monsterData?.displayName == "Ghoul"));
+        Assert.True(party.Until(() => party.Run.SessionLog().Contains("QUEST_FLOOR_VALIDATED")), party.Run.SessionLog());
     }
 
     [Fact]

@@ -75,6 +75,9 @@ public class PluginStartTests
         Assert.True(party.Until(() => party.Session.IsConnected && Panel("Member1") != null));
         Assert.Equal("YOU / HOST", Panel("Member0/Role").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal("ADVENTURER", Panel("Member1/Role").GetComponent<TextMeshProUGUI>().text);
+        // The class chosen on the panel is written back to the config file for the next start.
+        Click("Class2");
+        Assert.Contains("CosmeticClass = 2", File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg")));
         Click("Leave");
         Assert.True(party.Until(() => !party.Session.IsConnected));
     }

@@ -113,8 +113,7 @@ namespace Tableflip
             activeCharacters.Add(ward.gameObject);
         }
 
-        public MonsterData FindMonsterDataByName(string name) => activeCharacters.Where(g => g).Select(g => g.GetComponent<Monster>())
-            .Where(m => m && m.monsterData && m.monsterData.displayName == name).Select(m => m.monsterData).FirstOrDefault();
+        public MonsterData FindMonsterDataByName(string name) => Resources.FindObjectsOfTypeAll<MonsterData>().FirstOrDefault(d => d.displayName == name);
 
         public Monster SpawnMonster(MonsterData data, Vector3 position, bool unique, int level, bool elite, Alignment alignment)
         {
@@ -131,7 +130,7 @@ namespace Tableflip
             FindObjectsOfType<Character>().Where(c => CheckValidLineSight(c, alignment, origin, motionRadius, viewRadius, attentionRadius, ~0))
                 .OrderBy(c => Vector3.Distance(c.transform.position, origin.position)).FirstOrDefault();
 
-        [MethodImpl(NoInlining)] public void AddDroppedItem(DroppedItem item) => droppedItems.Add(item);
+        [MethodImpl(NoInlining)] public void AddDroppedItem(DroppedItem item) { if (!droppedItems.Contains(item)) droppedItems.Add(item); }
         [MethodImpl(NoInlining)] public void RemoveDroppedItem(DroppedItem item) => droppedItems.Remove(item);
         public Transform GetActiveContainersParent() => activeContainersParent ? activeContainersParent.transform : transform;
     }

@@ -49,6 +49,7 @@ namespace Tableflip
         {
             var dropped = new GameObject(displayName).AddComponent<DroppedItem>();
             dropped.Drop(this, position, position, exact);
+            if (LevelGenerator.currentInstance) LevelGenerator.currentInstance.AddDroppedItem(dropped);
             return dropped;
         }
 

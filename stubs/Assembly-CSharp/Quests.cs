@@ -103,9 +103,14 @@ namespace Tableflip
 
         public string GetShortDesc() => QuestName;
 
-        /// <summary>Places the quest's unique monster on the floor unless it is already there.</summary>
+        /// <summary>Places a kill quest's missing targets, and the quest's unique monster unless it is already there, on the floor.</summary>
         public void GenerateObjective(LevelGenerator level)
         {
+            var kind = questMonsters.Find(m => string.IsNullOrEmpty(m.uniqueName))?.monsterDataId;
+            if (kind != null)
+                for (int placed = level.activeCharacters.Count(g => g && g.GetComponent<Monster>() is { } m && m.Alive() && m.monsterData && m.monsterData.displayName == kind);
+                     placed < TargetCount; placed++)
+                    level.SpawnMonster(level.FindMonsterDataByName(kind), level.transform.position, false, QuestLevel, false, Alignment.Enemy);
             var unique = uniqueQuestMonster;
             if (unique == null || string.IsNullOrEmpty(unique.uniqueName) ||
                 level.activeCharacters.Any(g => g && g.GetComponent<Character>()?.CharacterName == unique.uniqueName)) return;

@@ -42,10 +42,13 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
+    /// <summary>A bound setting; setting its value writes the settings file again.</summary>
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; set; }
+        private readonly Action<T> changed;
+        private T value;
+        internal ConfigEntry(T value, Action<T> changed) { this.value = value; this.changed = changed; }
+        public T Value { get => value; set { this.value = value; changed(value); } }
     }
 
     /// <summary>A settings file of [Section] blocks with "Key = value" lines; Bind reads a kept value or writes the default.</summary>
@@ -74,9 +77,16 @@ namespace BepInEx.Configuration
             var value = stored.TryGetValue(section + "." + key, out var text)
                 ? (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture)
                 : defaultValue;
+            int index = entries.Count;
             entries.Add((section, key, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), description));
             Save();
-            return new ConfigEntry<T>(value);
+            return new ConfigEntry<T>(value, changed =>
+            {
+                var entry = entries[index];
+                entry.value = Convert.ToString(changed, System.Globalization.CultureInfo.InvariantCulture);
+                entries[index] = entry;
+                Save();
+            });
         }
 
         private void Save()
