@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Tableflip;
 using UnityEngine;
@@ -13,7 +12,6 @@ namespace FateDiagnostics.Tests;
 public class MigrationTests
 {
     static readonly int Campaign = Fate.CurrentFateVer;
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
     // A member whose program hangs: its transport's threads wait on the lock the test holds.
     static object Freeze(LoopbackSession member)

@@ -160,9 +160,12 @@ internal class Party : Teammate
     {
         Open("Host");
         Session.Join(Campaign, IPAddress.Loopback.ToString());
-        var host = (LoopbackSession)typeof(Plugin).GetField("localSession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Run.Plugin);
+        var host = Field<LoopbackSession>(Run.Plugin, "localSession");
         Assert.True(Until(() => Session.IsConnected && !host.WaitingForVillagePeer));
     }
+
+    /// <summary>A private field of the plug-in or one of its parts, as a test looks inside.</summary>
+    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
     public override void Dispose()
     {

@@ -1,7 +1,7 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static FateDiagnostics.Tests.Party;
 
 namespace FateDiagnostics.Tests;
 
@@ -9,7 +9,6 @@ public class PresenceTests
 {
     sealed class Hero : MonoBehaviour { public SpriteRenderer minimapIcon; }
 
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
     static GameObject Node(string name, Transform parent, float x = 0)
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Cleverous.Prodigy.Input;
 using Tableflip;
 using Tivola.Framework;
@@ -60,7 +59,7 @@ public class SharedFloorTests
             new GameObject("Game", typeof(QuestManager), typeof(PortalManager), typeof(PlayerUI), typeof(InputBroker), typeof(FateChoice), typeof(FateChoiceUI));
         }
 
-        internal T Feature<T>(string name) => (T)typeof(Plugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Run.Plugin);
+        internal T Feature<T>(string name) => Field<T>(Run.Plugin, name);
         internal string Log => Run.SessionLog();
         internal string Me => Session.MemberId;
 
