@@ -78,15 +78,17 @@ namespace BepInEx.Configuration
                 ? (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture)
                 : defaultValue;
             int index = entries.Count;
-            entries.Add((section, key, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), description));
+            entries.Add((section, key, null, description));
+            Store(index, value);
+            return new ConfigEntry<T>(value, changed => Store(index, changed));
+        }
+
+        private void Store(int index, object value)
+        {
+            var entry = entries[index];
+            entry.value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            entries[index] = entry;
             Save();
-            return new ConfigEntry<T>(value, changed =>
-            {
-                var entry = entries[index];
-                entry.value = Convert.ToString(changed, System.Globalization.CultureInfo.InvariantCulture);
-                entries[index] = entry;
-                Save();
-            });
         }
 
         private void Save()
