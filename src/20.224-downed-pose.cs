@@ -32,33 +32,36 @@ namespace FateDiagnostics
                 var skin=root.GetComponentsInChildren<SkinnedMeshRenderer>().FirstOrDefault(s=>s.rootBone); skeleton=skin?.rootBone;
                 // A missing root bone, or one that is the root itself, leaves skeleton null, so
                 // Tick and Sample only touch hidden renderers.
-                if(!skeleton||skeleton==root.transform) { skeleton=null; return; }
-                while(skeleton.parent&&skeleton.parent!=animator.transform&&skeleton.parent!=root.transform) skeleton=skeleton.parent;
-                bones=skeleton.GetComponentsInChildren<Transform>(true); position=skeleton.localPosition; rotation=skeleton.localRotation;
-                // The animator is disabled so it does not overwrite the sampled pose; Restore
-                // reapplies the saved enabled and speed values.
-                animator.enabled=false; Sample();
-                float minY=float.PositiveInfinity,maxForward=float.NegativeInfinity,minForward=float.PositiveInfinity;
-                var mesh=new Mesh();
-                foreach(var mr in root.GetComponentsInChildren<SkinnedMeshRenderer>())
+                if(!skeleton||skeleton==root.transform) skeleton=null;
+                else
                 {
-                    mr.BakeMesh(mesh);
-                    foreach(var local in mesh.vertices)
+                    while(skeleton.parent&&skeleton.parent!=animator.transform&&skeleton.parent!=root.transform) skeleton=skeleton.parent;
+                    bones=skeleton.GetComponentsInChildren<Transform>(true); position=skeleton.localPosition; rotation=skeleton.localRotation;
+                    // The animator is disabled so it does not overwrite the sampled pose; Restore
+                    // reapplies the saved enabled and speed values.
+                    animator.enabled=false; Sample();
+                    float minY=float.PositiveInfinity,maxForward=float.NegativeInfinity,minForward=float.PositiveInfinity;
+                    var mesh=new Mesh();
+                    foreach(var mr in root.GetComponentsInChildren<SkinnedMeshRenderer>())
                     {
-                        var world=mr.transform.TransformPoint(local);
-                        minY=Mathf.Min(minY,world.y);
-                        var relative=world-root.transform.position;
-                        float f=Vector3.Dot(relative,root.transform.forward);
-                        maxForward=Mathf.Max(maxForward,f); minForward=Mathf.Min(minForward,f);
+                        mr.BakeMesh(mesh);
+                        foreach(var local in mesh.vertices)
+                        {
+                            var world=mr.transform.TransformPoint(local);
+                            minY=Mathf.Min(minY,world.y);
+                            var relative=world-root.transform.position;
+                            float f=Vector3.Dot(relative,root.transform.forward);
+                            maxForward=Mathf.Max(maxForward,f); minForward=Mathf.Min(minForward,f);
+                        }
                     }
+                    UnityEngine.Object.Destroy(mesh);
+                    // Offset lifts the lowest baked vertex to 0.04 above the root; with no vertices it
+                    // falls back to a fixed -0.65 drop.
+                    groundOffset=float.IsInfinity(minY)?-0.65f:(root.transform.position.y+0.04f-minY);
+                    // Midpoint of the forward extent; with bounds -0.4 and 1.0 it gives 0.3, and Tick
+                    // shifts twice that, 0.6.
+                    forwardOffset=float.IsInfinity(maxForward)?0:((maxForward+minForward)*0.5f);
                 }
-                UnityEngine.Object.Destroy(mesh);
-                // Offset lifts the lowest baked vertex to 0.04 above the root; with no vertices it
-                // falls back to a fixed -0.65 drop.
-                groundOffset=float.IsInfinity(minY)?-0.65f:(root.transform.position.y+0.04f-minY);
-                // Midpoint of the forward extent; with bounds -0.4 and 1.0 it gives 0.3, and Tick
-                // shifts twice that, 0.6.
-                forwardOffset=float.IsInfinity(maxForward)?0:((maxForward+minForward)*0.5f);
                 foreach(var renderer in root.GetComponentsInChildren<Renderer>(true)) if(!(renderer is SkinnedMeshRenderer))
                 {
                     Transform t=renderer.transform;

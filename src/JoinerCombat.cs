@@ -345,7 +345,7 @@ internal void Receive(WireMessage message){
     WorldScope now=scope();
     string g=actors.Generation;
     if(now==null||now.depth<1||g==null)return;
-    if(indexed==null||!indexed.Matches(now)||generation!=g){Clear();indexed=now;generation=g;nextDefense=0f;}
+    if(indexed==null||!indexed.Matches(now)||generation!=g){Clear();indexed=now;generation=g;nextDefense=0f;selectedMember=message.Source;}
     if(message.Kind=="joiner-defense"&&actors.Authority){
         JoinerDefense packet=PayloadCodec.Decode<JoinerDefense>(message.Data);packet.Validate();
         // Reports from another floor or generation are dropped silently.

@@ -53,12 +53,12 @@ static class MotionCodec
         using var raw=new MemoryStream(); using var w=new BinaryWriter(raw);
         // Leading byte 2 is the format version that Decode requires.
         w.Write((byte)2); Text(w,packet.scope.scene,128); Text(w,packet.scope.expedition,128); w.Write(packet.scope.campaign); w.Write(packet.scope.realm); w.Write(packet.scope.depth); w.Write(packet.actors.Length);
-        // Actor floats are written without the range check here; Decode still rejects NaN,
-        // infinity or values past 100000, so such a packet encodes but cannot be decoded.
-        foreach(var actor in packet.actors){ if(actor?.layers==null||actor.layers.Length>8||actor.values==null||actor.values.Length>128) throw new IOException("Invalid animation count"); w.Write(actor.speed); w.Write(actor.layers.Length); foreach(var layer in actor.layers){ w.Write(layer.hash); w.Write(layer.time); w.Write(layer.weight); w.Write(layer.loop); } w.Write(actor.values.Length); foreach(var value in actor.values){ w.Write(value.hash); w.Write(value.type); w.Write(value.integer); w.Write(value.value); w.Write(value.flag); } }
+        // Actor floats get the same range check that Decode applies, so a packet that encodes
+        // can be decoded.
+        foreach(var actor in packet.actors) WriteAnimation(w,actor);
         w.Write(packet.effects.Length);
         // Null particles are sent as an empty list; the field order must mirror Decode exactly.
-        foreach(var effect in packet.effects) { Text(w,effect.id,64); Text(w,effect.prefab,256); Vector(w,effect.position,3); Vector(w,effect.rotation,4); Vector(w,effect.scale,3); w.Write(effect.duration); var systems=effect.particles??Array.Empty<ParticleConfig>(); if(systems.Length>128) throw new IOException("Too many particle systems"); w.Write(systems.Length); foreach(var particle in systems){ w.Write(particle.seed); w.Write(particle.loop); } }
+        foreach(var effect in packet.effects) { Text(w,effect.id,64); Text(w,effect.prefab,256); Vector(w,effect.position,3); Vector(w,effect.rotation,4); Vector(w,effect.scale,3); Vector(w,new[]{effect.duration},1); var systems=effect.particles??Array.Empty<ParticleConfig>(); if(systems.Length>128) throw new IOException("Too many particle systems"); w.Write(systems.Length); foreach(var particle in systems){ w.Write(particle.seed); w.Write(particle.loop); } }
         return Convert.ToBase64String(raw.ToArray());
     }
     internal static VisualMotion Decode(string value)

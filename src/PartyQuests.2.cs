@@ -206,7 +206,7 @@ namespace FateDiagnostics
                 .ThenBy(q => q.name, StringComparer.Ordinal).ToArray();
             // Rebuild key covering everything drawn. If nothing visible changed, the costly
             // teardown and rebuild are skipped.
-            var next = realm + "|" + string.Join("|", shown.Select(q => q.token + ":" + q.status + ":" + q.count + ":" + name(q) + ":" + title(q) + ":" + color(q)));
+            var next = realm + "|" + string.Join("|", shown.Select(q => q.token + ":" + q.status + ":" + q.count + ":" + q.depth + ":" + q.story + ":" + name(q) + ":" + title(q) + ":" + color(q)));
             if (next == signature) return;
             signature = next;
             // Destroy is deferred to the end of the frame, so old children still exist while the

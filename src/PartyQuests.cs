@@ -218,7 +218,8 @@ internal sealed class PartyQuests {
         foreach(var credit in state.credits)if(credit.key==credit.token+":"+credit.recipient&&credit.amount==PartyQuestRegistry.AssistXp(credit.baseXp)&&
             (!credits.TryGetValue(credit.key,out var current)||(current.recipient!=owner||(current.state!="started"&&current.state!="received"))))Store(credit);
         foreach(var reward in state.rewards)if(reward.group?.Length==64){itemRewards[reward.group]=reward;StoreReward(reward);}
-        foreach(var group in state.groups)if(group.token?.Length==64&&group.group?.Length==64)rewardGroups[group.token]=group.group;
+        foreach(var group in state.groups)if(group.token?.Length==64&&group.group?.Length==64){rewardGroups[group.token]=group.group;
+            StoreReward(new QuestReward{group=group.group,token=group.token,state="group"});}
         log("HOST_MIGRATION_QUEST_RECEIPTS_IMPORTED credits="+state.credits.Length);}
     internal void Refresh(){if(!network.IsConnected||!player()||!Convert.ToBoolean(Read(Manager,"HasLoaded")))return;
         ReconcileOwnedQuestItems();

@@ -203,10 +203,10 @@ namespace FateDiagnostics
                     if(steamMode)joinCode=pasted;else localAddress=pasted;nextMenuRefresh=0f;
                 },
                 copy=()=>{
-                    // Copy picks what the menu is currently showing: the Steam lobby code in Steam
-                    // mode, the selected LAN address when hosting locally, or the typed address
-                    // when joining locally.
-                    var value=steamMode?localSession.LobbyCode:localSession.IsHosting?SelectedHostAddress:localAddress;
+                    // Copy picks what the menu is currently showing: in Steam mode the lobby code
+                    // once a lobby is open, else the typed code; the selected LAN address when
+                    // hosting locally, or the typed address when joining locally.
+                    var value=steamMode?(localSession.Busy?localSession.LobbyCode:joinCode):localSession.IsHosting?SelectedHostAddress:localAddress;
                     CopyLobbyCode(value);nextMenuRefresh=0f;
                 },
                 nextAddress=()=>{hostAddressIndex=(hostAddressIndex+1)%hostAddresses.Length;nextMenuRefresh=0f;},

@@ -284,7 +284,7 @@ namespace FateDiagnostics
             foreach (Component actor in actors)
                 if (!used.Contains(actor.GetInstanceID()))
                     ApplyHealth(new Binding { actor = actor,
-                        definition = new ActorDefinition() },
+                        definition = new ActorDefinition { alignment = Convert.ToInt32(Read(actor, "alignment")) } },
                         new ActorState { health = 0, dead = true, state = 6 });
             log("FLOOR_ARRIVAL_ACTORS_APPLIED count=" + used.Count);
         }
@@ -640,7 +640,8 @@ namespace FateDiagnostics
                 List<Component> dungeon = active.depth > 0 ? DungeonActors() : null;
                 Dictionary<string, Component> labelled = active.depth == 0
                     ? UnityEngine.Object.FindObjectsOfType(npcType).OfType<Component>()
-                        .Where(a => a && a.gameObject.scene.name == active.scene).GroupBy(NpcKey)
+                        .Where(a => a && a.gameObject.scene.name == active.scene
+                            && Convert.ToBoolean(Read(a, "canMove"))).GroupBy(NpcKey)
                         .Where(g => g.Count() == 1)
                         .ToDictionary(g => g.Key, g => g.First()) : null;
                 foreach (ActorDefinition definition in catalog.actors)

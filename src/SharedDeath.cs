@@ -128,7 +128,7 @@ namespace FateDiagnostics
                 if (animator) { animator.Rebind(); animator.SetBool("IsDead", false); }
                 var path = NativeMember.Read(player, "path") as UnityEngine.Behaviour;
                 if (path) path.enabled = true;
-                var setMovementState = AccessTools.Method(player.GetType(), "SetAIState");
+                var setMovementState = AccessTools.Method(player.GetType(), "SetMovementState");
                 setMovementState.Invoke(player, new[] { Enum.ToObject(setMovementState.GetParameters()[0].ParameterType, 0) });
                 AccessTools.Method(player.GetType(), "SetPositionProper").Invoke(player, new object[] { player.transform.position });
                 // MaxHP is called with true and its result is written straight to hp, so the

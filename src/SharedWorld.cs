@@ -49,7 +49,7 @@ internal sealed class SharedWorld
    // One pending request per key; a second click before approval or denial is swallowed.
    if(!current.requests.Add(key))return false;
    var packet=new ObjectAction{scope=active,key=key,claim=Guid.NewGuid().ToString("N"),recipient=current.network.MemberId};
-   if(current.Authority)current.Claim(packet);else current.Send("world-claim",packet);
+   try{if(current.Authority)current.Claim(packet);else current.Send("world-claim",packet);}catch{current.requests.Remove(key);throw;}
   }
   catch(Exception error){current.log("WORLD_ACTION_FAILED "+error.GetBaseException().Message);current.Status="Shared object request failed";}
   // The original method never runs from a player input; it only runs later inside Execute, where
@@ -212,7 +212,7 @@ internal sealed class SharedWorld
     Claim(packet);
     break;
    case "world-approved":
-    if(Authority||packet.recipient!=network.MemberId||!requests.Contains(packet.key))throw new InvalidOperationException("Unrequested object approval");
+    if(Authority||message.Source!=AuthorityFor(active)||packet.recipient!=network.MemberId||!requests.Contains(packet.key))throw new InvalidOperationException("Unrequested object approval");
     Execute(packet);
     break;
    case "world-result":

@@ -94,6 +94,24 @@ public class CombatSyncTests
     }
 
     [Fact]
+    public void HostsTownNpcWalksHereThoughAStillNpcSharesItsPath()
+    {
+        using var mate = new Mate();
+        mate.Run.EnterVillage();
+        var people = new GameObject("People");
+        NPC Smith(bool moves) { var npc = new GameObject("Smith").AddComponent<NPC>(); npc.transform.SetParent(people.transform); npc.canMove = moves; return npc; }
+        var smith = Smith(true);
+        Smith(false);
+        mate.Join();
+        var generation = Guid.NewGuid().ToString("N");
+        mate.Send("actor-catalog", new ActorCatalog { scope = Village, generation = generation, actors = new[] { new ActorDefinition { id = "n0", key = "People/Smith", npc = true, slot = -1 } } }, "");
+        mate.Send("actor-state", ActorCodec.Encode(new ActorSnapshot { scope = Village, generation = generation, sequence = 1, actors = new[] { new ActorState { id = "n0",
+            position = new[] { 3f, 0, 4 }, rotation = new[] { 0f, 0, 0, 1 }, health = 100, shrineSeconds = -1,
+            animation = new AnimationPose { layers = Array.Empty<AnimationLayer>(), values = Array.Empty<AnimationValue>() } } } }), "");
+        Assert.True(PluginRun.Frames(() => (smith.transform.position - new Vector3(3, 0, 4)).sqrMagnitude < .01f, 5, mate.Tick));
+    }
+
+    [Fact]
     public void EnemyAttackOnTheJoinerProxyReachesTheJoinerOnceAndNotOnceItIsDead()
     {
         using var mate = new Mate();

@@ -105,7 +105,7 @@ internal class Teammate : IDisposable
     internal readonly List<WireMessage> Inbox = new();
     internal PlayerFrame Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 0, 0, 0, 0, false);
 
-    internal void Tick()
+    internal virtual void Tick()
     {
         Session.SubmitFrame(Frame);
         Session.Tick();
@@ -123,7 +123,7 @@ internal class Teammate : IDisposable
     {
         if (message.Kind != "quest-roster") return;
         var roster = PayloadCodec.Decode<QuestRoster>(message.Data);
-        Send("quest-ack", new QuestRoster { owner = roster.owner, campaign = roster.campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() });
+        Send("quest-ack", new QuestRoster { owner = roster.owner, campaign = roster.campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() }, message.Source);
     }
 
     internal bool Until(Func<bool> done, double seconds = 10) => PluginRun.Frames(done, seconds, Tick);
@@ -162,6 +162,18 @@ internal class Party : Teammate
         Session.Join(Campaign, IPAddress.Loopback.ToString());
         var host = Field<LoopbackSession>(Run.Plugin, "localSession");
         Assert.True(Until(() => Session.IsConnected && !host.WaitingForVillagePeer));
+    }
+
+    /// <summary>The teammate hosts and the plug-in joins it from its panel; the others join the teammate too, and all are verified in the village.</summary>
+    internal LoopbackSession Join(params Teammate[] others)
+    {
+        Session.Host(Campaign);
+        Open("Join");
+        var plugin = Field<LoopbackSession>(Run.Plugin, "localSession");
+        foreach (var other in others) other.Session.Join(Campaign);
+        Assert.True(PluginRun.Frames(() => Session.PeerIds.Length == others.Length + 1 && !Session.WaitingForVillagePeer
+            && others.All(o => plugin.PeerIds.Contains(o.Session.MemberId)), 10, () => { Tick(); foreach (var other in others) other.Tick(); }));
+        return plugin;
     }
 
     /// <summary>A private field of the plug-in or one of its parts, as a test looks inside.</summary>

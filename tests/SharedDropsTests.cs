@@ -14,19 +14,26 @@ public class SharedDropsTests
 {
     /// <summary>
     /// The plug-in hosting over LAN from its panel, and the teammate a second session that sends
-    /// what its plug-in sends; given a floor, the teammate drags the party into the dungeon.
+    /// what its plug-in sends; given a floor, the teammate drags the party into the dungeon. Given
+    /// another member, the teammate hosts instead, the plug-in and the other member join it, and
+    /// the teammate relays what is not addressed to it alone.
     /// </summary>
     sealed class DropParty : Party
     {
         internal readonly WorldScope Floor = new WorldScope { scene = "Scene_Dungeon", expedition = Guid.NewGuid().ToString("N"), campaign = Fate.CurrentFateVer, realm = 0, depth = 1 };
         internal Player Hero;
+        internal string PluginId = "host";
+        readonly Teammate other;
 
         internal void Stand(string scene, int realm, int depth) => Session.SubmitFrame(Frame = new PlayerFrame(true, scene, Fate.CurrentFateVer, realm, depth, 0, 0, 0, 0, false));
 
-        internal DropParty(Action floor = null)
+        internal DropParty(Action floor = null, Teammate other = null)
         {
+            this.other = other;
             try { Start(floor); } catch { Dispose(); throw; }
         }
+
+        internal override void Tick() { base.Tick(); other?.Tick(); }
 
         void Start(Action floor)
         {
@@ -35,13 +42,13 @@ public class SharedDropsTests
             SaveManager.Backend.GetFilePath(SaveData.MainSave);
             Stage();
             new GameObject("Town").AddComponent<Town>();
-            Host();
-            Assert.True(Until(() => Session.IsConnected && Session.PeerIds.Contains("host")));
+            if (other == null) Host(); else PluginId = Join(other).MemberId;
+            Assert.True(Until(() => Session.IsConnected && Session.PeerIds.Contains(PluginId)));
             Send("quest-roster", new QuestRoster { owner = "teammate:0:1", campaign = Floor.campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, "");
-            // Travel waits until the teammate has the host's quest roster; the host's features have seen the teammate by then.
-            Assert.True(Until(() => Has("quest-roster")));
+            // Travel waits until every member has the plug-in's quest roster and acknowledged it.
+            Assert.True(Until(() => Has("quest-roster") && Field<PartyQuests>(Run.Plugin, "partyQuests").Ready));
             if (floor == null) return;
-            var drag = new DragPacket { id = Guid.NewGuid().ToString("N"), expedition = Floor.expedition, followers = new[] { "host" }, sourceScene = "Scene_Town_First",
+            var drag = new DragPacket { id = Guid.NewGuid().ToString("N"), expedition = Floor.expedition, followers = new[] { PluginId }, sourceScene = "Scene_Town_First",
                 campaign = Floor.campaign, realm = 0, depth = 1, seed = JsonUtility.ToJson(new DungeonSeed { seed = 4242 }) };
             Send("drag-begin", drag, "");
             drag.floor = JsonUtility.ToJson(new DungeonSaveData { depth = 1, savedSeed = new DungeonSeed { seed = 4242 } });
@@ -52,7 +59,9 @@ public class SharedDropsTests
             new GameObject("Level").AddComponent<LevelGenerator>().Create(0, 0, 1, 0, true);
             Assert.True(Until(() => Has("drag-ready")));
             Stand("Scene_Dungeon", 0, 1);
-            Assert.True(Until(() => Run.SessionLog().Contains(" WORLD_INDEX ")));
+            // The plug-in has indexed the floor's objects and sees the teammate on the floor.
+            var plugin = Field<LoopbackSession>(Run.Plugin, "localSession");
+            Assert.True(Until(() => Run.SessionLog().Contains(" WORLD_INDEX ") && plugin.Frame(Session.MemberId).Depth == 1));
         }
 
         // What the game has once a character is loaded, in the scene now active.
@@ -66,13 +75,28 @@ public class SharedDropsTests
             foreach (var type in new[] { typeof(PortalManager), typeof(QuestManager), typeof(PlayerUI), typeof(Cleverous.Prodigy.Input.InputBroker) }) new GameObject(type.Name).AddComponent(type);
         }
 
-        protected override void Answer(WireMessage message) => Acknowledge(message);
+        protected override void Answer(WireMessage message)
+        {
+            Acknowledge(message);
+            if (Session.IsHosting && message.Recipient != Session.MemberId) Session.Relay(message);
+        }
 
         // A drop as the teammate's plug-in proposes it.
         internal DropPacket Drop(Item item, float x, float z) => new DropPacket { id = Guid.NewGuid().ToString("N"), scene = Floor.scene, campaign = Floor.campaign, scope = Floor,
             item = item == null ? null : JsonUtility.ToJson(item.GetItemSave()), x = x, z = z };
 
         internal void Claim(DropPacket drop) { drop.claim = Guid.NewGuid().ToString("N"); drop.recipient = Session.MemberId; Send("item-claim", drop, ""); }
+    }
+
+    /// <summary>A member who takes part in the quest check before travel.</summary>
+    sealed class Member : Teammate
+    {
+        protected override void Answer(WireMessage message)
+        {
+            if (message.Kind != "quest-roster") return;
+            Acknowledge(message);
+            Send("quest-roster", new QuestRoster { owner = "member:0:1", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, message.Source);
+        }
     }
 
     static T Lying<T>(Func<T, bool> match = null) where T : Component => UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(t => t.gameObject.activeInHierarchy && (match == null || match(t)));
@@ -162,5 +186,26 @@ public class SharedDropsTests
         party.Send("world-claim", claim, "host");
         Assert.True(party.Until(() => party.Got<ObjectAction>("world-denied").Any(a => a.claim == claim.claim)));
         Assert.Single(party.Got<ObjectAction>("world-approved"));
+    }
+
+    [Fact]
+    public void ChestOpensHereOnlyOnTheFloorAuthoritysApproval()
+    {
+        ContainerInteractable chest = null;
+        using var member = new Member();
+        using var party = new DropParty(() => { chest = new GameObject("Chest").AddComponent<ContainerInteractable>(); chest.transform.position = new Vector3(5, 0, 5); }, member);
+        // The member comes down to the floor too; the teammate, who hosts, stays its authority.
+        member.Frame = party.Frame;
+        Assert.True(party.Until(() => Party.Field<LoopbackSession>(party.Run.Plugin, "localSession").Frame(member.Session.MemberId).Depth == 1));
+        chest.Interact(party.Hero);
+        Assert.True(party.Until(() => party.Has("world-claim")));
+        var claim = party.Last<ObjectAction>("world-claim");
+        Assert.False(chest.IsOpen);
+        member.Send("world-approved", claim, party.PluginId);
+        Assert.True(party.Until(() => party.Run.SessionLog().Contains("NETWORK_MESSAGE_FAILED world-approved")));
+        Assert.False(chest.IsOpen);
+        party.Send("world-approved", claim, party.PluginId);
+        Assert.True(party.Until(() => party.Got<ObjectAction>("world-result").Any(a => a.claim == claim.claim && a.success)));
+        Assert.True(chest.IsOpen);
     }
 }

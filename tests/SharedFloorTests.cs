@@ -172,7 +172,7 @@ public class SharedFloorTests
         player.ModifyHP(-1000);
         Assert.True(player.myVitals.IsDead);
         choice.OnFirstChoice();
-        Assert.Equal((false, player.MaxHP(true)), (player.myVitals.IsDead, player.hp));
+        Assert.Equal((false, player.MaxHP(true), AIState.Idle, MovementState.Free), (player.myVitals.IsDead, player.hp, player.eAIState, player.eMovementState));
         Assert.True(monster);
 
         // A recovery floor: the floor is entered again through the host's grant.

@@ -11,6 +11,7 @@ namespace Tableflip
 {
     public enum Alignment { Neutral, Player, Enemy, Companion }
     public enum AIState { Idle = 0, Chase = 4, Dead = 6, Defend = 21 }
+    public enum MovementState { Free = 0, Stopped = 1 }
     public enum DamageType { Physical, Fire, Ice, Lightning, Poison }
     public enum ItemPlacement { Equip, Inventory, Hotbar, Loot }
     public enum RemovalReason { Drop, Sell, Use, Destroy }
@@ -54,6 +55,7 @@ namespace Tableflip
         public bool blocking;
         protected bool invincible;
         public AIState eAIState;
+        public MovementState eMovementState;
         public Alignment alignment;
         public Character masterCharacter;
         public Character targetCharacter;
@@ -118,6 +120,7 @@ namespace Tableflip
         [MethodImpl(NoInlining)] public bool Blocked() => blocking;
         [MethodImpl(NoInlining)] public int AC(bool withEffects) => attributes != null ? attributes.dexterity : 0;
         [MethodImpl(NoInlining)] public virtual void SetAIState(AIState state) => eAIState = state;
+        [MethodImpl(NoInlining)] public void SetMovementState(MovementState state) => eMovementState = state;
         [MethodImpl(NoInlining)] public void SetTarget(Character target, bool force, bool alert) => targetCharacter = target;
         [MethodImpl(NoInlining)] public void SetMasterCharacter(Character master) => masterCharacter = master;
         [MethodImpl(NoInlining)] public void StopPathing() { if (path) path.destination = null; }
@@ -161,6 +164,7 @@ namespace Tableflip
         {
             if (myVitals && !myVitals.IsDead) { myVitals.Die(); return; }
             eAIState = AIState.Dead;
+            eMovementState = MovementState.Stopped;
             RemoveGroundMarker();
         }
 
