@@ -25,7 +25,7 @@ public class CombatSyncTests
             if (message.Kind != "quest-roster") return;
             // Quest rosters are exchanged and acknowledged before the party may leave the village.
             Acknowledge(message);
-            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() });
+            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, message.Source);
         }
     }
 
