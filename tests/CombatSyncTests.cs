@@ -20,13 +20,8 @@ public class CombatSyncTests
     {
         internal Mate() => Frame = new(true, "Scene_Town_First", Campaign, 0, 0, 5, 0, 5, 0, false);
 
-        protected override void Answer(WireMessage message)
-        {
-            if (message.Kind != "quest-roster") return;
-            // Quest rosters are exchanged and acknowledged before the party may leave the village.
-            Acknowledge(message);
-            Send("quest-roster", new QuestRoster { owner = "teammate", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, message.Source);
-        }
+        // Quest rosters are exchanged and acknowledged before the party may leave the village.
+        protected override void Answer(WireMessage message) => Acknowledge(message, "teammate");
     }
 
     /// <summary>The plug-in hosts from its panel in the village and the teammate joins; the host's own visual stream shows they share a scope.</summary>

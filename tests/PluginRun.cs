@@ -118,12 +118,16 @@ internal class Teammate : IDisposable
 
     protected virtual void Answer(WireMessage message) { }
 
-    /// <summary>The teammate's quest feature acknowledges every roster, as the village gate waits for it.</summary>
-    protected void Acknowledge(WireMessage message)
+    /// <summary>
+    /// The teammate's quest feature acknowledges every roster, as the village gate waits for it;
+    /// given its own owner, it answers each with its own empty roster too.
+    /// </summary>
+    protected void Acknowledge(WireMessage message, string owner = null)
     {
         if (message.Kind != "quest-roster") return;
         var roster = PayloadCodec.Decode<QuestRoster>(message.Data);
         Send("quest-ack", new QuestRoster { owner = roster.owner, campaign = roster.campaign, revision = roster.revision, quests = Array.Empty<PartyQuest>() }, message.Source);
+        if (owner != null) Send("quest-roster", new QuestRoster { owner = owner, campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, message.Source);
     }
 
     internal bool Until(Func<bool> done, double seconds = 10) => PluginRun.Frames(done, seconds, Tick);

@@ -91,12 +91,7 @@ public class SharedDropsTests
     /// <summary>A member who takes part in the quest check before travel.</summary>
     sealed class Member : Teammate
     {
-        protected override void Answer(WireMessage message)
-        {
-            if (message.Kind != "quest-roster") return;
-            Acknowledge(message);
-            Send("quest-roster", new QuestRoster { owner = "member:0:1", campaign = Campaign, revision = 1, quests = Array.Empty<PartyQuest>() }, message.Source);
-        }
+        protected override void Answer(WireMessage message) => Acknowledge(message, "member:0:1");
     }
 
     static T Lying<T>(Func<T, bool> match = null) where T : Component => UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(t => t.gameObject.activeInHierarchy && (match == null || match(t)));
