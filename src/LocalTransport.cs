@@ -68,7 +68,7 @@ internal sealed class LocalTransport : PartyTransport {
     internal override double RoundTripMs { get { lock(gate) return links.Values.Where(p=>p.Live).Select(p=>p.Rtt/1000.0).DefaultIfEmpty(0).Max(); } }
     internal override string Authority(string scene,int campaign,int realm,int depth) { lock(gate) { List<string> match=roster.Where(p=>p.Value.Ready&&p.Value.Scene==scene&&p.Value.Campaign==campaign&&(scene!="Scene_Dungeon"||(p.Value.Realm==realm&&p.Value.Depth==depth))).Select(p=>p.Key).ToList(); if(localFrame.Ready&&localFrame.Scene==scene&&localFrame.Campaign==campaign&&(scene!="Scene_Dungeon"||(localFrame.Realm==realm&&localFrame.Depth==depth)))match.Add(member); return match.OrderBy(id=>id==coordinator?"":id,StringComparer.Ordinal).FirstOrDefault(); } }
     internal override PlayerFrame RecentFrame(string id,double grace) { lock(gate) { if(roster.TryGetValue(id??"",out PlayerFrame current)&&current.Ready) return current; return links.TryGetValue(id??"",out Link? link)&&Age(link.LastReadyAt)<grace?link.LastReady:PlayerFrame.Unavailable; } }
-    private Link? SelectedLink() { var values=links; string selected=ContextPeer ?? (hosting?(links.Keys.FirstOrDefault()??""):coordinator); return values.TryGetValue(selected,out Link? link)?link:null; }
+    private Link? SelectedLink() { string selected=ContextPeer ?? (hosting?(links.Keys.FirstOrDefault()??""):coordinator); return links.TryGetValue(selected,out Link? link)?link:null; }
     private static double Age(long timestamp)=>timestamp==0?double.PositiveInfinity:Math.Max(0,(Stopwatch.GetTimestamp()-timestamp)/(double)Stopwatch.Frequency);
     internal override void SubmitFrame(PlayerFrame frame) { lock(gate) localFrame=frame; }
     internal void Send(WireMessage message)=>SendTo(message.Recipient,message);
@@ -78,16 +78,16 @@ internal sealed class LocalTransport : PartyTransport {
         {
             // A guest has only its coordinator link, so every message goes there, and the host
             // relays it by recipient.
-            Link[] links = hosting ? this.links.Values.Where(p=>p.Live&&(string.IsNullOrEmpty(recipient)||p.Id==recipient)).ToArray() : this.links.Values.Where(p=>p.Live).ToArray();
-            if(links.Length==0) throw new InvalidOperationException("Recipient is not connected");
+            Link[] targets = hosting ? links.Values.Where(p=>p.Live&&(string.IsNullOrEmpty(recipient)||p.Id==recipient)).ToArray() : links.Values.Where(p=>p.Live).ToArray();
+            if(targets.Length==0) throw new InvalidOperationException("Recipient is not connected");
             // Nothing is queued if any target queue is full. This stops a broadcast from reaching
             // only some members.
-            if(links.Any(p=>p.Outgoing.Count>=128)) throw new IOException("Outgoing member queue is full");
-            WireMessage target = new(message.Kind,message.Data,member,recipient??"");
-            foreach(Link link in links) link.Outgoing.Enqueue(target);
+            if(targets.Any(p=>p.Outgoing.Count>=QueueLimit)) throw new IOException("Outgoing member queue is full");
+            WireMessage copy = new(message.Kind,message.Data,member,recipient??"");
+            foreach(Link link in targets) link.Outgoing.Enqueue(copy);
         }
     }
-    internal override void Relay(WireMessage message) { lock(gate) { if(!hosting||!links.TryGetValue(message.Source,out Link? source)||!source.Live) return; foreach(Link link in links.Values.Where(p=>p.Live&&p.Id!=message.Source&&(string.IsNullOrEmpty(message.Recipient)||p.Id==message.Recipient))) { if(link.Outgoing.Count>=128) throw new IOException("Relay member queue is full"); link.Outgoing.Enqueue(message); } } }
+    internal override void Relay(WireMessage message) { lock(gate) { if(!hosting||!links.TryGetValue(message.Source,out Link? source)||!source.Live) return; foreach(Link link in links.Values.Where(p=>p.Live&&p.Id!=message.Source&&(string.IsNullOrEmpty(message.Recipient)||p.Id==message.Recipient))) { if(link.Outgoing.Count>=QueueLimit) throw new IOException("Relay member queue is full"); link.Outgoing.Enqueue(message); } } }
     internal void Host(int campaign,string bind="127.0.0.1")
     {
         IPAddress address=ParseAddress(bind,true);
@@ -143,12 +143,12 @@ internal sealed class LocalTransport : PartyTransport {
             using BinaryWriter writer=new(stream);
             writer.Write(Magic); writer.Write(Protocol); writer.Write(campaign); WireMessage.WriteText(writer,sessionEpoch!,32); WireMessage.WriteText(writer,member,32); writer.Flush();
             if(reader.ReadInt32()!=Magic||reader.ReadInt32()!=Protocol) throw new IOException("Mod version/protocol mismatch");
-            int joinCampaign=reader.ReadInt32(); string requested=WireMessage.ReadText(reader,32), expectedHost=WireMessage.ReadText(reader,32);
+            int joinCampaign=reader.ReadInt32(); string requested=WireMessage.ReadText(reader,32), requestedEpoch=WireMessage.ReadText(reader,32);
             if(joinCampaign!=campaign) { writer.Write(false); WireMessage.WriteText(writer,"Join rejected: campaigns differ",128); writer.Flush(); throw new IOException("Join rejected: campaigns differ"); }
             // A reconnecting member keeps its earlier id and join order only if it names this
             // session's epoch and an id seen before that is neither this host nor already linked.
             // Otherwise the reconnect is refused, so no one can take over another member's slot.
-            if(requested!="") lock(gate) { if(expectedHost!=sessionEpoch||!joined.TryGetValue(requested,out long old)||requested==member||links.ContainsKey(requested)) throw new IOException("Unrecognized migration reconnect"); links.Remove(link.Id); link.Id=requested; link.Joined=old; link.Verified=true; links[requested]=link; }
+            if(requested!="") lock(gate) { if(requestedEpoch!=sessionEpoch||!joined.TryGetValue(requested,out long old)||requested==member||links.ContainsKey(requested)) throw new IOException("Unrecognized migration reconnect"); links.Remove(link.Id); link.Id=requested; link.Joined=old; link.Verified=true; links[requested]=link; }
             lock(gate) { joined[link.Id]=link.Joined; addresses[link.Id]=((IPEndPoint)link.Socket.Client.RemoteEndPoint!).Address.ToString(); }
             writer.Write(true); WireMessage.WriteText(writer,link.Id,32); writer.Write(link.Joined); writer.Flush();
             Connected(link,token);
@@ -181,7 +181,7 @@ internal sealed class LocalTransport : PartyTransport {
             using BinaryReader reader=new(stream);
             using BinaryWriter writer=new(stream);
             if(reader.ReadInt32()!=Magic||reader.ReadInt32()!=Protocol) throw new IOException("Mod version/protocol mismatch");
-            int actual=reader.ReadInt32(); string epoch=WireMessage.ReadText(reader,32), actualHost=WireMessage.ReadText(reader,32);
+            int hostCampaign=reader.ReadInt32(); string epoch=WireMessage.ReadText(reader,32), actualHost=WireMessage.ReadText(reader,32);
             // During migration, a listener that answers with a different host id or session epoch
             // belongs to someone else, or to a new session. The attempt fails and Migrate tries
             // again.
@@ -196,7 +196,7 @@ internal sealed class LocalTransport : PartyTransport {
             // The campaign check comes only after the host's accept or reject flag. When campaigns
             // differ, the host has already written its own rejection text, which gives the clearer
             // reason.
-            if(actual!=campaign) throw new IOException("Join rejected: select the same campaign as the host");
+            if(hostCampaign!=campaign) throw new IOException("Join rejected: select the same campaign as the host");
             string id=WireMessage.ReadText(reader,32); if(!Guid.TryParseExact(id,"N",out _)) throw new IOException("Invalid member identity"); long joinedAt=reader.ReadInt64();
             lock(gate) { member=id; joined[id]=joinedAt; everVerified=continuing; migrating=false; }
             lock(gate) { addresses[member]=((IPEndPoint)current.Socket.Client.LocalEndPoint!).Address.ToString(); addresses[coordinator]=((IPEndPoint)current.Socket.Client.RemoteEndPoint!).Address.ToString(); }
@@ -247,12 +247,12 @@ internal sealed class LocalTransport : PartyTransport {
     /// or for this member. The incoming queue and each batch are capped at 128 and 8, and a breach
     /// drops the link.
     /// </summary>
-    private void ReadMessages(BinaryReader reader,Link link,bool fromGuest) { int count=reader.ReadInt32();if(count<0||count>8) throw new IOException("Invalid message batch size"); for(int i=0;i<count;i++){WireMessage message=WireMessage.Read(reader);if(fromGuest&&message.Source!=link.Id) throw new IOException("Forged message source");if(!fromGuest&&message.Source!="host"&&!Guid.TryParseExact(message.Source,"N",out _)) throw new IOException("Invalid message source");if(!string.IsNullOrEmpty(message.Recipient)&&message.Recipient!="host"&&!Guid.TryParseExact(message.Recipient,"N",out _)) throw new IOException("Invalid recipient");if(!fromGuest&&!string.IsNullOrEmpty(message.Recipient)&&message.Recipient!=MemberId) throw new IOException("Wrong recipient");if(Messages.Count>=128) throw new IOException("Incoming message queue is full");Messages.Enqueue(message);}}
+    private void ReadMessages(BinaryReader reader,Link link,bool fromGuest) { int count=reader.ReadInt32();if(count<0||count>BatchLimit) throw new IOException("Invalid message batch size"); for(int i=0;i<count;i++){WireMessage message=WireMessage.Read(reader);if(fromGuest&&message.Source!=link.Id) throw new IOException("Forged message source");if(!fromGuest&&message.Source!="host"&&!Guid.TryParseExact(message.Source,"N",out _)) throw new IOException("Invalid message source");if(!string.IsNullOrEmpty(message.Recipient)&&message.Recipient!="host"&&!Guid.TryParseExact(message.Recipient,"N",out _)) throw new IOException("Invalid recipient");if(!fromGuest&&!string.IsNullOrEmpty(message.Recipient)&&message.Recipient!=MemberId) throw new IOException("Wrong recipient");if(Messages.Count>=QueueLimit) throw new IOException("Incoming message queue is full");Messages.Enqueue(message);}}
     /// <summary>
     /// At most 8 queued messages go per heartbeat, which matches the reader's batch limit. Any
     /// others wait for the next exchange.
     /// </summary>
-    private static void WriteMessages(BinaryWriter writer,Link link) { List<WireMessage> queued=new();while(queued.Count<8&&link.Outgoing.TryDequeue(out WireMessage message))queued.Add(message);writer.Write(queued.Count);foreach(WireMessage message in queued)message.Write(writer);}
+    private static void WriteMessages(BinaryWriter writer,Link link) { List<WireMessage> queued=new();while(queued.Count<BatchLimit&&link.Outgoing.TryDequeue(out WireMessage message))queued.Add(message);writer.Write(queued.Count);foreach(WireMessage message in queued)message.Write(writer);}
     /// <summary>
     /// RTT is stored in microseconds and smoothed as three parts old to one part new. Example: old
     /// 4000 and sample 8000 give 5000. A started value of 0 means the host side, which only

@@ -35,7 +35,7 @@ namespace FateDiagnostics
         private NativeCoopMenu nativeMenu;
         private float nextMenuRefresh;
         private string status = "Waiting for player";
-        private string previous = "";
+        private string previousState = "";
         private Harmony harmony;
         private static string saveDirectory;
         private StreamWriter events;
@@ -47,7 +47,7 @@ namespace FateDiagnostics
         private VisualAvatar visualAvatar;
         private string avatarFeedback = "Visual avatar: not spawned";
         private int eventCount;
-        private int frameCount;
+        private int eventsThisSecond;
         private double nextBudgetReset;
         private bool rateWarning;
         private Component cachedPlayer;
@@ -227,10 +227,10 @@ namespace FateDiagnostics
             }
             // A class and a marker only count as multiplayer when connected with at least one
             // peer. When solo, the marker receives class 0.
-            bool hosting=localSession.IsConnected&&localSession.PeerIds.Length!=0;
-            int selected=hosting?selectedClass:0;
+            bool multiplayer=localSession.IsConnected&&localSession.PeerIds.Length!=0;
+            int selected=multiplayer?selectedClass:0;
             localClassMarker.Tick(cachedPlayer.transform,selected,
-                hosting&&supportSpells?.Selected==localSession.MemberId,true,DownedState.Active);
+                multiplayer&&supportSpells?.Selected==localSession.MemberId,true,DownedState.Active);
             EnsureNativeMenu();
             // The panel is rebuilt at most every 0.2 s of unscaled time. It still refreshes while
             // the game is paused with timeScale at zero.
@@ -252,7 +252,7 @@ namespace FateDiagnostics
             bool village=SessionRules.Village(SceneManager.GetActiveScene().name);
             nativeMenu.Tick(true,new CoopMenuState
             {
-                multiplayer=hosting,inVillage=village,
+                multiplayer=multiplayer,inVillage=village,
                 classes=classes.ToArray(),selectedClass=selectedClass,
                 names=names.ToArray(),roles=roles.ToArray(),locations=locations.ToArray(),
                 hosting=localSession.IsHosting,busy=localSession.Busy,steam=steamMode,
@@ -763,7 +763,7 @@ namespace FateDiagnostics
             self?.DrawTeammateIndicator();
             self?.DrawConnectionRecovery();
             DownedState.Draw();
-            SessionPause.DrawPetReturnNotice();
+            SessionPause.DrawNotice();
         }
         internal static void DriverQuit()
         {
@@ -1032,15 +1032,15 @@ namespace FateDiagnostics
             nextPoll = Time.realtimeSinceStartup + 2f;FlushLogs();
             try
             {
-                var player = RefreshStatus();
+                var level = RefreshStatus();
                 sessionPause?.Refresh(cachedPlayer,
                     Find("Tableflip.UITabs") as Component,
                     Find("Tableflip.PauseUI") as Component,
                     SceneManager.GetActiveScene().name);
                 // A campaign change while a session is busy ends that session.
                 if(localSession.Busy&&CurrentCampaign()!=sessionCampaign)StopSession();
-                var scene = SceneManager.GetActiveScene().name;var time = scene + "|" + Time.timeScale.ToString() + "|" + Read(player, "levelDepth") + "|" + RetainedFloors();
-                if (time != previous) { Log("STATE " + time); previous = time; }
+                var scene = SceneManager.GetActiveScene().name;var state = scene + "|" + Time.timeScale.ToString() + "|" + Read(level, "levelDepth") + "|" + RetainedFloors();
+                if (state != previousState) { Log("STATE " + state); previousState = state; }
             }
             catch (Exception exception) { Logger.LogWarning("Poll failed: " + exception.GetType().Name); }
         }
@@ -1217,18 +1217,18 @@ namespace FateDiagnostics
                 foreach(var peer in localSession.PeerIds.ToArray())
                 {
                     var peerHealth=localSession.Health(peer);var now=clock.Elapsed.TotalSeconds;
-                    // Item1 is the silence time and Item2 is the round trip in ms. A round trip of
+                    // Silence is in seconds and RoundTripMs in milliseconds. A round trip of
                     // 1000 ms or more starts the slow timer.
-                    if(peerHealth.Item2>=1000)
+                    if(peerHealth.RoundTripMs>=ConnectionHealth.SlowRoundTripMs)
                     {
                         if(!peerSlowSince.ContainsKey(peer))peerSlowSince[peer]=now;
                     }
                     else peerSlowSince.Remove(peer);
                     var peerSlowSeconds=peerSlowSince.TryGetValue(peer,out var startedSlow)
                         ?now-startedSlow:0;
-                    if(ConnectionHealth.Block(peerHealth.Item1,peerHealth.Item2,peerSlowSeconds))
+                    if(ConnectionHealth.Block(peerHealth.Silence,peerHealth.RoundTripMs,peerSlowSeconds))
                         stalledPeers.Add(peer);
-                    if(ConnectionHealth.Drop(peerHealth.Item1,peerHealth.Item2,peerSlowSeconds))
+                    if(ConnectionHealth.Drop(peerHealth.Silence,peerHealth.RoundTripMs,peerSlowSeconds))
                         localSession.DisconnectPeer(peer,
                             "Connection timed out or remained too slow");
                 }
@@ -1242,7 +1242,7 @@ namespace FateDiagnostics
                     peerEstablished=true;
                 var now=clock.Elapsed.TotalSeconds;
                 var roundTrip=localSession.RoundTripMs;
-                if(roundTrip>=1000){if(slowSince<0)slowSince=now;}else slowSince=-1;
+                if(roundTrip>=ConnectionHealth.SlowRoundTripMs){if(slowSince<0)slowSince=now;}else slowSince=-1;
                 var slowSeconds=slowSince<0?0:now-slowSince;
                 connectionStalled=ConnectionHealth.Block(localSession.SilenceSeconds,roundTrip,slowSeconds);
                 // A drop is only acted on after the first ready frame has arrived, so a slow
@@ -1666,7 +1666,7 @@ namespace FateDiagnostics
             if (value is System.Collections.IList list) { for (int index = 0; index < Math.Min(list.Count, 40); index++) WalkFloors(list[index], path + "[" + index + "]", depth + 1, output); return; }
             foreach (var field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)) if (field.Name.IndexOf("dungeon", StringComparison.OrdinalIgnoreCase) >= 0 || field.Name.IndexOf("realm", StringComparison.OrdinalIgnoreCase) >= 0) WalkFloors(field.GetValue(value), path + "." + field.Name, depth + 1, output);
         }
-        void Snapshot() { if(MenuAvailable){EnsureNativeMenu();nativeMenu.SetOpen(true);} try { if (events == null) throw new InvalidOperationException("Session log is unavailable"); RefreshStatus(); Log("SNAPSHOT " + status.Replace("\n", " | ") + " retained=" + RetainedFloors(), true); Log("NETWORK_SNAPSHOT sent=" + localSession.FramesSent + " received=" + localSession.FramesReceived + " status=" + localSession.Status + " avatar=" + remoteStatus, true); var inventory = ReadObject(Find("Tableflip.Player"), "inventory") as System.Collections.IEnumerable; if (inventory != null) foreach (var item in inventory) Log("INVENTORY " + Describe(item) + " slot=" + Read(item, "slotIndex") + " equipped=" + Read(item, "equipped"), true); var quests = Find("Tableflip.QuestManager"); var allQuests = quests?.GetType().GetMethod("GetAllQuests", Flags, null, Type.EmptyTypes, null)?.Invoke(quests, null) as System.Collections.IEnumerable; if (allQuests != null) foreach (var quest in allQuests) Log("QUEST id=" + Read(quest, "QuestId") + " status=" + Read(quest, "Status") + " depth=" + Read(quest, "TargetDepth") + " monster=" + Read(quest, "MonsterId") + " count=" + Read(quest, "TargetCount") + " original=" + Read(quest, "OriginalTargetCount") + " xp=" + Read(quest, "XPReward") + " item=" + Read(quest, "ItemReward"), true); snapshotCount++; FlushLogs(); snapshotFeedback = "Recorded snapshot #" + snapshotCount + " at " + DateTime.Now.ToString("HH:mm:ss"); feedbackUntil = clock.Elapsed.TotalSeconds + 5; } catch (Exception exception) { snapshotFeedback = "Snapshot failed - " + exception.GetType().Name + ". Check the log."; feedbackUntil = clock.Elapsed.TotalSeconds + 5; Logger.LogWarning("Snapshot failed: " + exception.GetType().Name); } }
+        void Snapshot() { if(MenuAvailable){EnsureNativeMenu();nativeMenu.SetOpen(true);} try { if (events == null) throw new InvalidOperationException("Session log is unavailable"); RefreshStatus(); Log("SNAPSHOT " + status.Replace("\n", " | ") + " retained=" + RetainedFloors(), true); Log("NETWORK_SNAPSHOT sent=" + localSession.FramesSent + " received=" + localSession.FramesReceived + " status=" + localSession.Status + " avatar=" + remoteStatus, true); var inventory = ReadObject(Find("Tableflip.Player"), "inventory") as System.Collections.IEnumerable; if (inventory != null) foreach (var item in inventory) Log("INVENTORY " + Describe(item) + " slot=" + Read(item, "slotIndex") + " equipped=" + Read(item, "equipped"), true); var questManager = Find("Tableflip.QuestManager"); var allQuests = questManager?.GetType().GetMethod("GetAllQuests", Flags, null, Type.EmptyTypes, null)?.Invoke(questManager, null) as System.Collections.IEnumerable; if (allQuests != null) foreach (var quest in allQuests) Log("QUEST id=" + Read(quest, "QuestId") + " status=" + Read(quest, "Status") + " depth=" + Read(quest, "TargetDepth") + " monster=" + Read(quest, "MonsterId") + " count=" + Read(quest, "TargetCount") + " original=" + Read(quest, "OriginalTargetCount") + " xp=" + Read(quest, "XPReward") + " item=" + Read(quest, "ItemReward"), true); snapshotCount++; FlushLogs(); snapshotFeedback = "Recorded snapshot #" + snapshotCount + " at " + DateTime.Now.ToString("HH:mm:ss"); feedbackUntil = clock.Elapsed.TotalSeconds + 5; } catch (Exception exception) { snapshotFeedback = "Snapshot failed - " + exception.GetType().Name + ". Check the log."; feedbackUntil = clock.Elapsed.TotalSeconds + 5; Logger.LogWarning("Snapshot failed: " + exception.GetType().Name); } }
 
         static string CleanPlayerName(string name)
         {
@@ -1864,8 +1864,8 @@ namespace FateDiagnostics
             lock(logLock)
             {
                 var now = clock.Elapsed.TotalSeconds;
-                if (now >= nextBudgetReset) { nextBudgetReset = now + 1; frameCount = 0; rateWarning = false; }
-                if (!essential && ++frameCount > 100) { if (!rateWarning) { Logger.LogWarning("Diagnostics event rate capped; some observations omitted."); rateWarning = true; } return; }
+                if (now >= nextBudgetReset) { nextBudgetReset = now + 1; eventsThisSecond = 0; rateWarning = false; }
+                if (!essential && ++eventsThisSecond > 100) { if (!rateWarning) { Logger.LogWarning("Diagnostics event rate capped; some observations omitted."); rateWarning = true; } return; }
                 if (!essential && ++eventCount > 50000) return;
                 string line = DateTime.UtcNow.ToString("O") + " realtime=" + now.ToString("F3") + " " + message;
                 events?.WriteLine(line);

@@ -78,7 +78,7 @@ internal sealed class SessionPause
         current?.log("NOTICE " + text);
     }
 
-    internal static void DrawPetReturnNotice()
+    internal static void DrawNotice()
     {
         if (notice == null || Time.realtimeSinceStartup > noticeUntil) return;
         var style = new GUIStyle(GUI.skin.box) { fontSize = 18, alignment = TextAnchor.MiddleCenter };

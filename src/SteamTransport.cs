@@ -49,7 +49,7 @@ namespace FateDiagnostics
             string epoch=Guid.NewGuid().ToString("N");
             if(!SteamMatchmaking.SetLobbyData(lobby,"fate_mod","fate.local.diagnostics")||
                !SteamMatchmaking.SetLobbyData(lobby,"fate_version","0.20.2")||
-               !SteamMatchmaking.SetLobbyData(lobby,"fate_protocol",30.ToString())||
+               !SteamMatchmaking.SetLobbyData(lobby,"fate_protocol",SteamPartyCore.Protocol.ToString())||
                !SteamMatchmaking.SetLobbyData(lobby,"fate_campaign",campaign.ToString())||
                !SteamMatchmaking.SetLobbyData(lobby,"fate_epoch",epoch)||
                !SteamMatchmaking.SetLobbyData(lobby,"fate_origin",hostSteam.ToString())){Fail("Steam lobby metadata could not be set");return;}
@@ -64,7 +64,7 @@ namespace FateDiagnostics
             lobby=new CSteamID(value.m_ulSteamIDLobby);
             // A joiner rejects the lobby unless mod, version, protocol and campaign all match what
             // the host published.
-            if(SteamMatchmaking.GetLobbyData(lobby,"fate_mod")!="fate.local.diagnostics"||SteamMatchmaking.GetLobbyData(lobby,"fate_version")!="0.20.2"||SteamMatchmaking.GetLobbyData(lobby,"fate_protocol")!=30.ToString()||
+            if(SteamMatchmaking.GetLobbyData(lobby,"fate_mod")!="fate.local.diagnostics"||SteamMatchmaking.GetLobbyData(lobby,"fate_version")!="0.20.2"||SteamMatchmaking.GetLobbyData(lobby,"fate_protocol")!=SteamPartyCore.Protocol.ToString()||
                SteamMatchmaking.GetLobbyData(lobby,"fate_campaign")!=campaign.ToString()){Fail("Lobby mod version or campaign differs");return;}
             hostSteam=SteamMatchmaking.GetLobbyOwner(lobby).m_SteamID;
             // Joining one's own lobby is rejected because both ends would share one Steam ID.
@@ -120,7 +120,7 @@ namespace FateDiagnostics
         }
         internal override void Relay(WireMessage message)=>core?.Relay(message);
         internal override void DisconnectPeer(string id,string reason)=>core?.DisconnectPeer(id,reason);
-        internal override (double,double) Health(string id)=>core?.Health(id)??(double.PositiveInfinity,0);
+        internal override (double Silence,double RoundTripMs) Health(string id)=>core?.Health(id)??(double.PositiveInfinity,0);
         internal override void Tick()
         {
             if(!busy)return;
@@ -137,7 +137,7 @@ namespace FateDiagnostics
                     // Packets under 12 bytes, over 300000 bytes or on another channel are skipped.
                     // The `continue` still runs the `finally`, so skipped messages are released
                     // too.
-                    if(message.m_cbSize<12||message.m_cbSize>300000||message.m_nChannel!=Channel)continue;
+                    if(message.m_cbSize<12||message.m_cbSize>SteamPartyCore.MaxPacket||message.m_nChannel!=Channel)continue;
                     byte[] packet=new byte[message.m_cbSize];Marshal.Copy(message.m_pData,packet,0,packet.Length);
                     core?.Receive(message.m_identityPeer.GetSteamID64(),packet);
                 }catch(Exception e){Events.Enqueue("STEAM_PACKET_REJECTED "+e.GetType().Name+": "+e.Message);}
@@ -197,8 +197,7 @@ namespace FateDiagnostics
                 Marshal.Copy(data,0,pointer,data.Length);
                 // In Steamworks, send flag 8 requests reliable delivery and 0 sends unreliably.
                 int flags=reliable?8:0;
-                EResult result=SteamNetworkingMessages.SendMessageToUser(ref identity,pointer,(uint)data.Length,flags,Channel);
-                return result==EResult.k_EResultOK;
+                return SteamNetworkingMessages.SendMessageToUser(ref identity,pointer,(uint)data.Length,flags,Channel)==EResult.k_EResultOK;
             }finally{Marshal.FreeHGlobal(pointer);}
         }
         public void Close(ulong peer){SteamNetworkingIdentity identity=new SteamNetworkingIdentity();identity.SetSteamID64(peer);SteamNetworkingMessages.CloseChannelWithUser(ref identity,Channel);}

@@ -96,7 +96,7 @@ public class PauseTests : IDisposable
     {
         SessionPause.ShowNotice("Quest floor 3 will regenerate on the next visit.");
         GUI.Drawn.Clear();
-        SessionPause.DrawPetReturnNotice();
+        SessionPause.DrawNotice();
         Assert.Contains("Quest floor 3 will regenerate on the next visit.", GUI.Drawn);
     }
 }
