@@ -208,10 +208,9 @@ namespace FateDiagnostics
             if ((message.Kind == "drag-begin" || message.Kind == "drag-floor" || message.Kind == "drag-cancel") && !SessionRules.DragRecipient(network.MemberId, packet.followers) && !(initiator && pending?.id == packet.id)) { if (network.IsHosting) network.Relay(message); if (message.Kind == "drag-begin" && Expedition == null) Expedition = packet.expedition; log("DRAG_IGNORED not a village follower kind=" + message.Kind); return true; }
             if (message.Kind == "drag-begin")
             {
-                Scene current = SceneManager.GetActiveScene();
                 // A member already in a dungeon answers skip so the initiator stops waiting for
                 // it.
-                if (!SessionRules.Village(current.name)) { if (network.IsHosting) network.Relay(message); network.SendTo(message.Source, new WireMessage("drag-skip", PayloadCodec.Encode(packet), "", "")); log("DRAG_SKIPPED already outside village"); return true; }
+                if (!SessionRules.Village(SceneManager.GetActiveScene().name)) { if (network.IsHosting) network.Relay(message); network.SendTo(message.Source, new WireMessage("drag-skip", PayloadCodec.Encode(packet), "", "")); log("DRAG_SKIPPED already outside village"); return true; }
                 // Busy or not-ready members reject, which cancels the drag on the initiator.
                 if (pending != null || !ready()) { network.SendTo(message.Source, new WireMessage("drag-reject", PayloadCodec.Encode(packet), "", "")); Status = "Dungeon drag rejected: entry collision or peer unavailable"; return true; }
                 sourceMember = message.Source;
@@ -234,8 +233,7 @@ namespace FateDiagnostics
                     // Only a waiting follower accepts a floor, and only from the member that began
                     // the drag.
                     if (initiator || loadingFollower || !ready() || message.Source != sourceMember) throw new IOException("Unexpected floor transfer");
-                    Scene current = SceneManager.GetActiveScene();
-                    if (!SessionRules.Village(current.name)) { if (network.IsHosting) network.Relay(message); Send("drag-skip", pending); pending = null; ReleaseJoinPause(); log("DRAG_SKIPPED left village before transfer"); return true; }
+                    if (!SessionRules.Village(SceneManager.GetActiveScene().name)) { if (network.IsHosting) network.Relay(message); Send("drag-skip", pending); pending = null; ReleaseJoinPause(); log("DRAG_SKIPPED left village before transfer"); return true; }
                     object floor = JsonUtility.FromJson(packet.floor, floorType);
                     // The floor is checked against the announced depth and seed before it replaces
                     // the local save.

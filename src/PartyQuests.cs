@@ -258,9 +258,9 @@ internal sealed class PartyQuests {
             // Project and BeforeProgress pick the canonical entry with the same ordering, and all
             // three must stay identical or the floor keeps a different objective than the one that
             // progresses.
-            var reward=eligible.OrderBy(q=>q.owner,StringComparer.Ordinal).ThenBy(q=>q.token,StringComparer.Ordinal).First();
-            var source=reward.owner==owner?own.TryGetValue(reward.token,out var local)?local:null
-                :shadows.TryGetValue(reward.token,out var offered)?offered:null;
+            var canonical=eligible.OrderBy(q=>q.owner,StringComparer.Ordinal).ThenBy(q=>q.token,StringComparer.Ordinal).First();
+            var source=canonical.owner==owner?own.TryGetValue(canonical.token,out var local)?local:null
+                :shadows.TryGetValue(canonical.token,out var offered)?offered:null;
             if(source!=null)foreach(var member in eligible){
                 var copy=member.owner==owner?own.TryGetValue(member.token,out var mine)?mine:null
                     :shadows.TryGetValue(member.token,out var shadow)?shadow:null;
@@ -502,10 +502,10 @@ internal sealed class PartyQuests {
         // own inventory.
         if(name=="OnItemLooted"||name=="OnItemLost"||name=="OnItemPreEnchantment"||name=="OnItemEquippedOnStatue")return;
         // Call each native shadow's own entrypoint so subclass progress cannot skip steps
-        int value=Convert.ToInt32(Read(AccessTools.Property(NativeTypes.Get("Tableflip.PlayerStatus"),"Instance").GetValue(null,null),"DungeonRealm"));
+        int realm=Convert.ToInt32(Read(AccessTools.Property(NativeTypes.Get("Tableflip.PlayerStatus"),"Instance").GetValue(null,null),"DungeonRealm"));
         // Shadows are advanced only in the player's current dungeon realm and while their status
         // is at most 4.
-        foreach(var quest in self.shadows.Values.ToArray()){if(Convert.ToInt32(Read(quest,"RealmId"))!=value||Convert.ToInt32(Read(quest,"Status"))>4)continue;
+        foreach(var quest in self.shadows.Values.ToArray()){if(Convert.ToInt32(Read(quest,"RealmId"))!=realm||Convert.ToInt32(Read(quest,"Status"))>4)continue;
             try{Invoke(quest,name,__args);}catch(Exception e){self.log("QUEST_SHADOW_EVENT_FAILED "+name+" "+e.GetBaseException()?.ToString());}}
     }
 

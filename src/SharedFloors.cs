@@ -334,7 +334,7 @@ internal sealed class SharedFloors
    Install(arrival.floor);
    var local=entry;entry=null;awaitingArrival=false;bootstrapped=true;floors[Key(local.realm,local.depth)]=arrival.floor;
    DungeonDrag.RestoreArrivalInput("floor-catchup");
-   AccessTools.Method(NativeTypes.Get("Tableflip.Fate"),"SetPause").Invoke(null,new object[] {false});object owner=AccessTools.Field(NativeTypes.Get("Tableflip.Player"),"PlayerChar").GetValue(null);if(owner is Component ownerComponent&&ownerComponent)AccessTools.Method(owner.GetType(),"SetInvincible").Invoke(owner,new object[] {false});
+   AccessTools.Method(NativeTypes.Get("Tableflip.Fate"),"SetPause").Invoke(null,new object[] {false});object player=AccessTools.Field(NativeTypes.Get("Tableflip.Player"),"PlayerChar").GetValue(null);if(player is Component playerComponent&&playerComponent)AccessTools.Method(player.GetType(),"SetInvincible").Invoke(player,new object[] {false});
    Send("floor-arrived",local);nextPublish=float.PositiveInfinity;
    log("FLOOR_ARRIVAL_CAUGHT_UP depth="+local.depth+" occupant-paused=false");
    return;
@@ -405,7 +405,7 @@ internal sealed class SharedFloors
   {
    // The occupant could not supply live state, so waiting members fall back to the cached snapshot
    // without catch-up.
-   string key2=Key(packet.realm,packet.depth);if(waiting.TryGetValue(key2,out var list)&&floors.TryGetValue(key2,out var cached)){waiting.Remove(key2);foreach(var request in list){request.catchup=false;Grant(request,cached);}}
+   if(waiting.TryGetValue(key,out var list)&&floors.TryGetValue(key,out var cached)){waiting.Remove(key);foreach(var request in list){request.catchup=false;Grant(request,cached);}}
   }
  }
  internal void Tick()

@@ -57,8 +57,8 @@ namespace FateDiagnostics
         bool CanShare => network.IsConnected && !Plugin.ConnectionBlocked && ready() && ActiveScope != null;
         string NativeSeed()
         {
-            object seed = AccessTools.Field(NativeTypes.Get("Tableflip.LevelGenerator"), "currentInstance").GetValue(null);
-            return seed == null ? null : JsonUtility.ToJson(Read(seed, "creationSeed"));
+            object level = AccessTools.Field(NativeTypes.Get("Tableflip.LevelGenerator"), "currentInstance").GetValue(null);
+            return level == null ? null : JsonUtility.ToJson(Read(level, "creationSeed"));
         }
         /// <summary>
         /// Rebuilds the dungeon floor scope from the level generator when no scope is supplied.
@@ -77,10 +77,10 @@ namespace FateDiagnostics
         {
             // Uses the named member, else the context peer, else the first ready peer; the frame
             // is read with the argument 2.
-            var f = network.RecentFrame(member ?? network.ContextPeer ?? Array.Find(network.PeerIds, id => network.Frame(id).Ready), 2);
-            if (!f.Ready || f.Campaign != campaign() || f.Scene != data.scene) return false;
+            var frame = network.RecentFrame(member ?? network.ContextPeer ?? Array.Find(network.PeerIds, id => network.Frame(id).Ready), 2);
+            if (!frame.Ready || frame.Campaign != campaign() || frame.Scene != data.scene) return false;
             // Dungeon drops must also match the host's expedition and the peer's realm and depth.
-            return data.scope == null || data.scope.depth == 0 ? true : data.scope.expedition == Expedition?.Invoke() && data.scope.realm == f.Realm && data.scope.depth == f.Depth;
+            return data.scope == null || data.scope.depth == 0 ? true : data.scope.expedition == Expedition?.Invoke() && data.scope.realm == frame.Realm && data.scope.depth == frame.Depth;
         }
         string Role => network.MemberId;
         sealed class Record { internal DropPacket Data; internal Component Native; internal bool LocalOrigin; internal uint HolderSlot; internal bool Canonical; internal string State = "available"; }
@@ -212,11 +212,11 @@ namespace FateDiagnostics
         {
             // While replay is raised the pile belongs to Spawn, which reads it from spawnedGold.
             if (!(__instance is Component native)) return; if (current.replay != 0) { current.spawnedGold = native; return; }
-            var invited = current.scope() ?? current.SoloDungeonScope();
-            if (!current.network.IsConnected || invited == null || invited.depth < 1) return;
+            var active = current.scope() ?? current.SoloDungeonScope();
+            if (!current.network.IsConnected || active == null || active.depth < 1) return;
             int amount = Convert.ToInt32(Read(native, "GoldAmount")); if (amount <= 0) return;
             Vector3 position = native.transform.position;
-            DropPacket data = new DropPacket { id = Guid.NewGuid().ToString("N"), scope = invited, nativeSeed = current.NativeSeed(), deathGold = SharedDeath.DroppingDeathGold, scene = current.scene(), campaign = current.campaign(), sourceSlot = current.Slot(), gold = amount, x = position.x, y = position.y, z = position.z };
+            DropPacket data = new DropPacket { id = Guid.NewGuid().ToString("N"), scope = active, nativeSeed = current.NativeSeed(), deathGold = SharedDeath.DroppingDeathGold, scene = current.scene(), campaign = current.campaign(), sourceSlot = current.Slot(), gold = amount, x = position.x, y = position.y, z = position.z };
             current.AddRecord(data, native, true);
             if (current.network.IsHosting) { current.ledger.Register(data.id); current.Send("item-spawn", data); }
             else current.Send("item-propose", data);
@@ -539,16 +539,15 @@ namespace FateDiagnostics
             }
             // Floor-saved and world-detached drops may still be claimed; any other state means
             // some transfer already owns the drop.
-            bool stale = (record.State != "available" && record.State != "floor-saved" && record.State != "world-detached");
-            if (stale)
+            if (record.State != "available" && record.State != "floor-saved" && record.State != "world-detached")
             {
                 if (request.recipient != Role)
                 {
                     var duplicate = Copy(record.Data);
                     // Replay the exact known authority rather than inferring it from verify's timeout.
-                    string message = record.State == "claimed" || record.State == "received" ? "item-remove"
+                    string kind = record.State == "claimed" || record.State == "received" ? "item-remove"
                         : record.State == "reserved" || record.State.StartsWith("grant-", StringComparison.Ordinal) ? "item-reserved" : "item-reject";
-                    network.SendTo(request.recipient, new WireMessage(message, PayloadCodec.Encode(duplicate), "", ""));
+                    network.SendTo(request.recipient, new WireMessage(kind, PayloadCodec.Encode(duplicate), "", ""));
                 }
                 log("ITEM_VERIFY_UNAVAILABLE id=" + request.id + " state=" + record.State); return;
             }
@@ -884,11 +883,11 @@ namespace FateDiagnostics
             StampQuestItem(candidate);
             // A linked object keeps its id and quest details; only drops still available take the
             // new snapshot, and any other state returns the recorded data unchanged.
-            if (nativeIds.TryGetValue(native.GetInstanceID(), out string existing) && records.TryGetValue(existing, out Record current))
+            if (nativeIds.TryGetValue(native.GetInstanceID(), out string existing) && records.TryGetValue(existing, out Record record))
             {
-                candidate.id = existing; candidate.deathGold = current.Data.deathGold; candidate.playerDropped = current.Data.playerDropped; candidate.questReleased = current.Data.questReleased; candidate.questOwners = current.Data.questOwners; candidate.questKey = current.Data.questKey ?? candidate.questKey;
-                if (current.State != "available") return current.Data;
-                current.Data = candidate; Journal(current);
+                candidate.id = existing; candidate.deathGold = record.Data.deathGold; candidate.playerDropped = record.Data.playerDropped; candidate.questReleased = record.Data.questReleased; candidate.questOwners = record.Data.questOwners; candidate.questKey = record.Data.questKey ?? candidate.questKey;
+                if (record.State != "available") return record.Data;
+                record.Data = candidate; Journal(record);
             }
             else AddRecord(candidate, native, true);
             // Registering an id that is already known is expected to leave the ledger entry as it
@@ -903,11 +902,11 @@ namespace FateDiagnostics
         internal DropPacket[] CaptureDragGold(WorldScope active)
         {
             string seed = NativeSeed();
-            List<Record> stale = new List<Record>();
+            List<Record> floorSaved = new List<Record>();
             foreach (Record record in records.Values)
                 if (record.State == "floor-saved" && record.Data.gold > 0 && record.HolderSlot == Slot() && record.Data.nativeSeed == seed &&
-                    record.Data.scope?.realm == active.realm && record.Data.scope.depth == active.depth) stale.Add(record);
-            foreach (Record record in stale)
+                    record.Data.scope?.realm == active.realm && record.Data.scope.depth == active.depth) floorSaved.Add(record);
+            foreach (Record record in floorSaved)
             {
                 DropPacket data = Copy(record.Data); data.scope = active;
                 AddRecord(data, Spawn(data), record.LocalOrigin);
@@ -1074,10 +1073,10 @@ namespace FateDiagnostics
                     if (!touched.Add(key)) continue;
                     object dungeon = Invoke(getRealm.Invoke(save, new[] { Enum.ToObject(getRealm.GetParameters()[0].ParameterType, data.scope.realm) }), "GetDungeonSave", data.scope.depth);
                     if (dungeon == null) continue;
-                    var drops = AccessTools.Field(dungeon.GetType(), "droppedItems"); var value = drops.GetValue(dungeon);
+                    var dropsField = AccessTools.Field(dungeon.GetType(), "droppedItems"); var value = dropsField.GetValue(dungeon);
                     // The list field is replaced with an empty array of the same element type, or
                     // cleared when it is a list.
-                    if (value is Array array) drops.SetValue(dungeon, Array.CreateInstance(array.GetType().GetElementType(), 0));
+                    if (value is Array array) dropsField.SetValue(dungeon, Array.CreateInstance(array.GetType().GetElementType(), 0));
                     else if (value is IList list) list.Clear();
                 }
                 log("ITEM_SHARED_SAVE_SCRUB floors=" + touched.Count);
@@ -1114,10 +1113,10 @@ namespace FateDiagnostics
             {
                 // Receipt queries run at most every 2 seconds, with at most 4 per round.
                 nextReceiptQuery = Time.realtimeSinceStartup + 2;
-                int pressed = 0;
+                int queried = 0;
                 foreach (Record record in records.Values)
                     if (record.State == "reserved" && record.Data.recipient != Role && Array.IndexOf(network.PeerIds, record.Data.recipient) >= 0)
-                    { Send("item-receipt-query", record.Data); if (++pressed >= 4) break; }
+                    { Send("item-receipt-query", record.Data); if (++queried >= 4) break; }
             }
             WorldScope active = CanShare ? ActiveScope : null;
             if (active != null && arrivalResend)

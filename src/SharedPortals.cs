@@ -52,12 +52,12 @@ namespace FateDiagnostics
    {
     // The saved portal list lives under the town realm that owns the current dungeon, so the entry
     // is found by matching its dungeonRealm against the player's dungeon realm.
-    int current=Convert.ToInt32(Read(Instance(NativeTypes.Get("Tableflip.PlayerStatus")),"DungeonRealm"));
-    var town=AccessTools.Method(NativeTypes.Get("Tableflip.Fate"),"GetDungeonTownRealm");
-    int realm=Convert.ToInt32(town.Invoke(null,new object[]{Enum.ToObject(town.GetParameters()[0].ParameterType,current)}));
-    object safe=Read(Realm(realm),"portalSave");
-    foreach(object item in (IEnumerable)Read(safe,"portalSaves"))
-     if(Convert.ToInt32(Read(item,"dungeonRealm"))==current)
+    int dungeonRealm=Convert.ToInt32(Read(Instance(NativeTypes.Get("Tableflip.PlayerStatus")),"DungeonRealm"));
+    var getTownRealm=AccessTools.Method(NativeTypes.Get("Tableflip.Fate"),"GetDungeonTownRealm");
+    int realm=Convert.ToInt32(getTownRealm.Invoke(null,new object[]{Enum.ToObject(getTownRealm.GetParameters()[0].ParameterType,dungeonRealm)}));
+    object portalSave=Read(Realm(realm),"portalSave");
+    foreach(object item in (IEnumerable)Read(portalSave,"portalSaves"))
+     if(Convert.ToInt32(Read(item,"dungeonRealm"))==dungeonRealm)
      {
       PortalPacket packet=self.Packet(realm,item);
       // The host commits at once; a joiner only proposes and waits for the host's portal-state
@@ -119,13 +119,13 @@ namespace FateDiagnostics
    replay++;
    try
    {
-    object world=Realm(packet.town);
-    object safe=Read(world,"portalSave");
+    object realmSave=Realm(packet.town);
+    object portalSave=Read(realmSave,"portalSave");
     // Missing save containers are created so the record can be written even before the game has
     // saved any portal for that town.
-    if(safe==null){safe=Activator.CreateInstance(portalSaveType);AccessTools.Field(world.GetType(),"portalSave").SetValue(world,safe);}
+    if(portalSave==null){portalSave=Activator.CreateInstance(portalSaveType);AccessTools.Field(realmSave.GetType(),"portalSave").SetValue(realmSave,portalSave);}
     FieldInfo listField=AccessTools.Field(portalSaveType,"portalSaves");
-    IList list=listField.GetValue(safe) as IList; if(list==null){list=(IList)Activator.CreateInstance(listField.FieldType);listField.SetValue(safe,list);}
+    IList list=listField.GetValue(portalSave) as IList; if(list==null){list=(IList)Activator.CreateInstance(listField.FieldType);listField.SetValue(portalSave,list);}
     object existing=null; foreach(object item in list) if(Convert.ToInt32(Read(item,"dungeonRealm"))==packet.realm){existing=item;break;}
     if(existing==null){existing=Activator.CreateInstance(saveType);list.Add(existing);}
     AccessTools.Field(saveType,"dungeonRealm").SetValue(existing,Enum.ToObject(AccessTools.Field(saveType,"dungeonRealm").FieldType,packet.realm));
@@ -180,14 +180,14 @@ namespace FateDiagnostics
     connected=true;
     if(network.IsHosting)
     {
-     object data=Data; object saveData=Read(data,"realmSaveData");
+     object saveData=Read(Data,"realmSaveData");
      if(saveData!=null)
       if(Read(saveData,"realms") is IEnumerable realms)
-       foreach(object safe in realms)
-        if(Read(Read(safe,"portalSave"),"portalSaves") is IEnumerable saved)
+       foreach(object realmSave in realms)
+        if(Read(Read(realmSave,"portalSave"),"portalSaves") is IEnumerable saved)
         {
          // Only entries with a depth above zero are taken from the host's saves as canonical.
-         object realmId=Read(safe,"realm");
+         object realmId=Read(realmSave,"realm");
          if(realmId!=null)foreach(object item in saved){PortalPacket packet=Packet(Convert.ToInt32(realmId),item);if(packet.depth>0)canonical[packet.realm]=packet;}
         }
     }
@@ -197,7 +197,7 @@ namespace FateDiagnostics
    // players.
    if(members!=lastMembers){lastMembers=members;sent.Clear();}
    if(!Ready()) return;
-   Scene scene=SceneManager.GetActiveScene(); string name=scene.name;
+   string name=SceneManager.GetActiveScene().name;
    if(name!=lastScene)
    {
     // Entering a new scene replays all canonical portals, since the scene's portal objects were

@@ -76,8 +76,8 @@ internal sealed class SharedWorld
   foreach(var type in types)foreach(UnityEngine.Object raw in UnityEngine.Object.FindObjectsOfType(type))
   {
    if(raw is not Component item||!item||item.gameObject.scene.name!=active.scene)continue;
-   var position=item.transform.position;var base_=type==types[0]||type==types[1]?Read(item,"Item"):null;
-   var name=base_==null?item.name:Convert.ToString(Read(base_,"itemBaseName"));
+   var position=item.transform.position;var baseItem=type==types[0]||type==types[1]?Read(item,"Item"):null;
+   var name=baseItem==null?item.name:Convert.ToString(Read(baseItem,"itemBaseName"));
    var key=WorldIdentity.Key(type.FullName,name,position.x,position.y,position.z,item.transform.eulerAngles.y);
    // Keys come from type, item name and rounded placement; two objects with the same key cannot be
    // told apart across machines, so both are dropped from the index below.
