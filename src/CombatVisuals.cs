@@ -224,15 +224,15 @@ namespace FateDiagnostics
             }
             // Actor order matters: the receiver applies slot 0 to the avatar and slots 1+ to pets.
             // Five matches Validate's actor limit.
-            var message = new VisualMotion { scope = sharedScope, actors = actors().Take(5).Select(Capture).ToArray(), effects = effects.ToArray() };
+            var packet = new VisualMotion { scope = sharedScope, actors = actors().Take(5).Select(Capture).ToArray(), effects = effects.ToArray() };
             captureMilliseconds += timer.Elapsed.TotalMilliseconds; captures++;
-            int activity = MotionCodec.Activity(message);
+            int activity = MotionCodec.Activity(packet);
             // A packet is sent only when the activity summary changes, or at least once per second
             // as a keep-alive.
             if (activity != lastActivity || Time.realtimeSinceStartup - lastSent >= 1f)
             {
                 timer.Restart();
-                string wire = MotionCodec.Encode(message);
+                string wire = MotionCodec.Encode(packet);
                 encodeMilliseconds += timer.Elapsed.TotalMilliseconds; encodes++;
                 network.Send(new WireMessage("visual-motion", wire, "", ""));
                 lastActivity = activity;
@@ -349,7 +349,7 @@ namespace FateDiagnostics
                 {
                     // Collision and trigger modules are disabled, and stopAction None means a
                     // finished system is not destroyed or disabled by its own stop.
-                    var ps = systems[i]; var emit = ps.collision; emit.enabled = false; var trigger = ps.trigger; trigger.enabled = false; var main = ps.main; main.stopAction = ParticleSystemStopAction.None;
+                    var ps = systems[i]; var collision = ps.collision; collision.enabled = false; var trigger = ps.trigger; trigger.enabled = false; var main = ps.main; main.stopAction = ParticleSystemStopAction.None;
                     if (pose.particles != null && pose.particles.Length == systems.Length) { main.loop = pose.particles[i].loop; if (pose.particles[i].seed != 0) ps.randomSeed = pose.particles[i].seed; }
                 }
                 // Final audit. Any remaining disallowed script, collider or rigidbody throws. The

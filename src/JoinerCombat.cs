@@ -59,13 +59,13 @@ private static void Write(object value,string field,object data)=>AccessTools.Fi
 /// </summary>
 private static object Invoke(object value,string method,params object[] args)=>AccessTools.Method(value.GetType(),method,args.Select(a=>a.GetType()).ToArray()).Invoke(value,args);
 internal string Status{get;private set;}="Joiner combat: awaiting shared floor";
-internal JoinerCombat(Harmony harmony,Assembly game,LoopbackSession n,Func<WorldScope>world,Func<Component>body,SharedActors actorSync,Action<string>writer){
+internal JoinerCombat(Harmony harmony,Assembly game,LoopbackSession network,Func<WorldScope>scope,Func<Component>player,SharedActors actors,Action<string>log){
     current=this;
-    network=n;
-    scope=world;
-    player=body;
-    actors=actorSync;
-    log=writer;
+    this.network=network;
+    this.scope=scope;
+    this.player=player;
+    this.actors=actors;
+    this.log=log;
     characterType=game.GetType("Tableflip.Character",true);
     vitalsType=game.GetType("Tableflip.CharacterVitals",true);
     levelType=game.GetType("Tableflip.LevelGenerator",true);
@@ -164,7 +164,7 @@ private static bool ProxyDamage(object __instance,object[]__args){
     // On a joiner, damage from a known enemy to the local player is applied only
     // through the hits replayed from the authority.
     if(current.replay==0&&!current.actors.Authority&&current.indexed!=null&&Read(__instance,"character")==current.player()){
-        object source=Read(__args[0],"source");Component enemy=Read(source,"character")as Component;
+        Component enemy=Read(Read(__args[0],"source"),"character")as Component;
         if(current.actors.EnemyId(enemy)!=null)return false;
     }
     return true;
@@ -174,21 +174,21 @@ private static bool ProxyDamage(object __instance,object[]__args){
 private Component Preferred(object level,Transform origin,object alignment,object motion,object view,object attention,Component native){
     // A shrine or ward as the native target is never replaced.
     if(native&&native.GetType().FullName=="Tableflip.Shrine"||native&&native.GetType().FullName=="Tableflip.Ward")return native;
-    List<(Component target,int strength,float range)>intended=new();
+    List<(Component target,int strength,float range)>candidates=new();
     // Player and Player Damagable layers are masked out, and proxies sit on the latter, so party
     // bodies don't count against sight.
     int mask=~(1<<LayerMask.NameToLayer("Player")|1<<LayerMask.NameToLayer("Player Damagable"));
     bool Visible(Component character)=>character&&Convert.ToBoolean(checkSight.Invoke(level,new[]{character,alignment,origin,motion,view,attention,mask}));
     Component local=player();
-    if(local&&Convert.ToSingle(Read(local,"hp"))>0f&&Visible(local))intended.Add((local,Convert.ToInt32(Read(local,"Strength")),(local.transform.position-origin.position).sqrMagnitude));
+    if(local&&Convert.ToSingle(Read(local,"hp"))>0f&&Visible(local))candidates.Add((local,Convert.ToInt32(Read(local,"Strength")),(local.transform.position-origin.position).sqrMagnitude));
     foreach(TargetState state in memberTargets.Values)
         if(state.proxy&&state.defense!=null&&!state.defense.dead&&state.defense.health>0f&&Time.realtimeSinceStartup-state.lastDefense<2f&&Visible(state.proxy))
-            intended.Add((state.proxy,state.defense.strength,(state.proxy.transform.position-origin.position).sqrMagnitude));
-    if(intended.Count==0)return native;
+            candidates.Add((state.proxy,state.defense.strength,(state.proxy.transform.position-origin.position).sqrMagnitude));
+    if(candidates.Count==0)return native;
     // 80% of the time the strongest candidate wins, with ties going to the nearest. Otherwise the
     // nearest is used only when there is no native target.
-    if(aggroRandom.NextDouble()<.8)return intended.OrderByDescending(c=>c.strength).ThenBy(c=>c.range).First().target;
-    if(!native)return intended.OrderBy(c=>c.range).First().target;
+    if(aggroRandom.NextDouble()<.8)return candidates.OrderByDescending(c=>c.strength).ThenBy(c=>c.range).First().target;
+    if(!native)return candidates.OrderBy(c=>c.range).First().target;
     return native;
 }
 private static void FindTarget(object __instance,object[]__args,ref object __result){
@@ -202,9 +202,9 @@ private static void BiasDamageTarget(object __instance){
     object data=Read(enemy,"monsterData");
     // Radii are quartered, so a viewRadius of 40 gives 10.
     float motion=Convert.ToSingle(Read(data,"motionRadius"))*.25f,view=Convert.ToSingle(Read(data,"viewRadius"))*.25f,attention=Convert.ToSingle(Read(data,"attentionRadius"))*.25f;
-    object lineMask=Enum.ToObject(owner.checkSight.GetParameters()[1].ParameterType,1);
+    object alignment=Enum.ToObject(owner.checkSight.GetParameters()[1].ParameterType,1);
     object level=AccessTools.Field(owner.levelType,"currentInstance").GetValue(null);
-    Component preferred=owner.Preferred(level,enemy.transform,lineMask,motion,view,attention,Read(enemy,"targetCharacter")as Component);
+    Component preferred=owner.Preferred(level,enemy.transform,alignment,motion,view,attention,Read(enemy,"targetCharacter")as Component);
     // The target is left unchanged when Preferred finds nothing.
     if(preferred)AccessTools.Method(owner.characterType,"SetTarget").Invoke(enemy,new object[]{preferred,true,true});
 }
@@ -219,14 +219,13 @@ private void Provoke(Component enemy){
     Component local=player();
     // If the local player is stronger, the enemy usually stays put, 80% of the time.
     if(local&&Convert.ToSingle(Read(local,"hp"))>0f&&Convert.ToInt32(Read(local,"Strength"))>defense.strength&&aggroRandom.NextDouble()<.8)return;
-    // This local hides the static field current for the rest of the method.
-    Component current=Read(enemy,"targetCharacter")as Component;
-    if(current&&(current.GetType().FullName=="Tableflip.Shrine"||current.GetType().FullName=="Tableflip.Ward")) return;
+    Component currentTarget=Read(enemy,"targetCharacter")as Component;
+    if(currentTarget&&(currentTarget.GetType().FullName=="Tableflip.Shrine"||currentTarget.GetType().FullName=="Tableflip.Ward")) return;
     bool malice=local&&defense.strength>Convert.ToInt32(Read(local,"Strength"))&&aggroRandom.NextDouble()<.8;
     // The current target is kept when it is alive, is not the proxy, and is closer. Its squared
     // distance must be under 0.7 of the proxy's, roughly 0.84 of the distance.
-    bool stable=!malice&&current&&Convert.ToSingle(Read(current,"hp"))>0f&&current!=proxy&&
-        (current.transform.position-enemy.transform.position).sqrMagnitude<(proxy.transform.position-enemy.transform.position).sqrMagnitude*.7f;
+    bool stable=!malice&&currentTarget&&Convert.ToSingle(Read(currentTarget,"hp"))>0f&&currentTarget!=proxy&&
+        (currentTarget.transform.position-enemy.transform.position).sqrMagnitude<(proxy.transform.position-enemy.transform.position).sqrMagnitude*.7f;
     if(!malice&&stable)return;
     AccessTools.Method(characterType,"SetTarget").Invoke(enemy,new object[]{proxy,true,true});
     AccessTools.Method(characterType,"SetAIState").Invoke(enemy,new[]{Enum.ToObject(AccessTools.Field(characterType,"eAIState").FieldType,4)});
@@ -300,11 +299,11 @@ private void UpdateProxy(){
 }
 internal void Tick(){
     WorldScope now=scope();
-    string g=actors.Generation;
-    if(now==null||now.depth<1||g==null){if(indexed!=null)Clear();return;}
+    string actorGeneration=actors.Generation;
+    if(now==null||now.depth<1||actorGeneration==null){if(indexed!=null)Clear();return;}
     // A new floor or generation drops every proxy and the receipts. nextDefense=0 makes a joiner
     // report immediately.
-    if(indexed==null||!indexed.Matches(now)||generation!=g){Clear();indexed=now;generation=g;nextDefense=0f;}
+    if(indexed==null||!indexed.Matches(now)||generation!=actorGeneration){Clear();indexed=now;generation=actorGeneration;nextDefense=0f;}
     Component local=player();
     if(!local)return;
     if(actors.Authority){
@@ -325,13 +324,12 @@ internal void Tick(){
                 UpdateProxy();
             }else if(proxyRoot)ClearProxy();
         }
-        int live=memberTargets.Values.Count(t=>t.proxy);
-        Status="Remote combat targets: "+live+" | hits "+hits;
+        Status="Remote combat targets: "+memberTargets.Values.Count(t=>t.proxy)+" | hits "+hits;
         if(Time.realtimeSinceStartup>=nextLog){nextLog=Time.realtimeSinceStartup+15f;log("PARTY_COMBAT targets="+targets+" hits="+hits+" proxies="+memberTargets.Values.Count(t=>t.proxy));}
     }else if(Time.realtimeSinceStartup>=nextDefense){
         // Reports every 0.25 s keep the proxy well inside the authority's 2 s freshness window.
         nextDefense=Time.realtimeSinceStartup+.25f;
-        JoinerDefense packet=new(){scope=now,generation=g,health=Math.Max(0,Convert.ToSingle(Read(local,"hp"))),strength=Math.Max(0,Convert.ToInt32(Read(local,"Strength"))),armor=Convert.ToInt32(armorMethod.Invoke(local,new object[]{true})),level=Convert.ToInt32(Read(local,"Level")),maxHealth=Convert.ToInt32(AccessTools.Method(characterType,"MaxHP").Invoke(local,new object[]{true})),dead=Convert.ToBoolean(Read(Read(local,"myVitals"),"m_isDead"))};packet.Validate();
+        JoinerDefense packet=new(){scope=now,generation=actorGeneration,health=Math.Max(0,Convert.ToSingle(Read(local,"hp"))),strength=Math.Max(0,Convert.ToInt32(Read(local,"Strength"))),armor=Convert.ToInt32(armorMethod.Invoke(local,new object[]{true})),level=Convert.ToInt32(Read(local,"Level")),maxHealth=Convert.ToInt32(AccessTools.Method(characterType,"MaxHP").Invoke(local,new object[]{true})),dead=Convert.ToBoolean(Read(Read(local,"myVitals"),"m_isDead"))};packet.Validate();
         string coordinator=network.Authority(now.scene,now.campaign,now.realm,now.depth);
         network.SendTo(coordinator,new WireMessage("joiner-defense",PayloadCodec.Encode(packet)));
         Status="Combat defenses sent | received hits "+hits;
@@ -343,19 +341,19 @@ internal void Receive(WireMessage message){
     // The sender's id selects which state the report is stored in.
     selectedMember=message.Source;
     WorldScope now=scope();
-    string g=actors.Generation;
-    if(now==null||now.depth<1||g==null)return;
-    if(indexed==null||!indexed.Matches(now)||generation!=g){Clear();indexed=now;generation=g;nextDefense=0f;selectedMember=message.Source;}
+    string actorGeneration=actors.Generation;
+    if(now==null||now.depth<1||actorGeneration==null)return;
+    if(indexed==null||!indexed.Matches(now)||generation!=actorGeneration){Clear();indexed=now;generation=actorGeneration;nextDefense=0f;selectedMember=message.Source;}
     if(message.Kind=="joiner-defense"&&actors.Authority){
         JoinerDefense packet=PayloadCodec.Decode<JoinerDefense>(message.Data);packet.Validate();
         // Reports from another floor or generation are dropped silently.
-        if(!now.Matches(packet.scope)||packet.generation!=g)return;
+        if(!now.Matches(packet.scope)||packet.generation!=actorGeneration)return;
         defense=packet;lastDefense=Time.realtimeSinceStartup;
     }else if(message.Kind=="joiner-hit"&&!actors.Authority){
         // Only the floor's authority may send hits; anything else throws.
         if(message.Source!=network.Authority(now.scene,now.campaign,now.realm,now.depth))throw new InvalidOperationException("Wrong enemy damage authority");
         ActorHit packet=PayloadCodec.Decode<ActorHit>(message.Data);
-        if(!now.Matches(packet.scope)||packet.generation!=g)return;
+        if(!now.Matches(packet.scope)||packet.generation!=actorGeneration)return;
         if(packet.amount<=0||packet.amount>1000000||!Enum.IsDefined(AccessTools.Field(damageType,"damageType").FieldType,packet.type))throw new InvalidOperationException("Invalid enemy hit");
         // Duplicate tickets are ignored.
         if(!receipts.Accept(packet.ticket))return;

@@ -26,11 +26,10 @@ namespace FateDiagnostics
 
         internal void Validate()
         {
-            Guid parsed;
             // Accepts only a 32-digit hex Guid with no hyphens or braces. NaN is checked
             // explicitly because every comparison with NaN is false and it would pass the range
             // tests.
-            if (!Guid.TryParseExact(generation, "N", out parsed) || float.IsNaN(health) || float.IsInfinity(health) || health < 0f || health > 100000000f || armor < 0 || armor > 10000000 || level < 1 || level > 10000 || maxHealth < 1 || maxHealth > 100000000 || strength < 0 || strength > 10000000)
+            if (!Guid.TryParseExact(generation, "N", out _) || float.IsNaN(health) || float.IsInfinity(health) || health < 0f || health > 100000000f || armor < 0 || armor > 10000000 || level < 1 || level > 10000 || maxHealth < 1 || maxHealth > 100000000 || strength < 0 || strength > 10000000)
                 throw new IOException("Invalid joiner defenses");
         }
     }

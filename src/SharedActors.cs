@@ -762,10 +762,9 @@ namespace FateDiagnostics
             try
             {
                 Vector3 position = new Vector3(definition.position[0], definition.position[1], definition.position[2]);
-                object instantiatedActor = spawn.Invoke(instance, new[] {
+                Component actor = spawn.Invoke(instance, new[] {
                     data, position, definition.unique, definition.level, false,
-                    Enum.ToObject(alignmentType, definition.kind == 0 ? 2 : definition.alignment) });
-                Component actor = instantiatedActor as Component;
+                    Enum.ToObject(alignmentType, definition.kind == 0 ? 2 : definition.alignment) }) as Component;
                 // A spawned object of the wrong type or kind is rejected and null is returned.
                 if (!actor || !monsterType.IsAssignableFrom(actor.GetType()) || Kind(actor) != definition.kind)
                     return null;
@@ -784,11 +783,11 @@ namespace FateDiagnostics
         {
             PartyQuests.ApplyShrineTimer(binding.actor, state.shrineSeconds, state.state);
             ApplyMinimapDeath(binding, state.dead);
-            float current = Convert.ToSingle(hp.GetValue(binding.actor));
+            float health = Convert.ToSingle(hp.GetValue(binding.actor));
             bool dead = Convert.ToBoolean(deadField.GetValue(vitalsField.GetValue(binding.actor)));
             // Nothing is written unless health, death or AI state differs, so handlers and the
             // target bar do not refire on every snapshot.
-            if (current == state.health && dead == state.dead
+            if (health == state.health && dead == state.dead
                 && Convert.ToInt32(ai.GetValue(binding.actor)) == state.state) return;
             hp.SetValue(binding.actor, state.health);
             ai.SetValue(binding.actor, Enum.ToObject(ai.FieldType, state.state));
@@ -802,11 +801,11 @@ namespace FateDiagnostics
             // Only target-bar handlers are invoked, with the health drop as the damage value. For
             // example, 80 to 65 shows 15. A gain shows 0. Other subscribers such as loot or score
             // never run on guests.
-            if (current != state.health || dead != state.dead)
+            if (health != state.health || dead != state.dead)
             {
                 object damage = Activator.CreateInstance(damageType);
                 AccessTools.Field(damageType, "value").SetValue(damage,
-                    Math.Max(0, (int)(current - state.health)));
+                    Math.Max(0, (int)(health - state.health)));
                 // OnKilled fires only on a transition from alive to dead.
                 string[] handlers = state.dead && !dead
                     ? new[] { "OnDamaged", "OnKilled" } : new[] { "OnDamaged" };
