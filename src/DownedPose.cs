@@ -103,11 +103,11 @@ namespace FateDiagnostics
         }
         private void Aim(string from,string to,Vector3 direction)
         {
-            var a=bones.FirstOrDefault(b=>b.name.EndsWith(from,StringComparison.OrdinalIgnoreCase));
-            var c=bones.FirstOrDefault(b=>b.name.EndsWith(to,StringComparison.OrdinalIgnoreCase));
+            var fromBone=bones.FirstOrDefault(b=>b.name.EndsWith(from,StringComparison.OrdinalIgnoreCase));
+            var toBone=bones.FirstOrDefault(b=>b.name.EndsWith(to,StringComparison.OrdinalIgnoreCase));
             // Skips pairs that are missing or at the same point, where the direction would be
             // undefined.
-            if(a&&c&&(c.position-a.position).sqrMagnitude>0.000001f) a.rotation=Quaternion.FromToRotation(c.position-a.position,direction.normalized)*a.rotation;
+            if(fromBone&&toBone&&(toBone.position-fromBone.position).sqrMagnitude>0.000001f) fromBone.rotation=Quaternion.FromToRotation(toBone.position-fromBone.position,direction.normalized)*fromBone.rotation;
         }
         internal void Restore()
         {

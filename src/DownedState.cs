@@ -42,30 +42,30 @@ internal sealed class DownedState {
     internal DownedState(Harmony harmony, Assembly game, LoopbackSession network,
         Func<Component> player, Func<WorldScope> scope, Action<string> log) {
         this.network = network; this.player = player; this.scope = scope; this.log = log;
-        Type stateType = game.GetType("Tableflip.Character", true);
+        Type characterType = game.GetType("Tableflip.Character", true);
         var deathMethods = game.GetType("Tableflip.CharacterVitals", true).GetMethods().Where(m => m.Name == "Die");
         foreach (var method in deathMethods) harmony.Patch(method,
             prefix: new HarmonyMethod(typeof(DownedState), nameof(BeforeDeath)));
-        harmony.Patch(AccessTools.Method(stateType, "Die"), prefix: new HarmonyMethod(typeof(DownedState), nameof(BeforeDeath)));
-        harmony.Patch(AccessTools.Method(stateType, "ModifyHP"), prefix: new HarmonyMethod(typeof(DownedState), nameof(BeforeHP)));
+        harmony.Patch(AccessTools.Method(characterType, "Die"), prefix: new HarmonyMethod(typeof(DownedState), nameof(BeforeDeath)));
+        harmony.Patch(AccessTools.Method(characterType, "ModifyHP"), prefix: new HarmonyMethod(typeof(DownedState), nameof(BeforeHP)));
         Type fateChoice = game.GetType("Tableflip.FateChoiceUI", true);
         harmony.Patch(AccessTools.Method(fateChoice, "ShowFatePrompt"),
             prefix: new HarmonyMethod(typeof(DownedState), nameof(BlockDeathPrompt)));
         harmony.Patch(AccessTools.Method(game.GetType("Tableflip.PlayerUI", true), "Vitals_OnKilled"),
             prefix: new HarmonyMethod(typeof(DownedState), nameof(BlockDeathPrompt)));
-        harmony.Patch(AccessTools.Method(stateType, "GetFinalMoveSpeed"),
+        harmony.Patch(AccessTools.Method(characterType, "GetFinalMoveSpeed"),
             postfix: new HarmonyMethod(typeof(DownedState), nameof(SlowMovement)));
         harmony.Patch(AccessTools.Method(game.GetType("Cleverous.Prodigy.ProdigyAgentLocomotion", true), "Motion"),
             transpiler: new HarmonyMethod(typeof(DownedState), nameof(CrawlMotion)));
 
         // Sprint cannot restore speed or burn stamina during the downed state.
-        harmony.Patch(AccessTools.Method(stateType, "SetRunning"),
+        harmony.Patch(AccessTools.Method(characterType, "SetRunning"),
             prefix: new HarmonyMethod(typeof(DownedState), nameof(NoSprint)));
         harmony.Patch(AccessTools.Method(game.GetType("Tableflip.Player", true), "SetIntentionToRun"),
             prefix: new HarmonyMethod(typeof(DownedState), nameof(NoSprint)));
         // Spells, physical attacks, inventory tabs and consumables cause no visible action.
         foreach (string name in new[] { "TryCastCurrentSpell", "CastRageSpell", "Attack", "PerformAttack", "CompleteSpell" })
-            harmony.Patch(AccessTools.Method(stateType, name),
+            harmony.Patch(AccessTools.Method(characterType, name),
                 prefix: new HarmonyMethod(typeof(DownedState), nameof(BlockAction)));
         var playerType = game.GetType("Tableflip.Player", true);
         foreach (string name in new[] { "StartAttack", "PerformHitSweep" })
@@ -81,11 +81,11 @@ internal sealed class DownedState {
             harmony.Patch(AccessTools.Method(game.GetType(name, true), "Interact"),
                 prefix: new HarmonyMethod(typeof(DownedState), nameof(BlockInteraction)));
         // Polling inputs remain observable while every gameplay action button is no-op.
-        var input = game.GetType("Cleverous.Prodigy.Input.InputBroker", true);
+        var broker = game.GetType("Cleverous.Prodigy.Input.InputBroker", true);
         foreach (string name in new[] { "ToggleRun", "Fire1", "Fire2", "Rage", "Interact",
                  "AltInteract", "CycleEquipment", "Inventory", "InventorySort", "Spellbook",
                  "Skills", "HotbarOne", "HotbarTwo", "HotbarThree", "HotbarFour" })
-            harmony.Patch(AccessTools.PropertyGetter(input, name),
+            harmony.Patch(AccessTools.PropertyGetter(broker, name),
                 postfix: new HarmonyMethod(typeof(DownedState), nameof(BlockButton)));
         current = this;
         log("DOWNED_HOOKS installed duration=15 hardcore=native revive=targeted-MinorHeal");
@@ -136,7 +136,7 @@ internal sealed class DownedState {
     private void Enter(float health, string path) {
         // The deadline uses real time, so pausing or time scaling does not stretch the fifteen
         // seconds.
-        owner = player(); enteredScope = scope(); deadline = Time.realtimeSinceStartup + 15f;
+        owner = player(); enteredScope = scope(); deadline = Time.realtimeSinceStartup + DownedRules.Duration;
         episode = Guid.NewGuid().ToString("N"); heldHealth = health;
         SetHP(health);
         // Sprint state is saved before it is forced off, so Clear can restore it on revive.
@@ -244,9 +244,9 @@ internal sealed class DownedState {
         if (!owner) { Clear(); return; }
         if (owner != player()) { Clear(); return; }
         // Expiry is decided together with whether the scope still matches and a rescuer remains.
-        bool current = enteredScope.Matches(scope());
+        bool sameSpace = enteredScope.Matches(scope());
         // Expiration reveals this client's original Fate prompt/death; no invisible rollback.
-        if (DownedRules.Expired(Remaining, current, HasRescuer())) Die();
+        if (DownedRules.Expired(Remaining, sameSpace, HasRescuer())) Die();
         else SetHP(heldHealth);
     }
 

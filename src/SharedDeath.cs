@@ -30,10 +30,10 @@ namespace FateDiagnostics
             foreach (string name in new[] { "OnFirstChoice", "OnSecondChoice", "OnThirdChoice" })
                 harmony.Patch(AccessTools.Method(type, name), prefix: new HarmonyMethod(typeof(SharedDeath), nameof(BeginChoice)), postfix: new HarmonyMethod(typeof(SharedDeath), nameof(EndChoice)));
             harmony.Patch(AccessTools.Method(game.GetType("Tableflip.LevelGenerator", true), "ReplaceDungeon"), prefix: new HarmonyMethod(typeof(SharedDeath), nameof(ReplaceForDeath)));
-            var scene = game.GetType("Tableflip.SceneLoad", true);
+            var sceneLoadType = game.GetType("Tableflip.SceneLoad", true);
             // Only the public static LoadAsync overloads with six parameters and an enum first
             // parameter are patched; the other overloads load scenes without the town-return hook.
-            foreach (var method in scene.GetMethods(BindingFlags.Public | BindingFlags.Static))
+            foreach (var method in sceneLoadType.GetMethods(BindingFlags.Public | BindingFlags.Static))
                 if (method.Name == "LoadAsync" && method.GetParameters().Length == 6 && method.GetParameters()[0].ParameterType.IsEnum)
                     harmony.Patch(method, prefix: new HarmonyMethod(typeof(SharedDeath), nameof(BeforeTownReturn)));
             log("SHARED_DEATH_HOOKS installed personal native penalties, in-place revival and individual floor recovery");

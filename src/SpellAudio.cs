@@ -146,7 +146,7 @@ internal sealed class SpellAudio {
         } catch (Exception error) { current.log("SPELL_AUDIO_CONTEXT_FAILED " + error.GetBaseException().Message); }
     }
     /// <summary>
-    /// Postfixes restore the context captured by the matching prefix, so nested patched methods
+    /// Finalizers restore the context captured by the matching prefix, so nested patched methods
     /// unwind correctly; the exception is returned unchanged.
     /// </summary>
     private static Exception End(Exception __exception, Context __state) { current.context = __state; return __exception; }

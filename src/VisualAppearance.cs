@@ -136,8 +136,8 @@ internal static class VisualAppearance
         {
             var values = new List<KeyValuePair<AnimationClip, AnimationClip>>();
             overrides.GetOverrides(values);
-            // Only fully assigned override pairs are kept. Line 128 then records the controller
-            // underneath, so the override is rebuilt from its clip pairs.
+            // Only fully assigned override pairs are kept. The controller underneath is then recorded
+            // instead, so the override is rebuilt from its clip pairs.
             foreach (var value in values) if (value.Key && value.Value) clips.Add(new VisualClip { original = value.Key.name, replacement = value.Value.name });
             controller = overrides.runtimeAnimatorController;
         }

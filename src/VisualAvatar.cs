@@ -378,10 +378,7 @@ internal sealed class VisualAvatar : IDisposable
         target.enabled = source.enabled;
         target.shadowCastingMode = source.shadowCastingMode;
         target.receiveShadows = source.receiveShadows;
-        // The new block is replaced right away by the one ClassMarkerTint returns.
-        var block = new MaterialPropertyBlock();
-        block = ClassMarkerTint.NativeProperties(source);
-        target.SetPropertyBlock(block);
+        target.SetPropertyBlock(ClassMarkerTint.NativeProperties(source));
     }
 
     /// <summary>
