@@ -47,8 +47,8 @@ internal static class PartyClass
         // saturation denominator above zero.
         if (max - min < .001f) return new(light, light, light, 1);
 
-        var value = (max + min) / 2;
-        var saturation = (max - min) / (1 - Mathf.Abs(2 * value - 1));
+        var sourceLightness = (max + min) / 2;
+        var saturation = (max - min) / (1 - Mathf.Abs(2 * sourceLightness - 1));
         // Hue is the same in HSV and HSL, so only the hue is taken from RGBToHSV.
         Color.RGBToHSV(source, out var hue, out _, out _);
         saturation = Mathf.Clamp01(saturation * saturationScale);
@@ -57,12 +57,12 @@ internal static class PartyClass
         var chroma = (1 - Mathf.Abs(2 * light - 1)) * saturation;
         var second = chroma * (1 - Mathf.Abs(hue * 6 % 2 - 1));
         var match = light - chroma / 2;
-        Color rhythm = hue < 1f / 6 ? new(chroma, second, 0) :
+        Color baseRgb = hue < 1f / 6 ? new(chroma, second, 0) :
             hue < 2f / 6 ? new(second, chroma, 0) :
             hue < 3f / 6 ? new(0, chroma, second) :
             hue < 4f / 6 ? new(0, second, chroma) :
             hue < 5f / 6 ? new(second, 0, chroma) : new(chroma, 0, second);
-        return new(rhythm.r + match, rhythm.g + match, rhythm.b + match, 1);
+        return new(baseRgb.r + match, baseRgb.g + match, baseRgb.b + match, 1);
     }
 
     internal static Sprite Icon(int value)

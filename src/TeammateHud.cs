@@ -25,7 +25,7 @@ namespace FateDiagnostics
         internal Func<string, bool> SameSpace;
         internal Func<int> CosmeticClass;
         private static TeammateHud current;
-        private float nextSend, nextTemplate, nextPortrait, heartbeat;
+        private float nextSend, nextTemplate, nextPortrait, nextHeartbeat;
         private string lastBody, lastPeers, lastPortraitSent, cachedPortrait;
         private Texture portraitSource;
         private Component template;
@@ -137,7 +137,7 @@ namespace FateDiagnostics
                 // A send happens on any status change, on a new portrait, or once per second as a
                 // heartbeat, so the 3-second staleness window on receivers stays open while
                 // nothing changes.
-                if (body != lastBody || Time.realtimeSinceStartup >= heartbeat ||
+                if (body != lastBody || Time.realtimeSinceStartup >= nextHeartbeat ||
                     cachedPortrait != lastPortraitSent)
                 {
                     // The portrait goes out only when it differs from the last one sent, so most
@@ -147,7 +147,7 @@ namespace FateDiagnostics
                     payload.Validate();
                     network.Send(new WireMessage("party-hud", PayloadCodec.Encode(payload)));
                     lastBody = body; lastPortraitSent = cachedPortrait;
-                    heartbeat = Time.realtimeSinceStartup + 1f;
+                    nextHeartbeat = Time.realtimeSinceStartup + 1f;
                 }
             }
             if (!local)
@@ -161,8 +161,7 @@ namespace FateDiagnostics
             if (!template && Time.realtimeSinceStartup >= nextTemplate)
             {
                 nextTemplate = Time.realtimeSinceStartup + 2f;
-                Object ui = Object.FindObjectOfType(partyType);
-                template = Read(ui, "petUI") as Component;
+                template = Read(Object.FindObjectOfType(partyType), "petUI") as Component;
             }
             if (!template) return;
             int order = 0;
@@ -178,9 +177,9 @@ namespace FateDiagnostics
                     try { Create(member, id); }
                     catch { member.retryAt = Time.realtimeSinceStartup + 10f; throw; }
                 }
-                RectTransform list = (RectTransform)template.transform;
-                ((RectTransform)member.root.transform).anchoredPosition = list.anchoredPosition +
-                    new Vector2((Math.Max(90f, list.rect.width) + 12f) * ++order, 0f);
+                RectTransform templateRect = (RectTransform)template.transform;
+                ((RectTransform)member.root.transform).anchoredPosition = templateRect.anchoredPosition +
+                    new Vector2((Math.Max(90f, templateRect.rect.width) + 12f) * ++order, 0f);
                 member.root.SetActive(template.transform.parent.gameObject.activeInHierarchy);
                 bool sameSpace = self || (SameSpace?.Invoke(id) ?? false);
                 if (sameSpace && member.root.activeInHierarchy &&
@@ -330,10 +329,10 @@ namespace FateDiagnostics
                 member.group = clone.GetComponent<CanvasGroup>() ?? clone.AddComponent<CanvasGroup>();
                 member.group.blocksRaycasts = true; member.group.interactable = true;
                 member.face.raycastTarget = true;
-                Button compactTarget = member.face.gameObject.AddComponent<Button>();
-                compactTarget.targetGraphic = member.face;
-                compactTarget.transition = Selectable.Transition.None;
-                compactTarget.navigation = new Navigation { mode = Navigation.Mode.None };
+                Button clickTarget = member.face.gameObject.AddComponent<Button>();
+                clickTarget.targetGraphic = member.face;
+                clickTarget.transition = Selectable.Transition.None;
+                clickTarget.navigation = new Navigation { mode = Navigation.Mode.None };
                 member.downedGlow = CreateSelectionGlow(member.face.rectTransform, 52);
                 member.downedGlow.GetComponent<Image>().color = DownedState.ReviveColour;
                 member.portraitGlow = CreateSelectionGlow(member.face.rectTransform, 20);
