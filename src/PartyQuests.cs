@@ -165,8 +165,8 @@ internal sealed class PartyQuests {
                 new[]{"hasPlayedCompleteSound","hasPlayedCompleteSound"},new[]{"questItem","questItem"},
                 new[]{"wardInfo","questWard"},new[]{"heroType","heroItemType"}})Write(save,item[0],Read(quest,item[1]));
         var minion=Read(quest,"MinionData");Write(save,"minionMonsterId",Convert.ToString(Read(minion,"displayName")));
-        var item_reward=Read(quest,"ItemReward");
-        if(item_reward!=null)Write(save,"rewardItem",Invoke(item_reward,"GetItemSave"));
+        var itemReward=Read(quest,"ItemReward");
+        if(itemReward!=null)Write(save,"rewardItem",Invoke(itemReward,"GetItemSave"));
         var monsters=Read(quest,"questMonsters") as System.Collections.IList;var unique=Read(quest,"uniqueQuestMonster");
         var values=new List<object>();if(monsters!=null)foreach(var monster in monsters)values.Add(monster);
         // When the quest has no monster list, the unique quest monster is saved as the only
